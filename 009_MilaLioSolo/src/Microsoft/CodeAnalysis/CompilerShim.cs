@@ -1,0 +1,13 @@
+namespace Microsoft.CodeAnalysis
+{
+    internal sealed class EmbeddedAttribute : System.Attribute { }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+    internal sealed partial class RefSafetyRulesAttribute : Attribute
+    {
+        public RefSafetyRulesAttribute(int version) => Version = version;
+    }
+}
