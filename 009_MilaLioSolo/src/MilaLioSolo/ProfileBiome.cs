@@ -16,7 +16,7 @@ namespace MilaLioSolo
     {
         private const string BundleName = "prototype-first-ridge.pll";
         private const string Folder = "PLL_Biomes";
-        private const string ExpectedHash = "2D0E0B6FD6D57EB649A4731AFA5AA39F5A1749DFF9E88A877ACDC30C12333A5E";
+        private const string ExpectedHash = "C482F25F1BF3E26BF7B96DA9119422583D3380B56990ED9A2AAE5C6F3DB67EAA";
         private const string DiscoveryKey = "MIVANIX_PLL_PROFILE_BUNDLE";
         private const StringComparison PathComparison = StringComparison.OrdinalIgnoreCase;
         private static string? discoveryFolder, bundle, hidden;

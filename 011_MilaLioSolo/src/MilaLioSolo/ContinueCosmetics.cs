@@ -628,7 +628,7 @@ static class MapRotation
     }
 }
 
-[HarmonyPatch(typeof(Quicksave), nameof(Quicksave.SaveNow))]
+[HarmonyPatch(typeof(Quicksave), nameof(Quicksave.SaveNow), new Type[0])]
 internal static class CaptureContinueCosmetics
 {
     /// <summary>
@@ -639,13 +639,13 @@ internal static class CaptureContinueCosmetics
     static void Postfix(string __state) { ContinueCosmetics.Capture(); MapRotation.CaptureSave(__state); }
 }
 
-[HarmonyPatch(typeof(Quicksave), nameof(Quicksave.LoadSavedGameScene))]
+[HarmonyPatch(typeof(Quicksave), nameof(Quicksave.LoadSavedGameScene), new Type[0])]
 internal static class PrepareContinueCosmetics
 {
     static void Prefix() { ContinueCosmetics.Prepare(); MapRotation.PrepareContinue(); }
 }
 
-[HarmonyPatch(typeof(CharacterCustomization), nameof(CharacterCustomization.TryGetCosmeticsFromSteam))]
+[HarmonyPatch(typeof(CharacterCustomization), nameof(CharacterCustomization.TryGetCosmeticsFromSteam), new Type[0])]
 internal static class RestoreContinueCosmetics
 {
     /// <summary>
@@ -655,7 +655,7 @@ internal static class RestoreContinueCosmetics
     static bool Prefix(CharacterCustomization __instance) => !ContinueCosmetics.Restore(__instance);
 }
 
-[HarmonyPatch(typeof(CharacterCustomization), "Start")]
+[HarmonyPatch(typeof(CharacterCustomization), "Start", new Type[0])]
 internal static class RestoreCosmeticsAtCharacterStart
 {
     static void Prefix(CharacterCustomization __instance, out bool __state) =>

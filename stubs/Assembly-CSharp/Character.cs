@@ -1,0 +1,99 @@
+// Stand-in for the game's characters: Character with its data, refs, customization, ragdoll and the
+// spawner that makes the local player. The host builds a character rig; Awake wires the refs from the
+// components found on it, as the game's prefab does.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using UnityEngine;
+
+public class Character : MonoBehaviourPun
+{
+    public static Character localCharacter;
+    public static List<Character> AllCharacters = new List<Character>();
+    public bool isBot;
+    public CharacterData data;
+    public CharacterRefs refs;
+
+    public class CharacterRefs
+    {
+        public CharacterCustomization customization;
+        public CharacterRagdoll ragdoll;
+    }
+
+    void Awake()
+    {
+        data = GetComponent<CharacterData>() ?? gameObject.AddComponent<CharacterData>();
+        refs = new CharacterRefs { customization = GetComponentInChildren<CharacterCustomization>(true), ragdoll = GetComponentInChildren<CharacterRagdoll>(true) };
+        AllCharacters.Add(this);
+        if (photonView && photonView.IsMine && !isBot) localCharacter = this;
+    }
+    void OnDestroy() { AllCharacters.Remove(this); if (localCharacter == this) localCharacter = null; }
+
+    [PunRPC]
+    void WarpPlayerRPC(Vector3 position, bool poof) => transform.position = position;
+}
+
+public class CharacterData : MonoBehaviour
+{
+    public bool dead;
+}
+
+public class CharacterRagdoll : MonoBehaviour
+{
+    public List<Rigidbody> rigidbodies = new List<Rigidbody>();
+    void Awake() => rigidbodies = GetComponentsInChildren<Rigidbody>(true).ToList();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleKinematic(bool kinematic) { foreach (Rigidbody body in rigidbodies) if (body) body.isKinematic = kinematic; }
+}
+
+[System.Serializable]
+public class CharacterCustomizationData
+{
+    public int currentSkin, currentEyes, currentMouth, currentOutfit, currentHat, currentAccessory, currentSash, currentMedal;
+}
+
+// The customization of one character. Its owner asks Steam for the saved cosmetics at Start; the
+// stand-in's "Steam" answer is whatever the player's persistent data already holds, sent to the room.
+public class CharacterCustomization : MonoBehaviour
+{
+    public static string MainTex = "_MainTex";
+    public CustomizationRefs refs = new CustomizationRefs();
+    public int steamFetches;
+
+    public class CustomizationRefs { public Renderer[] PlayerRenderers = new Renderer[0]; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)] void Start()
+    {
+        Character character = GetComponentInParent<Character>();
+        if (character && character.photonView && character.photonView.IsMine) TryGetCosmeticsFromSteam();
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void TryGetCosmeticsFromSteam() => StartCoroutine(GetCosmeticsFromSteamRoutine());
+    IEnumerator GetCosmeticsFromSteamRoutine()
+    {
+        yield return null;
+        steamFetches++;
+        PersistentPlayerDataService service = GameHandler.GetService<PersistentPlayerDataService>();
+        service.SetPlayerData(PhotonNetwork.LocalPlayer, service.GetPlayerData(PhotonNetwork.LocalPlayer));
+        if (GameHandler.GetService<ConnectionService>().StateMachine.CurrentState is InRoomState state) state.hasLoadedCustomization = true;
+    }
+}
+
+// Spawns the local player's character from its prefab, as the game does on arriving at a scene.
+public class CharacterSpawner : MonoBehaviour
+{
+    public enum SpawnFlavor { Normal, Revive, Start }
+    public GameObject characterPrefab;
+    public Transform spawnPoint;
+
+    [MethodImpl(MethodImplOptions.NoInlining)] public Character SpawnMyPlayerCharacter(SpawnFlavor flavor, Transform at, Vector3 position, bool exact)
+    {
+        Vector3 target = at ? at.position : position;
+        GameObject go = Object.Instantiate(characterPrefab, target, at ? at.rotation : Quaternion.identity);
+        PhotonView view = go.GetComponent<PhotonView>();
+        if (view) view.TransferOwnership(PhotonNetwork.LocalPlayer.ActorNumber);
+        return go.GetComponent<Character>();
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SpawnHostCharacter() => SpawnMyPlayerCharacter(SpawnFlavor.Start, spawnPoint, Vector3.zero, false);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SpawnSelfAtSpecificPosition(SpawnFlavor flavor, Vector3 position, bool exact) => SpawnMyPlayerCharacter(flavor, null, position, false);
+}

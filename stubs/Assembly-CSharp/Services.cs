@@ -1,0 +1,99 @@
+// Stand-in for the game's services: the game handler that holds them, the connection state, each
+// player's persistent data, the save file, the check-in kiosk that starts a climb, and the GUI.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public class GameHandler : MonoBehaviour
+{
+    static readonly Dictionary<Type, object> services = new Dictionary<Type, object>();
+    public static GameHandler Instance { get; private set; }
+    public static bool Initialized => Instance;
+    void Awake() { Instance = this; services.Clear(); }
+    public static T GetService<T>() where T : class
+    {
+        if (!services.TryGetValue(typeof(T), out object service)) services[typeof(T)] = service = Activator.CreateInstance(typeof(T));
+        return (T)service;
+    }
+}
+
+public class ConnectionService
+{
+    public class ConnectionStateMachine { public object CurrentState = new InRoomState(); }
+    public ConnectionStateMachine StateMachine = new ConnectionStateMachine();
+}
+public class InRoomState { public bool hasLoadedCustomization; }
+
+public class PersistentPlayerData
+{
+    public CharacterCustomizationData customizationData { get; set; } = new CharacterCustomizationData();
+}
+
+// Each player's persistent data; setting it is how the game shares a player's cosmetics with the room.
+public class PersistentPlayerDataService
+{
+    readonly Dictionary<int, PersistentPlayerData> data = new Dictionary<int, PersistentPlayerData>();
+    public int sends;
+    public PersistentPlayerData GetPlayerData(Player player)
+    {
+        if (!data.TryGetValue(player.ActorNumber, out PersistentPlayerData d)) data[player.ActorNumber] = d = new PersistentPlayerData();
+        return d;
+    }
+    public void SetPlayerData(Player player, PersistentPlayerData value) { data[player.ActorNumber] = value; sends++; }
+}
+
+namespace Peak
+{
+    // The host's save: the segment reached, written by SaveNow and read back by LoadSavedGameScene.
+    public static class Quicksave
+    {
+        [Serializable] public class HostState { public int mapSegment; }
+        public static bool ShouldUseSaveData;
+        public static HostState SavedHostState = new HostState();
+        public static string SavePath => Path.Combine(Application.persistentDataPath, "Quicksave", "save.json");
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void SaveNow()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SavePath));
+            File.WriteAllText(SavePath, JsonUtility.ToJson(new HostState { mapSegment = MapHandler.Instance ? MapHandler.Instance.currentSegment : 0 }));
+        }
+        [MethodImpl(MethodImplOptions.NoInlining)] public static void LoadSavedGameScene()
+        {
+            ShouldUseSaveData = File.Exists(SavePath);
+            if (ShouldUseSaveData) SavedHostState = JsonUtility.FromJson<HostState>(File.ReadAllText(SavePath));
+            SceneManager.LoadScene("WilIsland");
+        }
+    }
+}
+
+// The master's check-in starts the climb for the room: every client loads the island.
+public class AirportCheckInKiosk : MonoBehaviourPun
+{
+    [MethodImpl(MethodImplOptions.NoInlining)] public void LoadIslandMaster(int ascent, byte[] data) => photonView.RPC("BeginIslandLoadRPC", RpcTarget.All, "WilIsland", ascent, data);
+    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)]
+    public void BeginIslandLoadRPC(string sceneName, int ascent, byte[] data)
+    {
+        Ascents.currentAscent = ascent;
+        SceneManager.LoadScene(sceneName);
+    }
+}
+
+public class GUIManager : MonoBehaviour
+{
+    public static GUIManager instance;
+    public string heroTitle;
+    void Awake() => instance = this;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetHeroTitle(string text, AudioClip stinger, bool show) => heroTitle = text;
+}
+
+public static class LocalizedText
+{
+    public enum Language { English, French, Italian, German, SpanishSpain, SpanishLatam, BRPortuguese, Russian, Ukrainian, SimplifiedChinese, TraditionalChinese, Japanese, Korean, Polish, Turkish }
+    public static Language CURRENT_LANGUAGE = Language.English;
+}
+
+public class Item : MonoBehaviourPun { }
