@@ -92,6 +92,7 @@ public class CharacterSpawner : MonoBehaviour
         GameObject go = Object.Instantiate(characterPrefab, target, at ? at.rotation : Quaternion.identity);
         PhotonView view = go.GetComponent<PhotonView>();
         if (view) view.TransferOwnership(PhotonNetwork.LocalPlayer.ActorNumber);
+        go.SetActive(true);
         return go.GetComponent<Character>();
     }
     [MethodImpl(MethodImplOptions.NoInlining)] public void SpawnHostCharacter() => SpawnMyPlayerCharacter(SpawnFlavor.Start, spawnPoint, Vector3.zero, false);

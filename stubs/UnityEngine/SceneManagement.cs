@@ -73,9 +73,10 @@ namespace UnityEngine.SceneManagement
         {
             foreach (GameObject root in data.roots.ToList()) if (root) Object.DestroyImmediate(root);
             data.loaded = false;
+            // The handler still sees the unloaded scene's name.
+            sceneUnloaded?.Invoke(Of(data));
             scenes.Remove(data);
             if (active == data) active = scenes.LastOrDefault();
-            sceneUnloaded?.Invoke(Of(data));
         }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
