@@ -1,6 +1,9 @@
 // Helpers that play the game's part for the tests: one game folder per test process, started afresh
 // by each test, with frames run as the engine would.
 using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
 using UnityEngine;
 using Xunit;
 
@@ -10,6 +13,16 @@ static class Session
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "mivanix-tests-" + System.Environment.ProcessId);
     public static string Plugins => Path.Combine(Root, "BepInEx", "plugins");
+
+    // Plug-in types a test names are loaded from the test game folder, as the chain loader loads
+    // them, even before the first game starts.
+    [ModuleInitializer]
+    internal static void ResolvePlugins() => AssemblyLoadContext.Default.Resolving += (context, name) =>
+    {
+        if (!Directory.Exists(Plugins)) Game.LayOut(Root);
+        string dll = Directory.GetFiles(Path.Combine(Root, "BepInEx"), name.Name + ".dll", SearchOption.AllDirectories).FirstOrDefault();
+        return dll == null ? null : context.LoadFromAssemblyPath(dll);
+    };
 
     public static Game Start(System.Action<string> prepare = null) => Game.Start(Root, prepare);
     public static void Frames(int count = 1) => Engine.Frames(count);
