@@ -1,0 +1,59 @@
+using System.Linq;
+using MilaLioSolo;
+using UnityEngine;
+using Xunit;
+
+public class TerrainTests
+{
+    static Transform Biome => MapHandler.Instance.segments[World.Segment].segmentParent.transform;
+    static Transform Frame => Biome.Find("FloorRoot/RootsTerrain/PF_HybridTerrain");
+
+    [Fact]
+    public void SoloRunAssemblesThePreparedLayoutIntoTheBiomeAndBindsTheBark()
+    {
+        Game game = World.Solo();
+        LayoutPacket layout = LayoutPacket.Read(World.Data("runtime-layout.bin"));
+        Transform frame = Frame, library = Biome.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees");
+        Assert.True(SoloGenerationPlugin.LocalMapReady && RunData.Dynamic && !RunData.Pending);
+        Assert.Equal(20261214, RunData.Seed);
+        foreach (LayoutPacket.Geometry g in layout.mountain.Append(layout.ground).Concat(layout.water))
+        {
+            Mesh mesh = frame.Find(g.name).GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal((g.name + "_FreshSolo", g.vertices.Length, g.vertices[1].z * .12f), (mesh.name, mesh.vertexCount, mesh.uv[1].y));
+            if (g.name.StartsWith("PF_PoolWater_")) Assert.True(frame.Find(g.name).GetComponent<MeshRenderer>().enabled);
+            else Assert.Same(mesh, frame.Find(g.name).GetComponent<MeshCollider>().sharedMesh);
+        }
+        foreach (LayoutPacket.Prop p in layout.props) Assert.True(frame.Find(p.name).localPosition == (Vector3)p.matrix.GetColumn(3));
+        foreach (LayoutPacket.Tree t in layout.trees) Assert.True(Vector3.Distance(library.Find(t.name).position, frame.TransformPoint(t.position)) < .01f);
+        foreach (PreparedCampTrees.Tree t in PreparedCampTrees.Read(World.Data("native-props.bin")))
+        {
+            Transform camp = Biome.Find("CampfireRoot/PF_CampTrees/PF_CampTree_" + t.site);
+            Assert.Same(library.Find("PF_TwistedFan_" + t.model.ToString("D3")).GetComponent<MeshFilter>().sharedMesh, camp.GetComponent<MeshFilter>().sharedMesh);
+            Assert.True(Vector3.Distance(camp.position, frame.TransformPoint(t.position - Vector3.up * 3.5f * t.scale)) < .01f);
+        }
+
+        Texture2D first = new Texture2D(4, 4) { name = "A_Texture 30" }, second = new Texture2D(4, 4) { name = "A_Texture 70" };
+        Material redWood = new Material(World.Shader("W/Peak_Bark", "_Texture1", "_Texture2")) { name = "RedWood" };
+        redWood.SetTexture("_Texture1", first);
+        redWood.SetTexture("_Texture2", second);
+        // The lookup is retried every 2 s of unscaled time, on a clock that earlier tests' runs moved.
+        Engine.Frames(1, 60f);
+        Material[] tree = library.Find("PF_TwistedFan_000").GetComponent<MeshRenderer>().sharedMaterials;
+        Assert.Equal(new Texture[] { first, second, second, first }, new[] { tree[0].GetTexture("_NoiseTex"), tree[0].GetTexture("_DetailTex"), tree[1].GetTexture("_NoiseTex"), tree[1].GetTexture("_DetailTex") });
+        Assert.Contains("Mivanix bound the installed PEAK bark textures.", game.Log);
+    }
+
+    [Fact]
+    public void AssemblyWaitsForTheBiomeToBeTheActiveSegmentWithoutCallingItAStall()
+    {
+        World.Solo(0);
+        MapHandler.Instance.currentSegment = World.Segment - 1;
+        Engine.Frames(30, 1f);
+        Assert.False(SoloGenerationPlugin.LocalMapReady);
+        Assert.Equal("PF_PoolRaisedGround_Authored", Frame.Find("PF_PoolRaisedGround").GetComponent<MeshFilter>().sharedMesh.name);
+        Assert.Null(Rooms.Notice);
+        MapHandler.Instance.currentSegment = World.Segment;
+        Engine.Frames(20);
+        Assert.True(SoloGenerationPlugin.LocalMapReady);
+    }
+}
