@@ -1,10 +1,8 @@
-// Helpers for the map, room and notice tests: the plug-in assemblies resolved from the game folder,
-// a check-in kiosk, Photon rooms with the other peers, prepared map variants and the load notice.
+// Helpers for the map, room and notice tests: a check-in kiosk, Photon rooms with the other peers,
+// prepared map variants and the load notice.
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Runtime.Loader;
 using System.Security.Cryptography;
 using System.Text;
 using MilaLioGeneration;
@@ -16,17 +14,6 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 static class Rooms
 {
-    // A test method that names a plug-in type is compiled before its first start; the plug-ins are
-    // then found in the game folder as the chain loader loads them (laid out on first need).
-    [ModuleInitializer]
-    internal static void ResolvePlugins() => AssemblyLoadContext.Default.Resolving += (context, name) =>
-    {
-        if (name.Name != "MilaLioSolo" && name.Name != "PLL_Library") return null;
-        if (!Directory.Exists(Session.Plugins)) Game.LayOut(Session.Root);
-        string dll = Directory.GetFiles(Session.Plugins, name.Name + ".dll", SearchOption.AllDirectories).FirstOrDefault();
-        return dll == null ? null : context.LoadFromAssemblyPath(dll);
-    };
-
     public static string Data => Path.Combine(Session.Plugins, "Mivanix", "MilaLioGeneratedData");
     public static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
     public static string Baseline => Hash(File.ReadAllBytes(Path.Combine(Data, "manifest.pfm")));
