@@ -46,6 +46,7 @@ public sealed class Game
         prepare?.Invoke(root);
         Engine.Reset(Path.Combine(root, "AppData"));
         PhotonHost.Reset();
+        Steamworks.SteamHost.Reset();
         Preloader.Run(root);
         Chainloader.Start();
         return new Game(root);

@@ -176,6 +176,7 @@ namespace Photon.Pun
         public static double Time => Math.Round(UnityEngine.Time.unscaledTime + PhotonHost.ServerClockOffset, 3);
 
         // Creates and joins a room in which the local client is actor 1 and master.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool CreateRoom(string roomName, RoomOptions roomOptions = null, TypedLobby typedLobby = null, string[] expectedUsers = null)
         {
             if (room != null) return false;
@@ -187,6 +188,7 @@ namespace Photon.Pun
             Callbacks(c => c.OnJoinedRoom());
             return true;
         }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby, string[] expectedUsers = null) =>
             CreateRoom(roomName, roomOptions, typedLobby, expectedUsers);
         public static bool LeaveRoom(bool becomeInactive = true)
