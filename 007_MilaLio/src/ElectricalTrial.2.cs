@@ -18,7 +18,7 @@ namespace MilaLio
 {
     // Electrical charge is added to the status sum without adding an affliction;
     // the combined sum is capped at 2.
-    [HarmonyPatch(typeof(CharacterAfflictions), "get_statusSum")]
+    [HarmonyPatch(typeof(CharacterAfflictions), "get_statusSum", new Type[0])]
     internal static class StatusSumPatch
     {
         static void Postfix(CharacterAfflictions __instance,ref float __result)
@@ -43,7 +43,7 @@ namespace MilaLio
         }
     }
 
-    [HarmonyPatch(typeof(StaminaBar),"Start")]
+    [HarmonyPatch(typeof(StaminaBar),"Start",new Type[0])]
     internal static class BarStartPatch
     {
         static void Postfix(StaminaBar __instance)
@@ -85,7 +85,7 @@ namespace MilaLio
         }
     }
 
-    [HarmonyPatch(typeof(CharacterClimbing),"CanClimb")]
+    [HarmonyPatch(typeof(CharacterClimbing),"CanClimb",new Type[0])]
     internal static class ClimbGatePatch
     {
         /// <summary>
@@ -98,7 +98,7 @@ namespace MilaLio
         }
     }
 
-    [HarmonyPatch(typeof(CharacterMovement),"GetMovementForce")]
+    [HarmonyPatch(typeof(CharacterMovement),"GetMovementForce",new Type[0])]
     internal static class MovementGatePatch
     {
         static bool Prefix(Character ___character,ref float __result)
@@ -110,7 +110,7 @@ namespace MilaLio
         }
     }
 
-    [HarmonyPatch(typeof(CharacterMovement),nameof(CharacterMovement.TryToJump))]
+    [HarmonyPatch(typeof(CharacterMovement),nameof(CharacterMovement.TryToJump),new Type[0])]
     internal static class JumpGatePatch
     {
         /// <summary>

@@ -20,6 +20,9 @@ public class Character : MonoBehaviourPun
     {
         public CharacterCustomization customization;
         public CharacterRagdoll ragdoll;
+        public CharacterAfflictions afflictions;
+        public CharacterClimbing climbing;
+        public CharacterItems items;
     }
 
     void Awake()
@@ -33,11 +36,33 @@ public class Character : MonoBehaviourPun
 
     [PunRPC]
     void WarpPlayerRPC(Vector3 position, bool poof) => transform.position = position;
+
+    public CharacterInput input;
+    public Vector3 Center
+    {
+        get
+        {
+            Vector3 sum = Vector3.zero; int n = 0;
+            if (refs != null && refs.ragdoll) foreach (Rigidbody body in refs.ragdoll.rigidbodies) if (body) { sum += body.position; n++; }
+            return n > 0 ? sum / n : transform.position;
+        }
+    }
+    // Stamina never exceeds what the afflictions leave of the bar.
+    public void ClampStamina() { if (refs != null && refs.afflictions) data.currentStamina = Mathf.Clamp(data.currentStamina, 0f, Mathf.Max(0f, 1f - refs.afflictions.statusSum)); }
+    void Fall(float seconds, float screenShake) => data.fallSeconds = Mathf.Max(data.fallSeconds, seconds);
+    void AddForce(Vector3 force, float minRandomMultiplier, float maxRandomMultiplier)
+    {
+        foreach (Rigidbody body in refs.ragdoll.rigidbodies) if (body) body.AddForce(force * Random.Range(minRandomMultiplier, maxRandomMultiplier));
+    }
 }
 
 public class CharacterData : MonoBehaviour
 {
     public bool dead;
+    public bool fullyConscious = true, isSprinting, isClimbing;
+    public Vector3 climbNormal;
+    public Item currentItem;
+    public float currentStamina = 1f, fallSeconds;
 }
 
 public class CharacterRagdoll : MonoBehaviour
@@ -45,6 +70,7 @@ public class CharacterRagdoll : MonoBehaviour
     public List<Rigidbody> rigidbodies = new List<Rigidbody>();
     void Awake() => rigidbodies = GetComponentsInChildren<Rigidbody>(true).ToList();
     [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleKinematic(bool kinematic) { foreach (Rigidbody body in rigidbodies) if (body) body.isKinematic = kinematic; }
+    public List<Bodypart> partList = new List<Bodypart>();
 }
 
 [System.Serializable]

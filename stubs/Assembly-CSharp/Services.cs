@@ -88,6 +88,7 @@ public class GUIManager : MonoBehaviour
     public string heroTitle;
     void Awake() => instance = this;
     [MethodImpl(MethodImplOptions.NoInlining)] public void SetHeroTitle(string text, AudioClip stinger, bool show) => heroTitle = text;
+    public StaminaBar bar;
 }
 
 public static class LocalizedText
@@ -96,4 +97,17 @@ public static class LocalizedText
     public static Language CURRENT_LANGUAGE = Language.English;
 }
 
-public class Item : MonoBehaviourPun { }
+public class Item : MonoBehaviourPun
+{
+    public Character holderCharacter;
+    public bool isUsingPrimary, isUsingSecondary;
+    public float castProgress;
+    public int uses;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StartUsePrimary() { isUsingPrimary = true; castProgress = 0f; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StartUseSecondary() => isUsingSecondary = true;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ContinueUsePrimary() { if (isUsingPrimary) castProgress += Time.deltaTime; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ContinueUseSecondary() { if (isUsingSecondary) castProgress += Time.deltaTime; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void FinishCastPrimary() { if (!isUsingPrimary) return; isUsingPrimary = false; castProgress = 0f; uses++; }
+    public void CancelUsePrimary() { isUsingPrimary = false; castProgress = 0f; }
+    public void CancelUseSecondary() => isUsingSecondary = false;
+}

@@ -1,0 +1,60 @@
+// Stand-in for what a character does: its input (the host presses by setting the fields), climbing,
+// movement and jumping, its items, and the ragdoll's body parts.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class CharacterInput : MonoBehaviour
+{
+    public bool jumpWasPressed, jumpIsPressed, sprintIsPressed, crouchWasPressed, interactWasPressed;
+    public bool usePrimaryWasPressed, usePrimaryIsPressed, useSecondaryIsPressed, dropWasPressed;
+    public bool pauseWasPressed, pushToTalkPressed, itemSwitchBlocked;
+    public Vector2 movementInput;
+    public float scrollInput;
+    public int slotPressed = -1, hotbarKeyPressed = -1;
+
+    void Update() => Sample(true);
+    // The fields are the devices here; with player movement off, moving and jumping are dropped.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void Sample(bool playerMovementActive)
+    {
+        if (playerMovementActive) return;
+        movementInput = Vector2.zero;
+        jumpWasPressed = jumpIsPressed = sprintIsPressed = false;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool SelectSlotWasPressed(int slot) => slotPressed == slot;
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool SelectSlotIsPressed(int slot) => slotPressed == slot;
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool HotbarKeyWasPressed(int key) => hotbarKeyPressed == key;
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool HotbarKeyIsPressed(int key) => hotbarKeyPressed == key;
+}
+
+public class CharacterClimbing : MonoBehaviour
+{
+    public Character character;
+    void Awake() => character = GetComponentInParent<Character>();
+    [MethodImpl(MethodImplOptions.NoInlining)] public bool CanClimb() => character && !character.data.dead && character.data.fullyConscious;
+    public void StopAnyClimbing() { character.data.isClimbing = false; character.data.climbNormal = Vector3.zero; }
+}
+
+public class CharacterMovement : MonoBehaviour
+{
+    public Character character;
+    public float movementForce = 10f, sprintMultiplier = 2f, jumpSpeed = 6f;
+    void Awake() => character = GetComponentInParent<Character>();
+    [MethodImpl(MethodImplOptions.NoInlining)] public float GetMovementForce() => movementForce * (character.data.isSprinting ? sprintMultiplier : 1f);
+    [MethodImpl(MethodImplOptions.NoInlining)] public void TryToJump()
+    {
+        if (character.data.isClimbing) return;
+        foreach (Rigidbody body in character.refs.ragdoll.rigidbodies) if (body) body.AddForce(Vector3.up * jumpSpeed, ForceMode.VelocityChange);
+    }
+}
+
+public class CharacterItems : MonoBehaviour
+{
+    public bool placingClimbingSpike;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CancelClimbingSpike() => placingClimbingSpike = false;
+}
+
+public class Bodypart : MonoBehaviour
+{
+    public Rigidbody Rig;
+    void Awake() => Rig = GetComponent<Rigidbody>();
+}
