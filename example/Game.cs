@@ -44,12 +44,30 @@ public sealed class Game
             Environment.SetEnvironmentVariable(key, null);
         LayOut(root);
         prepare?.Invoke(root);
+        FreshStatics(root);
         Engine.Reset(Path.Combine(root, "AppData"));
         PhotonHost.Reset();
         Steamworks.SteamHost.Reset();
         Preloader.Run(root);
         Chainloader.Start();
         return new Game(root);
+    }
+
+    // The game's and the mods' static state as a new process has it: every static field back to its
+    // default, then each type's static initializer run again.
+    static void FreshStatics(string root)
+    {
+        string mods = Path.GetFullPath(Path.Combine(root, "BepInEx")) + Path.DirectorySeparatorChar;
+        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+        {
+            if (assembly.IsDynamic || !(assembly.Location.StartsWith(mods))) continue;
+            foreach (Type type in assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (!field.IsLiteral && !field.IsInitOnly) field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+                type.TypeInitializer?.Invoke(null, null);
+            }
+        }
     }
 
     // Ends the process: every object is destroyed and every patch removed.

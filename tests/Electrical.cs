@@ -2,7 +2,6 @@
 // the HUD's stamina bar, and an online room whose shared world is committed.
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using MilaLioSolo;
 using Photon.Pun;
 using UnityEngine;
@@ -47,17 +46,14 @@ static class Electrical
         return gui.bar;
     }
 
-    // A solo climb with the local player on the island. A fresh process starts the plug-in's static
-    // bar throttle at zero; here the plug-in's assembly stays loaded between starts.
+    // A solo climb with the local player on the island.
     public static Character Solo()
     {
         World.Solo();
-        Fresh();
         Character c = Player("Scout", World.Origin + new Vector3(0, 3, 160));
         Engine.Frames(2);
         return c;
     }
-    static void Fresh() => typeof(MilaLio.ElectricalTrial).GetField("nextBarRefresh", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
 
     // An online room with this client as master, on the island, once the shared world is committed,
     // with the local player. Part 001 reports its native props to the shared world; it is not part of
@@ -70,7 +66,6 @@ static class Electrical
         PhotonNetwork.CreateRoom("room");
         game.Load("WilIsland", 1);
         World.BuildIsland();
-        Fresh();
         Commit();
         Character c = Player("Scout", World.Origin + new Vector3(0, 3, 160));
         Engine.Frames(2);

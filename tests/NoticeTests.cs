@@ -29,11 +29,7 @@ public class NoticeTests
             game.Load("Title", 1);
             Assert.Null(Rooms.Notice);
         }
-        finally
-        {
-            LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English;
-            typeof(SharedWorld).GetProperty("StartupFailure", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
-        }
+        finally { LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English; }
     }
 
     [Fact]

@@ -36,8 +36,8 @@ public class TerrainTests
         Material redWood = new Material(World.Shader("W/Peak_Bark", "_Texture1", "_Texture2")) { name = "RedWood" };
         redWood.SetTexture("_Texture1", first);
         redWood.SetTexture("_Texture2", second);
-        // The lookup is retried every 2 s of unscaled time, on a clock that earlier tests' runs moved.
-        Engine.Frames(1, 60f);
+        // The lookup that found nothing during assembly is retried after 2 s of unscaled time.
+        Engine.Frames(1, 2f);
         Material[] tree = library.Find("PF_TwistedFan_000").GetComponent<MeshRenderer>().sharedMaterials;
         Assert.Equal(new Texture[] { first, second, second, first }, new[] { tree[0].GetTexture("_NoiseTex"), tree[0].GetTexture("_DetailTex"), tree[1].GetTexture("_NoiseTex"), tree[1].GetTexture("_DetailTex") });
         Assert.Contains("Mivanix bound the installed PEAK bark textures.", game.Log);
