@@ -10,7 +10,7 @@ namespace MilaLioRain
     // checking the bundle's SHA-256; any failure is kept in Error.
     public sealed class StormSkyAssets : IDisposable
     {
-        public const string ExpectedSha = "AD96D0EEC338F655B751357F43E04A3A2577BA146B3CA4E5D088C4FB08BB3555";
+        public const string ExpectedSha = "D344BDAB4BACD07A2FA479E5DA33C868AD7E57D0D811265047C2E186DFAF1BA1";
         AssetBundle bundle;
         public Material Template { get; private set; }
         public string Error { get; private set; }

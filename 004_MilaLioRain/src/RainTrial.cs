@@ -21,7 +21,7 @@ namespace MilaLioRain
         public const string Id = "local.peak.milalio.rain";
         public const string Version = "1.0.0";
         const string ProtocolVersion = "0.2.4";
-        const string RootId = "prototype/first-ridge";
+        const string RootId = "first-ridge";
         const string ProtocolKey = "PF_RainTrial";
         const string InsideKey = "PF_RainInside";
         const string EpochKey = "PF_RainEpoch";
@@ -465,7 +465,7 @@ namespace MilaLioRain
             nextReport = Time.unscaledTime + 1;
             Character c = Character.localCharacter;
             float poison = c != null && c.refs != null && c.refs.afflictions ? c.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison) : 0;
-            string state = JsonUtility.ToJson(new State { weatherClock = PhotonNetwork.Time, weatherEpoch = epoch, weatherSecondsRemaining = WeatherRemaining(), overrideEndsAt = modeUntil, visualCpuMs = lastVisualCpuMs, maxVisualCpuMs = maxVisualCpuMs,
+            string state = JsonUtility.ToJson(new State { weatherClock = PhotonNetwork.Time, weatherEpoch = epoch, weatherSecondsRemaining = settings != null ? WeatherRemaining() : 0, overrideEndsAt = modeUntil, visualCpuMs = lastVisualCpuMs, maxVisualCpuMs = maxVisualCpuMs,
                 worldQueries = geometry.WorldQueries, canopyTriangleTests = geometry.TriangleTests,
                 visualCacheHits = geometry.VisualColumns.Hits, visualCacheQueries = geometry.VisualColumns.Queries,
                 visualCacheDeferred = geometry.VisualColumns.Deferred, visualCacheColumns = geometry.VisualColumns.Count,

@@ -20,6 +20,7 @@ public class Character : MonoBehaviourPun
     {
         public CharacterCustomization customization;
         public CharacterRagdoll ragdoll;
+        public CharacterAfflictions afflictions;
     }
 
     void Awake()
@@ -33,6 +34,9 @@ public class Character : MonoBehaviourPun
 
     [PunRPC]
     void WarpPlayerRPC(Vector3 position, bool poof) => transform.position = position;
+
+    // The middle of the ragdoll's bodies, or the root when it has none.
+    public Vector3 Center { get { List<Rigidbody> bodies = refs?.ragdoll ? refs.ragdoll.rigidbodies.Where(b => b).ToList() : new List<Rigidbody>(); return bodies.Count == 0 ? transform.position : bodies.Aggregate(Vector3.zero, (sum, b) => sum + b.transform.position) * (1f / bodies.Count); } }
 }
 
 public class CharacterData : MonoBehaviour
@@ -45,6 +49,8 @@ public class CharacterRagdoll : MonoBehaviour
     public List<Rigidbody> rigidbodies = new List<Rigidbody>();
     void Awake() => rigidbodies = GetComponentsInChildren<Rigidbody>(true).ToList();
     [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleKinematic(bool kinematic) { foreach (Rigidbody body in rigidbodies) if (body) body.isKinematic = kinematic; }
+
+    public List<Bodypart> partList = new List<Bodypart>();
 }
 
 [System.Serializable]

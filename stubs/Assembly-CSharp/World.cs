@@ -101,6 +101,8 @@ public class DayNightManager : MonoBehaviour
     public DayNightProfile currentProfile;
     void Awake() => instance = this;
     [MethodImpl(MethodImplOptions.NoInlining)] public void BlendProfiles(DayNightProfile profile) => currentProfile = profile;
+
+    public Light sun, moon;
 }
 
 public static class Ascents

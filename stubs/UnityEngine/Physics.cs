@@ -160,17 +160,22 @@ namespace UnityEngine
             }
             return best;
         }
+        // The ray is taken into the mesh's own space once; its direction keeps its scale there, so the
+        // distance along it is still the world distance.
         internal override bool Raycast(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
         {
             distance = float.PositiveInfinity; normal = default;
-            foreach ((Vector3 a, Vector3 b, Vector3 c) in Triangles())
-                if (Shapes.RayTriangle(origin, direction, a, b, c, out float t) && t < distance)
-                {
-                    distance = t;
-                    normal = Vector3.Cross(b - a, c - a).normalized;
-                    if (Vector3.Dot(normal, direction) > 0f) normal = -normal;
-                }
-            return !float.IsPositiveInfinity(distance);
+            if (!sharedMesh) return false;
+            Matrix4x4 m = transform.localToWorldMatrix, inv = m.inverse;
+            Vector3 o = inv.MultiplyPoint3x4(origin), d = inv.MultiplyVector(direction);
+            Vector3[] v = sharedMesh.Vertices; int[] t = sharedMesh.Triangles; int hit = -1;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+                if (Shapes.RayTriangle(o, d, v[t[i]], v[t[i + 1]], v[t[i + 2]], out float s) && s < distance) { distance = s; hit = i; }
+            if (hit < 0) return false;
+            Vector3 a = m.MultiplyPoint3x4(v[t[hit]]), b = m.MultiplyPoint3x4(v[t[hit + 1]]), c = m.MultiplyPoint3x4(v[t[hit + 2]]);
+            normal = Vector3.Cross(b - a, c - a).normalized;
+            if (Vector3.Dot(normal, direction) > 0f) normal = -normal;
+            return true;
         }
         internal override Vector3[] Corners()
         {
