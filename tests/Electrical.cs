@@ -20,7 +20,7 @@ static class Electrical
         c.refs.climbing = go.AddComponent<CharacterClimbing>();
         c.refs.items = go.AddComponent<CharacterItems>();
         go.AddComponent<CharacterMovement>();
-        foreach (Rigidbody body in c.refs.ragdoll.rigidbodies) c.refs.ragdoll.partList.Add(body.gameObject.AddComponent<Bodypart>());
+        foreach (Rigidbody body in c.refs.ragdoll.rigidbodies) body.gameObject.AddComponent<Bodypart>();
         c.data.currentItem = World.Node("Item", c.transform).AddComponent<Item>();
         c.data.currentItem.holderCharacter = c;
         return c;

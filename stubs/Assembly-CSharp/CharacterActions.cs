@@ -53,8 +53,17 @@ public class CharacterItems : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void CancelClimbingSpike() => placingClimbingSpike = false;
 }
 
+public enum BodypartType { Hip, Torso, Head, Knee_L, Knee_R, Foot_L, Foot_R }
+
+// A ragdoll part; it registers with its character's ragdoll.
 public class Bodypart : MonoBehaviour
 {
+    public BodypartType partType;
     public Rigidbody Rig;
-    void Awake() => Rig = GetComponent<Rigidbody>();
+    void Awake()
+    {
+        Rig = GetComponent<Rigidbody>();
+        CharacterRagdoll ragdoll = GetComponentInParent<CharacterRagdoll>(true);
+        if (ragdoll && !ragdoll.partList.Contains(this)) ragdoll.partList.Add(this);
+    }
 }

@@ -11,13 +11,14 @@ public class CharacterAfflictions : MonoBehaviour
     public Character character;
     public float[] currentStatuses = new float[15];
 
-    void Awake() => character = GetComponentInParent<Character>();
+    void Awake() { character = GetComponentInParent<Character>(); if (character && character.refs != null) character.refs.afflictions = this; }
 
     public float statusSum { [MethodImpl(MethodImplOptions.NoInlining)] get => currentStatuses.Sum(); }
     [MethodImpl(MethodImplOptions.NoInlining)] public float GetCurrentStatus(STATUSTYPE type) => currentStatuses[(int)type];
+    // Refused when there is nothing to add, the character is dead or the status is already full.
     public bool AddStatus(STATUSTYPE type, float amount)
     {
-        if (amount <= 0f) return false;
+        if (amount <= 0f || character && character.data && character.data.dead || currentStatuses[(int)type] >= 1f) return false;
         currentStatuses[(int)type] = Mathf.Min(1f, currentStatuses[(int)type] + amount);
         if (character) character.ClampStamina();
         return true;
