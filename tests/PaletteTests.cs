@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
-using MilaLioPalette;
 using MilaLioSolo;
 using UnityEngine;
 using UnityEngine.Rendering;
