@@ -20,6 +20,8 @@ public class Character : MonoBehaviourPun
     {
         public CharacterCustomization customization;
         public CharacterRagdoll ragdoll;
+        public CharacterMovement movement;
+        public CharacterClimbing climbing;
     }
 
     void Awake()
@@ -33,11 +35,18 @@ public class Character : MonoBehaviourPun
 
     [PunRPC]
     void WarpPlayerRPC(Vector3 position, bool poof) => transform.position = position;
+
+    public Vector3 Center => refs.ragdoll && refs.ragdoll.rigidbodies.Count > 0 ? refs.ragdoll.rigidbodies.Aggregate(Vector3.zero, (sum, r) => sum + r.position) / refs.ragdoll.rigidbodies.Count : transform.position;
+    // A fall that knocks the character down for the given seconds.
+    [PunRPC]
+    void RPCA_Fall(float seconds, float extra) => data.fallSeconds = Mathf.Max(data.fallSeconds, seconds);
 }
 
 public class CharacterData : MonoBehaviour
 {
     public bool dead;
+    public float inWater, fallSeconds;
+    public bool isClimbingAnything;
 }
 
 public class CharacterRagdoll : MonoBehaviour
@@ -45,6 +54,7 @@ public class CharacterRagdoll : MonoBehaviour
     public List<Rigidbody> rigidbodies = new List<Rigidbody>();
     void Awake() => rigidbodies = GetComponentsInChildren<Rigidbody>(true).ToList();
     [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleKinematic(bool kinematic) { foreach (Rigidbody body in rigidbodies) if (body) body.isKinematic = kinematic; }
+    public Dictionary<BodypartType, Bodypart> partDict => GetComponentsInChildren<Bodypart>(true).ToDictionary(p => p.partType, p => p);
 }
 
 [System.Serializable]
