@@ -51,6 +51,9 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++) points.Add(m.MultiplyPoint3x4(center + Vector3.Scale(half, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
             return points.ToArray();
         }
+        // The collider point nearest to the segment a-b, and the point of the segment it is nearest to;
+        // exact within reach of the segment.
+        internal virtual Vector3 Nearest(Vector3 a, Vector3 b, float reach, out Vector3 onPath) => Shapes.Nearest(ClosestPoint, a, b, out onPath);
     }
 
     public sealed class BoxCollider : Collider
@@ -142,19 +145,36 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        IEnumerable<(Vector3, Vector3, Vector3)> Triangles()
+        // World-space triangles with their bounds, kept while the mesh's arrays and the pose stay the same.
+        (Vector3 a, Vector3 b, Vector3 c, Vector3 min, Vector3 max)[] world = new (Vector3, Vector3, Vector3, Vector3, Vector3)[0];
+        (Mesh, Vector3[], int[], Matrix4x4) worldKey;
+        (Vector3 a, Vector3 b, Vector3 c, Vector3 min, Vector3 max)[] Triangles()
         {
-            if (!sharedMesh) yield break;
+            if (!sharedMesh) return new (Vector3, Vector3, Vector3, Vector3, Vector3)[0];
             Matrix4x4 m = transform.localToWorldMatrix;
             Vector3[] v = sharedMesh.Vertices; int[] t = sharedMesh.Triangles;
-            for (int i = 0; i + 2 < t.Length; i += 3) yield return (m.MultiplyPoint3x4(v[t[i]]), m.MultiplyPoint3x4(v[t[i + 1]]), m.MultiplyPoint3x4(v[t[i + 2]]));
+            if (worldKey.Item1 == sharedMesh && worldKey.Item2 == v && worldKey.Item3 == t && worldKey.Item4 == m) return world;
+            world = new (Vector3, Vector3, Vector3, Vector3, Vector3)[t.Length / 3];
+            for (int i = 0; i + 2 < t.Length; i += 3)
+            {
+                Vector3 a = m.MultiplyPoint3x4(v[t[i]]), b = m.MultiplyPoint3x4(v[t[i + 1]]), c = m.MultiplyPoint3x4(v[t[i + 2]]);
+                world[i / 3] = (a, b, c, Vector3.Min(a, Vector3.Min(b, c)), Vector3.Max(a, Vector3.Max(b, c)));
+            }
+            worldKey = (sharedMesh, v, t, m);
+            return world;
         }
-        public override Vector3 ClosestPoint(Vector3 position)
+        // Distance from the box lo-hi to the triangle's bounds, per axis (0 where they overlap on it).
+        static float Gap((Vector3 a, Vector3 b, Vector3 c, Vector3 min, Vector3 max) t, Vector3 lo, Vector3 hi) =>
+            Math.Max(Math.Max(Math.Max(t.min.x - hi.x, lo.x - t.max.x), Math.Max(Math.Max(t.min.y - hi.y, lo.y - t.max.y), Math.Max(t.min.z - hi.z, lo.z - t.max.z))), 0f);
+        public override Vector3 ClosestPoint(Vector3 position) => Closest(Triangles(), position);
+        static Vector3 Closest((Vector3 a, Vector3 b, Vector3 c, Vector3 min, Vector3 max)[] triangles, Vector3 position)
         {
             Vector3 best = position; float bestDistance = float.PositiveInfinity;
-            foreach ((Vector3 a, Vector3 b, Vector3 c) in Triangles())
+            foreach (var t in triangles)
             {
-                Vector3 p = Shapes.OnTriangle(position, a, b, c);
+                float g = Gap(t, position, position);
+                if (g * g >= bestDistance) continue;
+                Vector3 p = Shapes.OnTriangle(position, t.a, t.b, t.c);
                 float d = (p - position).sqrMagnitude;
                 if (d < bestDistance) { bestDistance = d; best = p; }
             }
@@ -163,7 +183,7 @@ namespace UnityEngine
         internal override bool Raycast(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
         {
             distance = float.PositiveInfinity; normal = default;
-            foreach ((Vector3 a, Vector3 b, Vector3 c) in Triangles())
+            foreach ((Vector3 a, Vector3 b, Vector3 c, Vector3 _, Vector3 _) in Triangles())
                 if (Shapes.RayTriangle(origin, direction, a, b, c, out float t) && t < distance)
                 {
                     distance = t;
@@ -176,6 +196,15 @@ namespace UnityEngine
         {
             if (!sharedMesh) return new[] { transform.position };
             return Box(transform.localToWorldMatrix, sharedMesh.bounds.center, sharedMesh.bounds.extents);
+        }
+        // Only the triangles whose bounds come within reach of the segment's take part; with none, the
+        // point nearest to a is farther than reach.
+        internal override Vector3 Nearest(Vector3 a, Vector3 b, float reach, out Vector3 onPath)
+        {
+            Vector3 lo = Vector3.Min(a, b), hi = Vector3.Max(a, b);
+            var all = Triangles(); var near = all.Where(t => Gap(t, lo, hi) <= reach).ToArray();
+            if (near.Length == 0) { onPath = a; return Closest(all, a); }
+            return Shapes.Nearest(p => Closest(near, p), a, b, out onPath);
         }
     }
 
@@ -268,10 +297,12 @@ namespace UnityEngine
         {
             Vector3 d = direction.normalized, end = origin + d * maxDistance;
             List<RaycastHit> hits = new List<RaycastHit>();
+            Bounds swept = new Bounds(origin, Vector3.one * radius * 2f); swept.Encapsulate(new Bounds(end, Vector3.one * radius * 2f));
             foreach (Collider c in Colliders(layerMask, queryTriggerInteraction))
             {
+                if (!swept.Intersects(c.bounds)) continue;
                 if (c.Raycast(origin, d, out float t, out Vector3 n) && t <= maxDistance) { hits.Add(new RaycastHit { collider = c, distance = t, point = origin + d * t, normal = n }); continue; }
-                Vector3 near = Shapes.Nearest(c, origin, end, out Vector3 onPath);
+                Vector3 near = c.Nearest(origin, end, radius, out Vector3 onPath);
                 if ((near - onPath).magnitude <= radius)
                     hits.Add(new RaycastHit { collider = c, distance = Vector3.Distance(origin, onPath), point = near, normal = (onPath - near).normalized });
             }
@@ -287,7 +318,7 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
             Colliders(layerMask, QueryTriggerInteraction.UseGlobal).Where(c => (c.ClosestPoint(position) - position).magnitude <= radius).ToArray();
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Colliders(layerMask, queryTriggerInteraction).Where(c => { Vector3 near = Shapes.Nearest(c, point0, point1, out Vector3 onPath); return (near - onPath).magnitude <= radius; }).ToArray();
+            Colliders(layerMask, queryTriggerInteraction).Where(c => { Vector3 near = c.Nearest(point0, point1, radius, out Vector3 onPath); return (near - onPath).magnitude <= radius; }).ToArray();
 
         // Overlap of two colliders placed at the given poses: the direction and distance that move the
         // first one out of the second.
@@ -323,18 +354,18 @@ namespace UnityEngine
             return len < 1e-12f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / len);
         }
         // The collider point nearest to the segment a-b, found by refining along the segment.
-        internal static Vector3 Nearest(Collider c, Vector3 a, Vector3 b, out Vector3 onPath)
+        internal static Vector3 Nearest(Func<Vector3, Vector3> closest, Vector3 a, Vector3 b, out Vector3 onPath)
         {
-            float lo = 0f, hi = 1f; Vector3 best = c.ClosestPoint(a); onPath = a;
+            float lo = 0f, hi = 1f; Vector3 best = closest(a); onPath = a;
             for (int i = 0; i < 24; i++)
             {
                 float m1 = Mathf.Lerp(lo, hi, 1f / 3f), m2 = Mathf.Lerp(lo, hi, 2f / 3f);
                 Vector3 p1 = Vector3.Lerp(a, b, m1), p2 = Vector3.Lerp(a, b, m2);
-                if ((c.ClosestPoint(p1) - p1).sqrMagnitude <= (c.ClosestPoint(p2) - p2).sqrMagnitude) hi = m2; else lo = m1;
+                if ((closest(p1) - p1).sqrMagnitude <= (closest(p2) - p2).sqrMagnitude) hi = m2; else lo = m1;
             }
             foreach (Vector3 p in new[] { a, b, Vector3.Lerp(a, b, (lo + hi) * 0.5f) })
             {
-                Vector3 q = c.ClosestPoint(p);
+                Vector3 q = closest(p);
                 if ((q - p).sqrMagnitude <= (best - onPath).sqrMagnitude) { best = q; onPath = p; }
             }
             return best;
