@@ -9,6 +9,9 @@ using Xunit;
 
 public class PoolsTests
 {
+    // The part's types come from the plug-in the chain loader loads, so a game is started before a test names them.
+    public PoolsTests() => Session.Start();
+
     static readonly PoolField Catalog = PoolField.Read(World.Data("pool-catalog.bin"));
 
     // Feet on the pool bed at a frame point (x, z) of the first pool, which is 1.25 deep at its centre.

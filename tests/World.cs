@@ -124,9 +124,9 @@ static class World
 
     // A solo climb as the game starts it: Title, Airport, an offline room, then the island scene
     // with the biome built, and frames until the prepared map is assembled.
-    public static Game Solo(int frames = 20)
+    public static Game Solo(int frames = 20, System.Action<string> prepare = null)
     {
-        Game game = Session.Start();
+        Game game = Session.Start(prepare);
         game.Load("Title", 2);
         game.Load("Airport", 2);
         PhotonNetwork.OfflineMode = true;

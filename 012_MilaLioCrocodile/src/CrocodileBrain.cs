@@ -106,7 +106,7 @@ namespace MilaLioCrocodile
                     if (now >= a.until) { Release(a, now, rules, "drag time limit"); break; }
                     Step(a, Heading(a.pos, a.nest), Math.Min(DragSpeed, Flat(a.pos, a.nest) / dt), nav, dt, clear); break;
             }
-            Progress(a, now, rules, random);
+            Progress(a, now, rules, random, a.mode == Mode.Chase && target != null ? target.pos : a.nest);
         }
         static void Lost(Agent a, Person target, double now) { string why = target == null ? "target lost" : target.captured ? "target already held" : "target out of range"; a.target = -1; a.hop = 0; a.speed = 0; Set(a, Mode.Return, now, why); }
         /// <summary>Legs of a few seconds in a random heading, turned home whenever the crocodile is outside the wander radius.</summary>
@@ -132,10 +132,16 @@ namespace MilaLioCrocodile
             }
             return false;
         }
-        static void Progress(Agent a, double now, Rules rules, Random random)
+        /// <summary>
+        /// Headway is the distance covered since the last mark: for a roaming crocodile in any
+        /// direction, otherwise towards its goal (the player chased, or the nest), so sliding along a
+        /// wall is no headway.
+        /// </summary>
+        static void Progress(Agent a, double now, Rules rules, Random random, P goal)
         {
             bool moving = a.mode == Mode.Wander || a.mode == Mode.Cooldown || a.mode == Mode.Chase || a.mode == Mode.Return || a.mode == Mode.Drag && now - a.captureAt > AckSeconds;
-            if (!moving || Flat(a.pos, a.lastProgressPos) >= StuckDistance) { a.lastProgress = now; a.lastProgressPos = a.pos; return; }
+            float away = Flat(a.lastProgressPos, goal), headway = a.mode == Mode.Wander || a.mode == Mode.Cooldown || away < StuckDistance ? Flat(a.pos, a.lastProgressPos) : ((a.pos.x - a.lastProgressPos.x) * (goal.x - a.lastProgressPos.x) + (a.pos.z - a.lastProgressPos.z) * (goal.z - a.lastProgressPos.z)) / away;
+            if (!moving || headway >= StuckDistance) { a.lastProgress = now; a.lastProgressPos = a.pos; return; }
             if (now - a.lastProgress < StuckSeconds) return;
             if (a.mode == Mode.Chase) { a.target = -1; Set(a, Mode.Return, now, "stuck while chasing"); }
             else if (a.mode == Mode.Drag) Release(a, now, rules, "stuck while dragging");
