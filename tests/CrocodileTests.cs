@@ -30,12 +30,10 @@ public class CrocodileTests
         NavGrid nav = NavGrid.Read(World.Data("crocodile-navigation.bin"));
         return new Flock { epoch = "remote-run", protocol = Protocol, owner = 2, agents = Enumerable.Range(0, 4).Select(i => Brain.Spawn(i, nav.nests[i])).ToArray() };
     }
-    static string Publish(Flock f)
+    static void Publish(Flock f)
     {
         f.at = PhotonNetwork.Time;
-        string raw = CrocodileSnapshot.Room(CrocodileSnapshot.Encode(f));
-        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "PF_CState", raw } });
-        return raw;
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "PF_CState", CrocodileSnapshot.Room(CrocodileSnapshot.Encode(f)) } });
     }
     static Transform Croc(int id) => GameObject.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None).SingleOrDefault(t => t.name == "PF_Crocodile_" + id.ToString("D2"));
 
@@ -76,8 +74,15 @@ public class CrocodileTests
         Run(0.2f);
         Assert.Equal(World3(flock.agents[2].nest), Croc(1).position);
 
-        flock.agents[1].pos = flock.agents[3].nest; flock.protocol = "0.4.4:another";
+        flock.agents[1].pos = flock.agents[3].nest;
         Publish(flock);
+        Run(0.2f);
+        Assert.Equal(World3(flock.agents[2].nest), Croc(1).position);
+        Assert.DoesNotContain("Crocodile snapshot rejected", game.Log);
+
+        flock.protocol = "0.4.4:another";
+        flock.at = PhotonNetwork.Time + 2;
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "PF_CState", CrocodileSnapshot.Room(CrocodileSnapshot.Encode(flock)) } });
         Run(0.2f);
         Assert.Contains("Crocodile snapshot rejected: room: protocol mismatch", game.Log);
         Assert.Equal(World3(flock.agents[2].nest), Croc(1).position);
