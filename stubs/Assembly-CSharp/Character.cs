@@ -23,6 +23,7 @@ public class Character : MonoBehaviourPun
         public CharacterAfflictions afflictions;
         public CharacterClimbing climbing;
         public CharacterItems items;
+        public CharacterMovement movement;
     }
 
     void Awake()
@@ -54,15 +55,18 @@ public class Character : MonoBehaviourPun
     {
         foreach (Rigidbody body in refs.ragdoll.rigidbodies) if (body) body.AddForce(force * Random.Range(minRandomMultiplier, maxRandomMultiplier));
     }
+    // A fall that knocks the character down for the given seconds.
+    [PunRPC]
+    void RPCA_Fall(float seconds, float extra) => data.fallSeconds = Mathf.Max(data.fallSeconds, seconds);
 }
 
 public class CharacterData : MonoBehaviour
 {
     public bool dead;
-    public bool fullyConscious = true, isSprinting, isClimbing;
+    public bool fullyConscious = true, isSprinting, isClimbing, isClimbingAnything;
     public Vector3 climbNormal;
     public Item currentItem;
-    public float currentStamina = 1f, fallSeconds;
+    public float currentStamina = 1f, fallSeconds, inWater;
 }
 
 public class CharacterRagdoll : MonoBehaviour
@@ -71,6 +75,7 @@ public class CharacterRagdoll : MonoBehaviour
     void Awake() => rigidbodies = GetComponentsInChildren<Rigidbody>(true).ToList();
     [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleKinematic(bool kinematic) { foreach (Rigidbody body in rigidbodies) if (body) body.isKinematic = kinematic; }
     public List<Bodypart> partList = new List<Bodypart>();
+    public Dictionary<BodypartType, Bodypart> partDict => GetComponentsInChildren<Bodypart>(true).ToDictionary(p => p.partType, p => p);
 }
 
 [System.Serializable]

@@ -31,14 +31,24 @@ public class CharacterClimbing : MonoBehaviour
     public Character character;
     void Awake() => character = GetComponentInParent<Character>();
     [MethodImpl(MethodImplOptions.NoInlining)] public bool CanClimb() => character && !character.data.dead && character.data.fullyConscious;
-    public void StopAnyClimbing() { character.data.isClimbing = false; character.data.climbNormal = Vector3.zero; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void StopAnyClimbing() { character.data.isClimbing = character.data.isClimbingAnything = false; character.data.climbNormal = Vector3.zero; }
 }
 
+// Movement values the plug-ins read, the modifiers that ResetFixedVars puts back to their defaults
+// at every physics step (effects such as water then set them for that step), and the fall-damage cap.
 public class CharacterMovement : MonoBehaviour
 {
     public Character character;
-    public float movementForce = 10f, sprintMultiplier = 2f, jumpSpeed = 6f;
+    public float movementForce = 10f, drag = 3f, sprintMultiplier = 2f, jumpSpeed = 6f;
+    public float movementModifier = 1f, jumpModifier = 1f;
+    public bool waterFlag;
+    public int fallDamageCapMode;
+    public float fallDamageCap = 1f;
     void Awake() => character = GetComponentInParent<Character>();
+    [MethodImpl(MethodImplOptions.NoInlining)] void FixedUpdate() => ResetFixedVars();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void ResetFixedVars() { movementModifier = 1f; jumpModifier = 1f; waterFlag = false; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetWaterMovementModifier(float movement, float jump, bool flag) { movementModifier = movement; jumpModifier = jump; waterFlag = flag; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void CapFallDamage(int mode, float cap) { fallDamageCapMode = mode; fallDamageCap = cap; }
     [MethodImpl(MethodImplOptions.NoInlining)] public float GetMovementForce() => movementForce * (character.data.isSprinting ? sprintMultiplier : 1f);
     [MethodImpl(MethodImplOptions.NoInlining)] public void TryToJump()
     {
