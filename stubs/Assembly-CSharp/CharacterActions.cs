@@ -5,8 +5,8 @@ using UnityEngine;
 
 public class CharacterInput : MonoBehaviour
 {
-    public bool jumpWasPressed, jumpIsPressed, sprintIsPressed, crouchWasPressed, interactWasPressed;
-    public bool usePrimaryWasPressed, usePrimaryIsPressed, useSecondaryIsPressed, dropWasPressed;
+    public bool jumpWasPressed, jumpIsPressed, sprintIsPressed;
+    public bool usePrimaryWasPressed, usePrimaryIsPressed;
     public bool pauseWasPressed, pushToTalkPressed, itemSwitchBlocked;
     public Vector2 movementInput;
     public float scrollInput;

@@ -73,7 +73,6 @@ namespace UnityEngine
         public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : default;
         public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void Clear() => values.Clear();
-        public bool isEmpty => values.Count == 0;
     }
 
     public sealed class Mesh : Object
@@ -165,8 +164,6 @@ namespace UnityEngine
         internal void Resize(int w, int h) { width = w; height = h; pixels = new Color[w * h]; }
         public TextureFormat format { get; }
         public void SetPixels(Color[] colors) { if (colors.Length != pixels.Length) throw new ArgumentException("Array size must match the texture."); pixels = (Color[])colors.Clone(); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
         public static Texture2D whiteTexture => white ? white : white = Plain("UnityWhite", Color.white);
@@ -210,7 +207,6 @@ namespace UnityEngine
             width = descriptor.width; height = descriptor.height; graphicsFormat = descriptor.graphicsFormat;
         }
         public RenderTextureDescriptor descriptor { get; }
-        public bool IsCreated() => created;
         bool created;
         public bool Create() => created = true;
         public void Release() => created = false;
@@ -227,7 +223,7 @@ namespace UnityEngine
     public static class ImageConversion
     {
         // Reads the size from a PNG header; the pixels of a placeholder image are not needed.
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             byte[] signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
             if (data == null || data.Length < 24 || !data.Take(8).SequenceEqual(signature)) return false;
@@ -294,7 +290,6 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public bool forceRenderingOff { get; set; }
         public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool isVisible => enabledValue && gameObject.activeInHierarchy;
         MaterialPropertyBlock block;
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
@@ -343,7 +338,6 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
         internal override bool WorldSpacePoints => useWorldSpace;
         internal override Vector3[] LocalPoints() => positions;
     }
@@ -358,7 +352,6 @@ namespace UnityEngine
     {
         LOD[] lods = new LOD[0];
         public LOD[] GetLODs() => (LOD[])lods.Clone();
-        public void SetLODs(LOD[] value) => lods = (LOD[])value.Clone();
     }
 
     public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
