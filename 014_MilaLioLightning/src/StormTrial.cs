@@ -20,11 +20,11 @@ namespace MilaLioLightning {
 public sealed class StormTrial : BaseUnityPlugin{
  public const string Id="local.peak.milalio.lightning",Version="1.0.0";const string ProtocolKey="PF_LProtocol",StateKey="PF_LState",AckKey="PF_LAck";
  /// <summary>
- /// These private static flags of ElectricalTrial are read by reflection. If any field is not
+ /// These private instance flags of ElectricalTrial are read by reflection. If any field is not
  /// found, its FieldInfo is null and ElectricalReady returns false for everyone, so no discharge is
  /// ever granted.
  /// </summary>
- static readonly FieldInfo electricalReady=typeof(ElectricalTrial).GetField("ready",BindingFlags.Static|BindingFlags.NonPublic),electricalFailed=typeof(ElectricalTrial).GetField("failed",BindingFlags.Static|BindingFlags.NonPublic),electricalCompatible=typeof(ElectricalTrial).GetField("compatible",BindingFlags.Static|BindingFlags.NonPublic);
+ static readonly FieldInfo electricalReady=typeof(ElectricalTrial).GetField("ready",BindingFlags.Instance|BindingFlags.NonPublic),electricalFailed=typeof(ElectricalTrial).GetField("failed",BindingFlags.Instance|BindingFlags.NonPublic),electricalCompatible=typeof(ElectricalTrial).GetField("compatible",BindingFlags.Instance|BindingFlags.NonPublic);
  [Serializable] public sealed class Settings{public float firstStrikeDelay=12f,minInterval=25f,maxInterval=45f,warningSeconds=1.2f,chargePerStrike=.5f,treeCapacity=1f,transferAmount=.1f,transferInterval=8f,transferRadius=8f,grantLifetime=4f,effectsDistance=60f,initialChargedFraction=.1f,initialTreeCharge=.5f;public bool automatic=true,reducedFlashes=false;}
  [Serializable] public sealed class Catalog{public int version,treeCount;public string biomeId,bundleSha256;public Variant[] variants;}
  [Serializable] public sealed class Variant{public int id;public Segment[] segments;public Anchor[] anchors;public Vector3 strike;}
@@ -165,7 +165,7 @@ public sealed class StormTrial : BaseUnityPlugin{
  void FindRoot(){
   if(root&&trees!=null)return;var scene=SceneManager.GetSceneByName("WilIsland");var mapRoot=scene.GetRootGameObjects().FirstOrDefault(g=>g.name=="Map");if(!mapRoot)return;var global=mapRoot.transform.Find("Global");if(!global)return;
   foreach(Transform existing in global){
-   if(!existing.name.Contains(catalog.biomeId))continue;
+   if(!existing.name.Contains("first-ridge"))continue;
    // The forest may sit directly under the biome object or deeper inside it. The first descendant
    // that holds the authored tree folder is used.
    var candidate=existing.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees")?existing:existing.GetComponentsInChildren<Transform>(true).FirstOrDefault(x=>x.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees"));
