@@ -1,7 +1,6 @@
 // The game's part for the lightning (014): the biome's twisted trees as the bundle authors them for
 // the storm (a trunk child whose mesh name ends in the variant, a foliage canopy), the camp trees
-// with the same hierarchy, the particle shader, and climbs with players rigged for the electrical
-// status.
+// with the same meshes, the particle shader, and climbs with players beside the trees.
 using System.IO;
 using MilaLioSolo;
 using Photon.Pun;
@@ -13,23 +12,17 @@ static class Lightning
     public static Transform Biome;
     public static Transform Tree(int i) => Biome.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees/PF_TwistedFan_" + i.ToString("D3"));
 
-    // Gives each tree of World.BuildIsland's biome a trunk and a canopy, and each camp tree the same
-    // children, before the map is assembled.
-    public static Transform Forest(Transform biome)
+    // Called by World.BuildIsland: each tree gets a trunk and a foliage canopy (a renderer with the
+    // leaves, no mesh of its own), and each camp tree the same meshes.
+    public static void Forest(Transform biome)
     {
-        Material leaves = new Material(World.Shader("MilaLio/TwistedTreeLit", "_NoiseTex", "_DetailTex", "_BaseColor")) { name = "TwistedLeaves" };
-        leaves.SetColor("_BaseColor", new Color(.2f, .5f, .2f, 1));
+        Biome = biome;
         foreach (Transform tree in biome.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees"))
         {
             World.Node("TwistedTrunk", tree).AddComponent<MeshFilter>().sharedMesh = World.Quad("TwistedTrunk_" + int.Parse(tree.name.Substring(14)) % 12);
-            GameObject crown = World.Node("FoliageCanopy", tree, new Vector3(0, 9, 0));
-            crown.AddComponent<MeshFilter>().sharedMesh = World.Quad("FoliageCanopy", 3);
-            crown.AddComponent<MeshRenderer>().sharedMaterial = leaves;
+            World.Node("FoliageCanopy", tree).AddComponent<MeshRenderer>().sharedMaterial = tree.GetComponent<MeshRenderer>().sharedMaterials[1];
         }
-        foreach (Transform camp in biome.Find("CampfireRoot/PF_CampTrees"))
-            foreach (string part in new[] { "TwistedTrunk", "FoliageCanopy" }) World.Node(part, camp).AddComponent<MeshFilter>();
-        World.Shader("FirstRidge/CampfireParticle", "_BaseColor");
-        return Biome = biome;
+        foreach (Transform camp in biome.Find("CampfireRoot/PF_CampTrees")) World.Node("TwistedTrunk", camp).AddComponent<MeshFilter>();
     }
 
     // A climb with the given lightning settings (null: as shipped): solo, or an online room hosted
@@ -44,7 +37,8 @@ static class Lightning
         PhotonNetwork.OfflineMode = !online;
         PhotonNetwork.CreateRoom(online ? "room" : "solo");
         game.Load("WilIsland", 1);
-        Transform built = Forest(World.BuildIsland());
+        Transform built = World.BuildIsland();
+        World.Shader("FirstRidge/CampfireParticle", "_BaseColor");
         biome?.Invoke(built);
         Engine.Frames(20);
         for (int i = 0; i < 100 && !SharedWorld.Ready; i++) { SharedWorld.ModuleReady("nativeprops", true); Engine.Frames(5); }

@@ -87,6 +87,7 @@ static class World
         Transform camp0 = root.Find("CampfireRoot");
         Transform campTrees = Node("PF_CampTrees", camp0).transform;
         for (int i = 0; i < 12; i++) Solid("PF_CampTree_" + i, campTrees, bark, true);
+        Lightning.Forest(root);
         Solid("RetainedHybridSummit", camp0, rock, true);
         Transform markers = Node("RuntimeMarkers", root).transform;
         Node("FogBeginAnchor", markers, new Vector3(0, 0, 150));
