@@ -73,6 +73,7 @@ namespace UnityEngine
         public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : default;
         public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void Clear() => values.Clear();
+        public bool isEmpty => values.Count == 0;
     }
 
     public sealed class Mesh : Object
