@@ -134,7 +134,9 @@ namespace RenbeBex {
   // twice would restore altered values.
   if(ViewerWeight>.5f&&LanternLights!=null)foreach(var light in LanternLights){if(!light||!light.enabled||!light.gameObject.activeInHierarchy||light==PersonalLight||catalog.Weight(frame.InverseTransformPoint(light.transform.position))<=.05f)continue;tintedLanterns.Add(new LanternState{light=light,color=light.color,temperature=light.useColorTemperature,intensity=light.intensity,range=light.range,shadows=light.shadows,mode=light.renderMode});light.color=ItemLampAPI.Tint(light);light.useColorTemperature=false;light.renderMode=LightRenderMode.ForcePixel;if(light.shadows!=LightShadows.None)light.shadows=LightShadows.Soft;}
   LastTintedLanterns=tintedLanterns.Count;
-  if(ViewerWeight>.5f&&LanternGlows!=null)foreach(Renderer glow in LanternGlows){if(!glow||!glow.gameObject.activeInHierarchy)continue;if(catalog.Weight(frame.InverseTransformPoint(glow.transform.position))<=.05f)continue;hiddenGlows.Add(new GlowState{renderer=glow,enabled=glow.enabled});glow.enabled=false;}
+  // Glows already hidden for this frame (by the lantern presentation, whose End runs first) are
+  // left alone, as disabled lights are above, so no restore puts back a hidden state.
+  if(ViewerWeight>.5f&&LanternGlows!=null)foreach(Renderer glow in LanternGlows){if(!glow||!glow.enabled||!glow.gameObject.activeInHierarchy)continue;if(catalog.Weight(frame.InverseTransformPoint(glow.transform.position))<=.05f)continue;hiddenGlows.Add(new GlowState{renderer=glow,enabled=glow.enabled});glow.enabled=false;}
   LastHiddenGlows=hiddenGlows.Count;
  }
   /// <summary>

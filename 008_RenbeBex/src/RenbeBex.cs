@@ -61,7 +61,7 @@ var c=new SwarmCatalog{seed=r.ReadInt32()};c.rooms=new Chamber[Count(r,2,2)];
 for(int i=0;i<c.rooms.Length;i++){int expected=i;var ch=new Chamber{id=Count(r,expected,expected),x=Number(r),y=Number(r),height=Number(r),width=Number(r),depth=Number(r),
 mouth=Number(r),throat=Number(r),front=new float[Count(r,17,17)],portals=new Vector3[4]};if(ch.height<80||ch.height>110||ch.width<25||ch.width>45||ch.depth<45||ch.depth>80||ch.mouth<10||ch.mouth>25||ch.throat<5||ch.throat>20)throw new InvalidDataException("Invalid swarm chamber");
 for(int j=0;j<ch.front.Length;j++)ch.front[j]=Number(r);for(int j=0;j<4;j++)ch.portals[j]=Point(r);for(int j=0;j<4;j+=2)if((ch.portals[j+1]-ch.portals[j]).sqrMagnitude<4)throw new InvalidDataException("Degenerate swarm portal");c.rooms[i]=ch;}
-c.sites=new SwarmSite[Count(r,8,24)];var counts=new int[2];
+c.sites=new SwarmSite[Count(r,8,12)];var counts=new int[2];
 // Site ids must equal their index because SwarmVisuals stores each swarm at swarms[id] and Tick
 // reads clocks by the same id.
 for(int i=0;i<c.sites.Length;i++){var s2=new SwarmSite{id=Count(r,i,i),room=Count(r,0,1),position=Point(r),normal=Point(r),interval=Number(r),phase=Number(r),duration=Number(r)};

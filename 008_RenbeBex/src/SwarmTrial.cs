@@ -44,7 +44,7 @@ namespace RenbeBex {
             if(!frame||!frame.gameObject.activeInHierarchy||visuals==null){message="Waiting for MilaLio";ReportNow();return;}
             // Lighting refreshes once a second; the personal light is handed over only when
             // settings allow it and the character light child exists.
-            if(Time.unscaledTime>=nextLighting){nextLighting=Time.unscaledTime+1;lighting.Refresh();lighting.LanternLights=portable.LanternLights;var bp=Character.localCharacter?Character.localCharacter.transform.Find("Scout/Misc/CharacterLight"):null;
+            if(Time.unscaledTime>=nextLighting){nextLighting=Time.unscaledTime+1;lighting.Refresh();lighting.LanternLights=portable.LanternLights;lighting.LanternGlows=lanterns.Glows;var bp=Character.localCharacter?Character.localCharacter.transform.Find("Scout/Misc/CharacterLight"):null;
                 lighting.PersonalLight=settings.managePersonalLight&&bp?bp.GetComponent<Light>():null;}
             // The camera decides cave weight and lantern visibility, while the character position
             // drives the swarm visuals; each one falls back to the other and then to the frame

@@ -110,4 +110,6 @@ public class Item : MonoBehaviourPun
     [MethodImpl(MethodImplOptions.NoInlining)] public void FinishCastPrimary() { if (!isUsingPrimary) return; isUsingPrimary = false; castProgress = 0f; uses++; }
     public void CancelUsePrimary() { isUsingPrimary = false; castProgress = 0f; }
     public void CancelUseSecondary() => isUsingSecondary = false;
+    public ushort itemID;
+    public ItemInstanceData data = new ItemInstanceData();
 }

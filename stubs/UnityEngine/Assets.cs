@@ -62,7 +62,9 @@ namespace UnityEngine
                 default: throw new InvalidDataException("Unknown placeholder asset type " + type + " in " + bundle.name);
             }
         }
-        public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => a.name == name);
+        // By the asset's full name or, as a bundle finds its files, by the file name alone (a shader's last
+        // name segment).
+        public T LoadAsset<T>(string name) where T : Object => assets.OfType<T>().FirstOrDefault(a => a.name == name || Path.GetFileNameWithoutExtension(a.name) == name);
         public void Unload(bool unloadAllLoadedObjects)
         {
             open.Remove(path);
