@@ -56,9 +56,9 @@ public sealed class OwlberryPlant:MonoBehaviour{
  public void Apply(){
   if(!Bind())return;
   var stem=model.Find("GroundStem");if(stem!=null)stem.gameObject.SetActive(false);
-  // Counts as on the ground only when unheld, kinematic and holding data is present and
+  // Counts as on the ground only when unheld, kinematic and its site is present and
   // non-negative.
-  bool onGround=item.holderCharacter==null&&item.rig!=null&&item.rig.isKinematic&&ItemData.Integer(item,DataEntryKey.CharacterHolding,-1)>=0;
+  bool onGround=item.holderCharacter==null&&item.rig!=null&&item.rig.isKinematic&&ItemData.Integer(item,ItemData.SiteKey,-1)>=0;
   if(!onGround){if(stalk!=null)stalk.SetActive(false);SetLift(false);status="picked or test fruit";return;}
   if(!Build()){SetLift(false);return;}
   stalk.SetActive(true);SetLift(true);

@@ -58,6 +58,9 @@ public class Character : MonoBehaviourPun
     // A fall that knocks the character down for the given seconds.
     [PunRPC]
     void RPCA_Fall(float seconds, float extra) => data.fallSeconds = Mathf.Max(data.fallSeconds, seconds);
+
+    Bodypart GetBodypart(BodypartType type) => refs.ragdoll && refs.ragdoll.partDict.TryGetValue(type, out Bodypart part) ? part : null;
+    void AddExtraStamina(float amount) => data.extraStamina = Mathf.Clamp01(data.extraStamina + amount);
 }
 
 public class CharacterData : MonoBehaviour
@@ -67,6 +70,8 @@ public class CharacterData : MonoBehaviour
     public Vector3 climbNormal;
     public Item currentItem;
     public float currentStamina = 1f, fallSeconds, inWater;
+    public float extraStamina;
+    public Vector3 lookDirection;
 }
 
 public class CharacterRagdoll : MonoBehaviour
@@ -76,6 +81,12 @@ public class CharacterRagdoll : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void ToggleKinematic(bool kinematic) { foreach (Rigidbody body in rigidbodies) if (body) body.isKinematic = kinematic; }
     public List<Bodypart> partList = new List<Bodypart>();
     public Dictionary<BodypartType, Bodypart> partDict => GetComponentsInChildren<Bodypart>(true).ToDictionary(p => p.partType, p => p);
+
+    public static bool TryGetCharacterFromCollider(Collider collider, out Character character)
+    {
+        character = collider ? collider.GetComponentInParent<Character>() : null;
+        return character;
+    }
 }
 
 [System.Serializable]

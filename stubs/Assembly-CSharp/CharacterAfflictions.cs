@@ -38,4 +38,6 @@ public class CharacterAfflictions : MonoBehaviour
         }
         return text.ToString();
     }
+
+    void SubtractStatus(STATUSTYPE type, float amount, bool fromRpc, bool decreasedNaturally) => currentStatuses[(int)type] = Mathf.Max(0f, currentStatuses[(int)type] - amount);
 }

@@ -8,6 +8,7 @@ public class Lantern : MonoBehaviour
 {
     public Light lanternLight;
     public ParticleSystem lightParticle, fireParticle;
+    public float lightIntensity = 1f;
 }
 
 public class Flare : MonoBehaviour
@@ -20,7 +21,7 @@ public class TrackableNetworkObject : MonoBehaviour
     public Transform currentTracker;
 }
 
-public enum DataEntryKey { Lit, Color }
+public enum DataEntryKey { Lit, Color, ItemCookedAmount, ItemUses, ToolDurability, TotalItemUses }
 
 public abstract class DataEntryValue { }
 public class BoolItemData : DataEntryValue { public bool Value; }

@@ -112,4 +112,36 @@ public class Item : MonoBehaviourPun
     public void CancelUseSecondary() => isUsingSecondary = false;
     public ushort itemID;
     public ItemInstanceData data = new ItemInstanceData();
+
+    // The body, hold pose, uses and UI data of the item; its state, its data entries (made when first
+    // asked for) and the calls the network makes on it.
+    public Rigidbody rig;
+    public Vector3 centerOfMass, defaultPos, defaultForward = Vector3.forward;
+    public int totalUses = 1;
+    public ItemUIData UIData = new ItemUIData();
+    public ItemState itemState;
+    public int thrownBy;
+    public float throwPower;
+    public bool hovered;
+    public T GetData<T>(DataEntryKey key) where T : DataEntryValue, new()
+    {
+        if (data == null) data = new ItemInstanceData();
+        if (!data.TryGetDataEntry(key, out T value)) data.data[key] = value = new T();
+        return value;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void AddPhysics() { rig = GetComponent<Rigidbody>() ?? gameObject.AddComponent<Rigidbody>(); rig.centerOfMass = centerOfMass; }
+    public void SetKinematicNetworked(bool value, Vector3 position, Quaternion rotation) => photonView.RPC("SetKinematicRPC", RpcTarget.AllBuffered, value, position, rotation);
+    [PunRPC] void SetKinematicRPC(bool value, Vector3 position, Quaternion rotation) { if (rig) rig.isKinematic = value; transform.SetPositionAndRotation(position, rotation); }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void SetState(ItemState state, Character character)
+    {
+        itemState = state;
+        holderCharacter = state == ItemState.Held ? character : null;
+        if (rig) rig.isKinematic = state == ItemState.Held;
+    }
+    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)] public void RPC_SetThrownData(int throwerViewID, float power) { thrownBy = throwerViewID; throwPower = power; }
+    [PunRPC, MethodImpl(MethodImplOptions.NoInlining)] public void SetItemInstanceDataRPC(ItemInstanceData instanceData) => data = instanceData;
+    [MethodImpl(MethodImplOptions.NoInlining)] public string GetName() => UIData.itemName;
+    [MethodImpl(MethodImplOptions.NoInlining)] public string GetItemName(ItemInstanceData instanceData) => GetName();
+    [MethodImpl(MethodImplOptions.NoInlining)] public void HoverEnter() => hovered = true;
+    [MethodImpl(MethodImplOptions.NoInlining)] public void HoverExit() => hovered = false;
 }

@@ -245,6 +245,15 @@ namespace Photon.Pun
                 if (target.isActiveAndEnabled)
                     try { call(target); } catch (Exception e) { Debug.LogException(e); }
         }
+
+        // The game's room item: its prefab under 0_Items, with its body kinematic or not.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static GameObject InstantiateItemRoom(string itemName, Vector3 position, Quaternion rotation, bool isKinematic)
+        {
+            GameObject go = InstantiateRoomObject("0_Items/" + itemName, position, rotation);
+            if (go && go.TryGetComponent(out Rigidbody body)) body.isKinematic = isKinematic;
+            return go;
+        }
     }
 
     // Host side of the stand-in: the other peers of the room, the server clock and what this client sent.

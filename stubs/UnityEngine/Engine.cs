@@ -297,6 +297,16 @@ namespace UnityEngine
             }
             return keepUnknown ? value : null;
         }
+
+        // Host side: a collision of the object's body, sent to its enabled behaviours as OnCollisionEnter.
+        public static void Collide(GameObject go, Collision collision)
+        {
+            foreach (MonoBehaviour b in go.components.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToList())
+            {
+                MethodInfo m = b.GetType().GetMethod("OnCollisionEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Collision) }, null);
+                try { m?.Invoke(b, new object[] { collision }); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+        }
     }
 
     public sealed class Coroutine : YieldInstruction
