@@ -95,6 +95,36 @@ namespace MilaLioNativeProps {
             error = null; message = "Recovered after a runtime failure"; ready = true;
             Logger.LogInfo("Native props recovered after a runtime failure, on loading " + scene.name + ".");
         }
+        private void Update() { if (!ready) return; try {
+            // Leaving the island or the room, or a map not yet ready on this PC, drops what was
+            // built. Online the run stays pending until every peer reports these props, so the
+            // local map, not RunData.Pending, gates the build.
+            if (!SceneManager.GetSceneByName("WilIsland").isLoaded || !PhotonNetwork.InRoom || !SoloGenerationPlugin.LocalMapReady) { if (frame || activeCatalog != null) Clear(); ReportNow(); return; }
+            if (revision != RunData.Revision) { Clear(); revision = RunData.Revision; }
+            // The frame is looked up every half second; any change tears down and rebuilds.
+            if (Time.unscaledTime >= nextPoll) { nextPoll = Time.unscaledTime + .5f; var f = FindFrame(); if (f != frame) { Clear(); frame = f; if (frame) Build(); } }
+            if (!frame) { ReportNow(); return; }
+            SharedWorld.ModuleReady("nativeprops", true); Prepare();
+            if (Time.unscaledTime >= nextCache && Names.Skip(1).Concat(CampfireSiteRuntime.Extra).Any(NotCached)) { nextCache = Time.unscaledTime + 1; Cache(); }
+            if (SharedWorld.Ready) {
+                CampfireSiteRuntime.TryBuild(frame, activeCatalog, templates); pool.PruneBombs();
+                // Every peer populates the bomb groups it holds; only the master spawns them.
+                if (Names.Skip(1).Any(NotCached)) message = "Waiting for native prefab references";
+                else { message = "Generated props active"; EnsureWorldSpawns(); pool.PopulateBombs(frame, activeCatalog, templates[Names[1]]); }
+            }
+            var local = Character.localCharacter; float now = Time.time;
+            for (int i = 0; i < plants.Count; i++) { var p = plants[i]; Vector3 at = p.node.position + Vector3.up * .65f;
+                p.ambient.Tick(now, local && (local.Center - at).sqrMagnitude <= grassRadius * grassRadius); p.discharge.Tick(now);
+                // Online every peer advances the same pulse and the authority sends the doses,
+                // which every peer replays in OnShared. Solo the plant's own clock strikes the
+                // local player, and the dose lands after the windup.
+                if (SharedWorld.Online) { if (p.shared.Tick(SharedWorld.Elapsed) && SharedWorld.Authority) foreach (var c in Character.AllCharacters) if (InReach(at, c)) SharedWorld.Charge("grass:" + i, c.photonView.ViewID, grassAmount, (float)GrassStrikeClock.Windup, p.shared.Serial); continue; }
+                if (p.strikeClock.TakeDose(now) && InReach(at, p.target)) { var model = MilaLio.ElectricalTrial.Instance.Model; float before = model.Charge; model.Set(before + grassAmount); if (model.Charge > before) { p.target.ClampStamina(); MilaLio.ElectricalTrial.RefreshBar(); transfers++; } }
+                if (p.clock.Tick(Time.deltaTime) && InReach(at, local)) { var struck = p.target = local; Vector3 last = struck.Center; p.strikeClock.Begin(now); p.discharge.Begin(now, () => struck ? struck.Center : last); }
+            }
+            ReportNow();
+        } catch (Exception e) { Fail(e); } }
+        private bool InReach(Vector3 at, Character c) => c && (c.Center - at).sqrMagnitude <= grassRadius * grassRadius && ElectricalEligible(c) && LineClear(at, c.Center);
 
         private void Cache() {
             foreach (var spawner in Resources.FindObjectsOfTypeAll<PropSpawner>())

@@ -1,4 +1,5 @@
 using System.Linq;
+using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 

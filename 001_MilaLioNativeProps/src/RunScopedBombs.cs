@@ -5,6 +5,10 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 namespace MilaLioNativeProps {
+ public static class PropKind { public const int Bomb=1; }
+ // A network prop made before the map frame can hold it is kept through the scene change that
+ // brings the map; parenting it under the frame later moves it into the map's scene.
+ internal static class SceneTransitionFence { public static void Preserve(GameObject go)=>Object.DontDestroyOnLoad(go); }
  internal sealed class DeferredBombGroup:MonoBehaviour {
   string run; Room room;
   public static DeferredBombGroup Create(string run,Room room,Vector3 position,Quaternion rotation){

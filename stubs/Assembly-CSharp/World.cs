@@ -30,9 +30,29 @@ public class MapHandler : Singleton<MapHandler>
     public static bool ExistsAndInitialized => Instance && Instance.segments != null;
     public static Campfire PreviousCampfire { get { GameObject root = GetCampfireRoot(Instance ? Instance.currentSegment - 1 : -1); return root ? root.GetComponentInChildren<Campfire>(true) : null; } }
     public static GameObject GetCampfireRoot(int segment) => Instance && Instance.segments != null && segment >= 0 && segment < Instance.segments.Length ? Instance.segments[segment].segmentCampfire : null;
+
+    // The trackers of the spawners whose items the map spawns; a camp's pass spawns the items of its
+    // tracked spawners.
+    public static System.Collections.Generic.List<Peak.SpawnedItemTracker> SpawnTrackers { get; } = new System.Collections.Generic.List<Peak.SpawnedItemTracker>();
+    static void SpawnCampfireItems(GameObject campfire, bool respawn)
+    {
+        foreach (Peak.SpawnedItemTracker t in SpawnTrackers.Where(t => t && t.spawner != null && t.transform.IsChildOf(campfire.transform)).ToList()) t.spawner.TrySpawnItems();
+    }
 }
 
-public class Campfire : MonoBehaviour { }
+public class Campfire : MonoBehaviour
+{
+    public Segment advanceToSegment;
+    public Transform logRoot;
+    public ParticleSystem fireParticles, smokeParticlesOff, smokeParticlesLit;
+    public GameObject enableWhenLit, disableWhenLit;
+    public float endSize, endRot, burnsFor, cookTime, moraleBoostRadius, moraleBoostBaseline, moraleBoostPerAdditionalScout, injuryReduction, startRot;
+    public AudioClip fireStart, extinguish, moraleBoost;
+    public AudioSource loop;
+    public MeshRenderer mainRenderer;
+    public Vector2 startSize;
+    public bool Lit { get; set; }
+}
 
 public class FogSphereOrigin : MonoBehaviour
 {

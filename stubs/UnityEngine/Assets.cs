@@ -1,7 +1,7 @@
 // Stand-in for UnityEngine's asset access. Resources finds every live object; a placeholder asset
 // bundle is a text file listing the assets it holds, one per line as "name | type | detail", where the
-// detail is a material's shader name, a shader's properties or a compute shader's kernels (separated
-// by commas); the bundle turns them into blank assets.
+// detail is a material's shader name, a shader's properties, a compute shader's kernels (separated
+// by commas) or a model's material; the bundle turns them into blank assets.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -57,6 +57,7 @@ namespace UnityEngine
                     GameObject go = new GameObject(name);
                     SceneManagement.SceneManager.RemoveRoot(go);
                     go.sceneValue = default;
+                    if (detail.Length > 0) Model(go, bundle.assets.OfType<Material>().First(m => m.name == detail[0]));
                     return go;
                 case "Texture2D": return new Texture2D(4, 4) { name = name };
                 default: throw new InvalidDataException("Unknown placeholder asset type " + type + " in " + bundle.name);
@@ -68,6 +69,13 @@ namespace UnityEngine
             open.Remove(path);
             if (unloadAllLoadedObjects) foreach (Object asset in assets) DestroyImmediate(asset);
             Destroy(this);
+        }
+        // A model prefab (a GameObject whose detail names a material of the bundle): a blank mesh drawn
+        // with that material.
+        static void Model(GameObject go, Material material)
+        {
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = go.name };
+            go.AddComponent<MeshRenderer>().sharedMaterial = material;
         }
     }
 }
