@@ -55,9 +55,8 @@ static class Electrical
         return c;
     }
 
-    // An online room with this client as master, on the island, once the shared world is committed,
-    // with the local player. Part 001 reports its native props to the shared world; it is not part of
-    // this build, so the host reports them here.
+    // An online room with this client as master, on the island, once the shared world is committed
+    // (the native props, 001, report ready), with the local player.
     public static Character Online()
     {
         Game game = Session.Start();
@@ -73,7 +72,7 @@ static class Electrical
     }
 
     // A method of its own: the shared world's assembly loads only once the game has started.
-    static void Commit() { for (int i = 0; i < 100 && !SharedWorld.Ready; i++) { SharedWorld.ModuleReady("nativeprops", true); Engine.Frames(5); } }
+    static void Commit() { for (int i = 0; i < 100 && !SharedWorld.Ready; i++) Engine.Frames(5); }
 
     public static string Log => File.ReadAllText(Path.Combine(Session.Root, "BepInEx", "LogOutput.log"));
     // Runs frames for the given seconds of game time.

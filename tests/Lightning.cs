@@ -26,9 +26,8 @@ static class Lightning
     }
 
     // A climb with the given lightning settings (null: as shipped): solo, or an online room hosted
-    // here once the shared world is committed (part 001's native props reported by the host, as in
-    // Electrical.Online), run until the lightning has polled for the forest. The biome may be changed
-    // before the map is assembled.
+    // here once the shared world is committed, run until the lightning has polled for the forest. The
+    // biome may be changed before the map is assembled.
     public static Game Climb(string settings, bool online = false, System.Action<Transform> biome = null)
     {
         Game game = Session.Start(root => { if (settings != null) File.WriteAllText(Settings(root), settings); });
@@ -41,7 +40,7 @@ static class Lightning
         World.Shader("FirstRidge/CampfireParticle", "_BaseColor");
         biome?.Invoke(built);
         Engine.Frames(20);
-        for (int i = 0; i < 100 && !SharedWorld.Ready; i++) { SharedWorld.ModuleReady("nativeprops", true); Engine.Frames(5); }
+        for (int i = 0; i < 100 && !SharedWorld.Ready; i++) Engine.Frames(5);
         Electrical.Run(1.1f);
         return game;
     }

@@ -9,8 +9,8 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 public class SharedWorldTests
 {
-    // The hosted room once the map is built: the world identity is published and admission waits
-    // for the native props; the peer then reports the same build, run and placement.
+    // The hosted room once the map is built: the world identity is published and this PC is admitted
+    // once the native props (001) report ready; the peer then reports the same build, run and placement.
     static (Room room, object[] world) Admitting(Game game, out Player peer)
     {
         peer = Rooms.Chosen(game);
@@ -22,7 +22,6 @@ public class SharedWorldTests
 
     static void Commit(Player peer)
     {
-        SharedWorld.ModuleReady("nativeprops", true);
         Engine.Frames(10, .1f);
         peer.SetCustomProperties(new Hashtable { ["TF_Peer1"] = new object[] { Own[0], Own[1], true, Own[3] } });
         Engine.Frames(15, .1f);
@@ -35,12 +34,9 @@ public class SharedWorldTests
         (Room room, object[] world) = Admitting(game, out Player peer);
         string run = MapRotation.SelectedRun;
         Assert.Equal(new object[] { world[0], run, 0d }, world);
-        Assert.Equal("Waiting for Mivanix native props", SharedWorld.Status);
-        Assert.Equal(new object[] { world[0], run, false, null }, Own);
         Assert.True(RunData.Pending);
 
         peer.SetCustomProperties(new Hashtable { ["TF_Peer1"] = new object[] { "another build", run, true, null } });
-        SharedWorld.ModuleReady("nativeprops", true);
         Engine.Frames(10, .1f);
         Assert.Equal(new object[] { world[0], run, true }, Own.Take(3));
         Assert.Equal(16, ((float[])Own[3]).Length);
