@@ -161,7 +161,7 @@ public class NativePropsTests
         CampSite site = Catalog.camp[9];
         Transform statue = camp.Find("PF_Camp_2_9");
         Assert.Equal(Frame.TransformPoint(new Vector3(site.x, site.y, site.z)), statue.position);
-        Assert.Equal(Segment.Alpine, statue.GetComponentInChildren<RespawnChest>().SegmentNumber);
+        Assert.Equal((Segment)World.Segment, statue.GetComponentInChildren<RespawnChest>().SegmentNumber);
         Assert.All(statue.GetComponentsInChildren<MeshRenderer>(), r => Assert.Equal(("Mivanix camp stone (owned)", new Color(.62f, .40f, .76f, 1)), (r.sharedMaterial.name, r.sharedMaterial.GetColor("_TopColor"))));
         Assert.Equal("Backpack", camp.Find("PF_Camp_4_11").GetComponent<SingleItemSpawner>().prefab.name);
         Assert.Equal(camp.Find("PF_Camp_1_5/NativeFoodAnchor").position, Named("Berry(Clone)").Single().position);

@@ -2,7 +2,7 @@
 // modifier), the respawn chest of a segment, and the tracker that keeps a spawner's items for the map.
 using UnityEngine;
 
-public enum Segment { Beach, Tropics, Alpine, Caldera, TheKiln, Peak }
+public enum Segment { Beach, Tropics, Ridge, Volcano, Nadir }
 
 public class Campfire_Set_Segment
 {

@@ -218,10 +218,9 @@ namespace Photon.Pun
             return NetworkInstantiate(new InstantiateParameters(prefabName, position, rotation, LocalPlayer), true, false);
         }
 
-        // The pool makes the object inactive; its views get ids and owner, then it is activated. A
-        // remote peer's instantiation comes here too (instantiateEvent), played by PhotonHost.
+        // The pool makes the object inactive; its views get ids and owner, then it is activated.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        internal static GameObject NetworkInstantiate(InstantiateParameters parameters, bool roomObject, bool instantiateEvent)
+        static GameObject NetworkInstantiate(InstantiateParameters parameters, bool roomObject, bool instantiateEvent)
         {
             GameObject go = PrefabPool.Instantiate(parameters.prefabName, parameters.position, parameters.rotation);
             if (go == null) { Debug.LogError("Failed to network-Instantiate: " + parameters.prefabName); return null; }
@@ -338,10 +337,5 @@ namespace Photon.Pun
                     try { m.Invoke(behaviour, args); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
                 }
         }
-
-        // A remote peer's network instantiation (a room object or one it owns), as this client
-        // receives it.
-        public static GameObject Instantiate(Player creator, string prefabName, Vector3 position, Quaternion rotation, bool roomObject) =>
-            PhotonNetwork.NetworkInstantiate(new InstantiateParameters(prefabName, position, rotation, creator), roomObject, true);
     }
 }
