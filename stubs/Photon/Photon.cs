@@ -219,6 +219,7 @@ namespace Photon.Pun
         }
 
         // The pool makes the object inactive; its views get ids and owner, then it is activated.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static GameObject NetworkInstantiate(InstantiateParameters parameters, bool roomObject, bool instantiateEvent)
         {
             GameObject go = PrefabPool.Instantiate(parameters.prefabName, parameters.position, parameters.rotation);
@@ -233,6 +234,7 @@ namespace Photon.Pun
         }
 
         public static void Destroy(GameObject targetGo) => RemoveInstantiatedGO(targetGo, false);
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         static void RemoveInstantiatedGO(GameObject go, bool localOnly)
         {
             if (go == null) { Debug.LogError("Failed to 'network-remove' GameObject because it's null."); return; }
