@@ -142,7 +142,7 @@ public class CaveSwarmTests
         Electrical.Run(1.1f);
         ComputeShader darken = Resources.FindObjectsOfTypeAll<ComputeShader>().Single(c => c.name == "NativeCaveDarkness(Clone)");
         Vector4[] Fills() => ((Vector4[])darken.values["_ItemFill"]).Take((int)darken.values["_ItemCount"]).ToArray();
-        Assert.Equal(new[] { berry }, ItemLampAPI.FillLights);
+        Assert.Equal(new[] { berry }, ItemLampAPI.FillLights.Where(l => l.name == "OwlberryGlow"));
         Assert.Equal(1.5f, ItemLampAPI.Multiplier(coldlight.lanternLight));
         Assert.Equal(new[] { new Vector4(.6f, .82f, 1, .025f), new Vector4(0, 1, 0, .05f) }, Fills().OrderBy(f => f.w));
         Assert.Equal(ItemLampAPI.ColdColor, Caves.Rendered(() => coldlight.lanternLight.color));

@@ -24,6 +24,7 @@ static class Session
         return dll == null ? null : context.LoadFromAssemblyPath(dll);
     };
 
-    public static Game Start(System.Action<string> prepare = null) => Game.Start(Root, prepare);
+    // The game's items are loaded with the game (Items.cs).
+    public static Game Start(System.Action<string> prepare = null) { Game game = Game.Start(Root, prepare); Items.Natives(); return game; }
     public static void Frames(int count = 1) => Engine.Frames(count);
 }

@@ -71,7 +71,8 @@ public class SharedWorldTests
             Assert.Equal(new object[] { "MivanixMP1", run, "lightning", "1:1", new object[] { 1, 2f } }, (object[])sent.Content);
 
             Assert.True(SharedWorld.ClaimSite("camp-2") && !SharedWorld.ClaimSite("camp-2") && SharedWorld.ClaimSite("camp-1"));
-            Assert.Equal(new object[] { run, new[] { "camp-1", "camp-2" } }, room.CustomProperties["TF_Sites"]);
+            object[] claims = (object[])room.CustomProperties["TF_Sites"];
+            Assert.Equal(new object[] { run, new[] { "camp-1", "camp-2" } }, new[] { claims[0], ((string[])claims[1]).Where(s => !s.StartsWith("items:")).ToArray() });
 
             object[] storm = { "MivanixMP1", run, "storm", "2:1", new object[0] };
             PhotonHost.Deliver(2, 180, storm);

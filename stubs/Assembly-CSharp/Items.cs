@@ -114,11 +114,11 @@ public class InventoryItemUI : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void Clear() { if (icon) icon.texture = null; }
 }
 
-// An item's weights in the spawn pools; the tables of all pools are gathered from the database's items
-// and drawn from by weight.
+// An item's weights in the spawn pools (its own, not copied to clones); the tables of all pools are
+// gathered from the database's items and drawn from by weight.
 public class LootData : MonoBehaviour
 {
-    public Dictionary<SpawnPool, int> weights = new Dictionary<SpawnPool, int>();
+    [NonSerialized] public Dictionary<SpawnPool, int> weights = new Dictionary<SpawnPool, int>();
     public static Dictionary<SpawnPool, Dictionary<ushort, int>> AllSpawnWeightData;
 
     public static void PopulateLootData()

@@ -87,7 +87,7 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public bool isReadable => true;
         public int vertexCount => verticesValue.Length;
-        public int subMeshCount => 1;
+        public int subMeshCount { get; set; } = 1;
         public Vector3[] vertices { get => (Vector3[])verticesValue.Clone(); set => verticesValue = (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])normalsValue.Clone(); set => normalsValue = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])uvValue.Clone(); set => uvValue = (Vector2[])value.Clone(); }
