@@ -38,6 +38,25 @@ public class Spawner : MonoBehaviour, ISpawner
         }
         return views;
     }
+
+    public GameObject fallbackSpawn;
+    public float spawnOffset;
+    [MethodImpl(MethodImplOptions.NoInlining)] public List<GameObject> GetObjectsToSpawn(int spawnCount, bool canRepeatSpawns) => LootData.GetRandomItems(spawnPool, spawnCount, canRepeatSpawns, fallbackSpawn);
+    // One item per spot drawn from the pool's loot table, made a room item at the spot and lifted off it.
+    [MethodImpl(MethodImplOptions.NoInlining)] public List<PhotonView> SpawnItems(List<Transform> spots)
+    {
+        List<PhotonView> views = new List<PhotonView>();
+        List<GameObject> objects = GetObjectsToSpawn(spots.Count, false);
+        for (int i = 0; i < objects.Count && i < spots.Count; i++)
+        {
+            GameObject go = PhotonNetwork.InstantiateItemRoom(objects[i].name, spots[i].position, spots[i].rotation, false);
+            if (!go) continue;
+            OffsetSpawn(go.GetComponent<Item>());
+            views.Add(go.GetComponent<PhotonView>());
+        }
+        return views;
+    }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void OffsetSpawn(Item item) => item.transform.position += transform.up * spawnOffset;
 }
 
 public class Luggage : Spawner { }
