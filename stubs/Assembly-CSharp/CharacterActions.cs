@@ -6,7 +6,7 @@ using UnityEngine;
 public class CharacterInput : MonoBehaviour
 {
     public bool jumpWasPressed, jumpIsPressed, sprintIsPressed;
-    public bool usePrimaryWasPressed, usePrimaryIsPressed;
+    public bool usePrimaryWasPressed;
     public bool pauseWasPressed, pushToTalkPressed, itemSwitchBlocked;
     public Vector2 movementInput;
     public float scrollInput;
