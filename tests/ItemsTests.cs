@@ -298,7 +298,8 @@ public class ItemsTests
         Item[] drawn = chest.SpawnItems(chest.spawnSpots).Select(v => v.GetComponent<Item>()).ToArray();
         Assert.Equal(new ushort[] { 11, 13, 15, 62101, 62102, 62104, 62106 }, drawn.Select(i => i.itemID).OrderBy(i => i));
         Item takoyaki = drawn.Single(i => i.itemID == 62106), drink = drawn.Single(i => i.itemID == 11);
-        Assert.Equal((chest.transform.rotation, chest.transform.rotation, chest.spawnSpots[0].rotation), (takoyaki.transform.rotation, takoyaki.rig.rotation, drink.transform.rotation));
+        // A transform keeps the rotation it is given normalized.
+        Assert.Equal((chest.transform.rotation.normalized, chest.transform.rotation.normalized, chest.spawnSpots[0].rotation.normalized), (takoyaki.transform.rotation, takoyaki.rig.rotation, drink.transform.rotation));
         Assert.Contains("chest-loot: site=" + chest.GetComponent<OwnedNativeProp>().site + " epic=False count=7 ids=", Electrical.Log);
         Assert.Contains("chest-selection: chest=LuggageSmall(Clone) nativeRan=False owned=True mode=Campfire pool=Items selected=7", Electrical.Log);
         Assert.Equal(new[] { (11, 10), (13, 10), (15, 10), (62101, 15), (62102, 20), (62104, 20), (62106, 15) }, LootData.AllSpawnWeightData[ChestLoot.Ordinary].OrderBy(p => p.Key).Select(p => ((int)p.Key, p.Value)));
