@@ -157,8 +157,7 @@ public class CaveSwarmTests
     public void DiagnosticsReportTheBuiltCavesTheLightCopyAndTheDoses()
     {
         string file = System.IO.Path.Combine(Session.Root, "AppData", "MivanixCave", "cave-bugs-state.json");
-        System.Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             Caves.Climb(out _);
             Electrical.Run(2.1f);
@@ -166,8 +165,7 @@ public class CaveSwarmTests
             foreach (string field in new[] { "\"message\": \"Cave swarms: steady glow between illumination bursts\"", "\"seed\": 20261214", "\"clusters\": 12", "\"nativeLightMapCopyReady\": true", "\"personalLightFound\": true", "\"lightFormat\": \"R16G16B16A16_SFloat\"", "\"lightVoxels\": 90159", "\"inside\": true", "\"caveWeight\": 1,", "\"version\": \"1.0.0\"" })
                 Assert.Contains(field, state);
             Assert.Matches("\"transfers\": [1-9]", state);
-        }
-        finally { System.Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 
     [Theory]

@@ -9,7 +9,7 @@ using UnityEngine.Rendering;
 
 static class Caves
 {
-    public static string Settings(string root) => Path.Combine(root, "BepInEx", "plugins", "Mivanix", "RenbeBex", "RenbeBex.settings.json");
+    public static string Settings(string root) => Session.PluginFile(root, "RenbeBex", "RenbeBex.settings.json");
     public static Transform Frame => Lightning.Biome.Find("FloorRoot/RootsTerrain/PF_HybridTerrain");
     public static Transform Swarm(int i) => Frame.Find("PF_ElectricalSwarm_" + i.ToString("D2"));
     public static SwarmCatalog Catalog => SwarmCatalog.Read(World.Data("cave-bugs.bin"));

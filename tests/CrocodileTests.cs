@@ -15,7 +15,7 @@ public class CrocodileTests
     public CrocodileTests() => Session.Start();
 
     const string Settings = "{\"nestCount\":5,\"cooldown\":1}";
-    static Game Solo() => World.Solo(prepare: root => File.WriteAllText(Path.Combine(root, "BepInEx", "plugins", "Mivanix", "MilaLioCrocodile", "MilaLioCrocodile.settings.json"), Settings));
+    static Game Solo() => World.Solo(prepare: root => File.WriteAllText(Session.PluginFile(root, "MilaLioCrocodile", "MilaLioCrocodile.settings.json"), Settings));
     static Flock Room() => CrocodileSnapshot.Decode(CrocodileSnapshot.Packet(PhotonNetwork.CurrentRoom.CustomProperties["PF_CState"] as string));
     static string Protocol => PhotonNetwork.LocalPlayer.CustomProperties["PF_CProtocol"] as string;
     static Vector3 World3(P p) => Body.Frame(p.x, p.y, p.z);
@@ -161,8 +161,7 @@ public class CrocodileTests
     [Fact]
     public void ChaseBlockedByAWallGivesUpAndTheDiagnosticsTellWhy()
     {
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             Game game = Solo();
             Flock flock = Room();
@@ -184,7 +183,6 @@ public class CrocodileTests
             Assert.Contains("\"ready\": true", state);
             Assert.Contains("\"protocol\": \"" + Protocol + "\"", state);
             Assert.Equal(state, File.ReadAllText(Path.Combine(Application.persistentDataPath, "MilaLioCrocodile", "crocodile-last-active.json")));
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 }

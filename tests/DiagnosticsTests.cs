@@ -9,8 +9,7 @@ public class DiagnosticsTests
     public void SnapshotsAreWrittenOnlyWhileTheSwitchIsOn()
     {
         string folder = Path.Combine(Session.Root, "AppData", "Mivanix");
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             World.Solo();
             Engine.Frames(1, 2f);
@@ -22,7 +21,6 @@ public class DiagnosticsTests
             Directory.Delete(folder, true);
             Engine.Frames(3, 2f);
             Assert.False(Directory.Exists(folder));
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 }

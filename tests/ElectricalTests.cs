@@ -139,10 +139,9 @@ public class ElectricalTests
     public void StartupFailureIsReportedTo011AndARunWritesTheDiagnosticFiles()
     {
         string folder = Path.Combine(Session.Root, "AppData", "MilaLioElectricalTrial");
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
-            Session.Start(root => File.WriteAllText(Path.Combine(root, "BepInEx", "plugins", "Mivanix", "MilaLioElectrical", "MilaLioElectrical.settings.json"), "{\"chargeCap\":0}"));
+            Session.Start(root => File.WriteAllText(Session.PluginFile(root, "MilaLioElectrical", "MilaLioElectrical.settings.json"), "{\"chargeCap\":0}"));
             Assert.Equal("Mivanix electrical effects", SharedWorld.StartupFailure);
             Assert.Equal("Mivanix Electrical Status", SharedWorld.UnhealthyModule());
             Assert.Contains("Invalid electrical trial rates/cap.", Electrical.Log);
@@ -154,8 +153,7 @@ public class ElectricalTests
             string[] events = File.ReadAllLines(Path.Combine(folder, "events.tsv")).Select(l => l.Split('\t')[1]).ToArray();
             Assert.Equal(new[] { "started", "stiffness", "lock-ended" }, events);
             Assert.Contains("\"charge\": 0.99", File.ReadAllText(Path.Combine(folder, "electrical-last-active.json")));
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 }
 

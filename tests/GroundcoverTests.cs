@@ -97,8 +97,7 @@ public class GroundcoverTests
     [Fact]
     public void BatchesAreCulledByCameraDistanceAndTheStateIsRecorded()
     {
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             Game game = World.Solo();
             Foliage(Native);
@@ -117,8 +116,7 @@ public class GroundcoverTests
             camera.transform.position += Vector3.up * 500f;
             Engine.Frames(4, 0.1f);
             Assert.DoesNotContain(chunks, c => c.enabled);
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 
     [Theory]

@@ -54,7 +54,6 @@ static class Items
         bush.GetComponent<MeshRenderer>().sharedMaterials = new[] { Material("M_NapBerry 1"), Material("M_Rock_ice") };
     }
 
-    public static string Settings(string root, string part, string file) => System.IO.Path.Combine(root, "BepInEx", "plugins", "Mivanix", part, file);
     // A climb, solo or in an online room hosted here, once the shared world is committed and the
     // island's item sites are spawned, with the local player (Electrical.Player, or Body.Character with
     // its afflictions when bodyparts are wanted); the layout may be changed first.

@@ -133,7 +133,7 @@ public class ItemsTests
     {
         Character me = Items.Climb(prepare: root =>
         {
-            File.WriteAllText(Items.Settings(root, "MilaLioElectrical", "MilaLioElectrical.settings.json"), "{\"decayPerSecond\":0.05}");
+            File.WriteAllText(Session.PluginFile(root, "MilaLioElectrical", "MilaLioElectrical.settings.json"), "{\"decayPerSecond\":0.05}");
             File.WriteAllText(Lightning.Settings(root), "{\"firstStrikeDelay\":1,\"minInterval\":3,\"maxInterval\":3,\"warningSeconds\":0.3}");
         });
         ElectricalTrial.AddCharge(me, .8f);
@@ -313,8 +313,8 @@ public class ItemsTests
     {
         Game game = Session.Start(root =>
         {
-            if (settings == null) File.Delete(Items.Settings(root, "MilaLioItems", "mivanix-item-models.bin"));
-            else File.WriteAllText(Items.Settings(root, "MilaLioItems", "MilaLioItems.settings.json"), settings);
+            if (settings == null) File.Delete(Session.PluginFile(root, "MilaLioItems", "mivanix-item-models.bin"));
+            else File.WriteAllText(Session.PluginFile(root, "MilaLioItems", "MilaLioItems.settings.json"), settings);
         });
         game.Load("Title", 2);
         Assert.Contains(error, game.Log);
@@ -329,8 +329,7 @@ public class ItemsTests
     public void ARuntimeFailureIsReportedAndRecoveredOnTheTitleAndDiagnosticsDescribeTheItems()
     {
         string folder = Path.Combine(Session.Root, "AppData", "Mivanix", "Items");
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             Game game = Session.Start();
             ItemCooking lantern = ItemDatabase.Instance.itemLookup[Items.Lantern].GetComponent<ItemCooking>();
@@ -354,7 +353,6 @@ public class ItemsTests
             string events = File.ReadAllText(Path.Combine(folder, "events.tsv"));
             Assert.Contains("\trecovered\tafter a runtime failure, on loading Title\n", events);
             Assert.Matches("\tspawn\tOwlberry site=32 position=", events);
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 }

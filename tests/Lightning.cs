@@ -8,7 +8,7 @@ using UnityEngine;
 
 static class Lightning
 {
-    public static string Settings(string root) => Path.Combine(root, "BepInEx", "plugins", "Mivanix", "MilaLioLightning", "MilaLioLightning.settings.json");
+    public static string Settings(string root) => Session.PluginFile(root, "MilaLioLightning", "MilaLioLightning.settings.json");
     public static Transform Biome;
     public static Transform Tree(int i) => Biome.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees/PF_TwistedFan_" + i.ToString("D3"));
 

@@ -203,8 +203,7 @@ public class LightningTests
     public void FailureAndARunAreWrittenToTheDiagnosticFiles()
     {
         string folder = Path.Combine(Session.Root, "AppData", "MilaLioLightning");
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             Session.Start(root => File.WriteAllText(Lightning.Settings(root), "{\"warningSeconds\":9}"));
             string failed = File.ReadAllText(Path.Combine(folder, "lightning-state.json"));
@@ -221,8 +220,7 @@ public class LightningTests
             Assert.Contains("\"strikes\": 1", active);
             Assert.Contains("\"trees\": 76", active);
             Assert.Contains("\"inside\": true", File.ReadAllText(Path.Combine(folder, "lightning-state.json")));
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 
     [Fact]

@@ -234,8 +234,7 @@ public class NativePropsTests
     [Fact]
     public void DisabledPropsLeaveTheRoomAndTheStateIsWrittenForDiagnosis()
     {
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             NativeProps.Climb();
             Engine.Frames(1, 2f);
@@ -243,8 +242,7 @@ public class NativePropsTests
             foreach (string line in new[] { "\"plants\": 37", "\"bombs\": 6", "\"chests\": 8", "\"campBuiltSites\": 9", "\"campReady\": true", "\"routingReady\": true", "\"message\": \"Generated props active\"", "PF_Camp_3_10:Stove:Campfire:1" })
                 Assert.Contains(line, state);
             Assert.Equal(state, File.ReadAllText(Path.Combine(folder, "native-props-last-active.json")));
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
         GameObject chest = OwnedNativeProp.All.First(o => o.site.StartsWith("world:")).gameObject;
         int deletes = PrefabDispatch.Deletes;
         chest.SetActive(false);
@@ -256,10 +254,9 @@ public class NativePropsTests
     [Fact]
     public void AStartupFailureIsReportedAndTheSharedWorldWaitsForTheProps()
     {
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
-            Game game = Session.Start(root => File.Delete(Path.Combine(root, "BepInEx", "plugins", "Mivanix", "MilaLioNativeProps", "pf-chargedgrass")));
+            Game game = Session.Start(root => File.Delete(Session.PluginFile(root, "MilaLioNativeProps", "pf-chargedgrass")));
             Assert.Contains("Mivanix native props failed: System.Exception: Charged-grass model bundle missing", game.Log);
             Assert.Contains("\"message\": \"Native props stopped; see diagnostic log\"", File.ReadAllText(Path.Combine(game.Root, "AppData", "MivanixProps", "native-props-state.json")));
             game.Load("Title", 2);
@@ -271,8 +268,7 @@ public class NativePropsTests
             Engine.Frames(20, .1f);
             Assert.Equal("Waiting for Mivanix native props", SharedWorld.Status);
             Assert.Null(PrefabDispatch.Handler);
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 
     [Fact]

@@ -81,8 +81,7 @@ public class PaletteTests
     [Fact]
     public void OriginalsReturnWhenTheBiomeIsRebuiltOrThePluginStopsAndTheLastActiveStateIsKept()
     {
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             Island();
             Engine.Frames(1, 2f);
@@ -112,8 +111,7 @@ public class PaletteTests
             Engine.Frames(1);
             Assert.Equal((rock, own), (Piece("PF_PoolRaisedGround").sharedMaterial, Piece("PF_MountainV2_00").sharedMaterial));
             Assert.False(copy);
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 
     [Theory]
@@ -125,7 +123,7 @@ public class PaletteTests
     {
         Material rock = Island(root =>
         {
-            string file = Path.Combine(root, "BepInEx", "plugins", "Mivanix", "MilaLioPalette", "MilaLioPalette.settings.json");
+            string file = Session.PluginFile(root, "MilaLioPalette", "MilaLioPalette.settings.json");
             if (json == null) File.Delete(file); else File.WriteAllText(file, json);
         });
         Material ground = Piece("PF_PoolRaisedGround").sharedMaterial;
@@ -143,8 +141,7 @@ public class PaletteTests
     [Fact]
     public void WithoutTheHybridFrameTheEmbeddedRoutesBindTilesMatchedByIndexAndName()
     {
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             Game game = Session.Start();
             game.Load("WilIsland", 1);
@@ -164,7 +161,6 @@ public class PaletteTests
             string state = State("palette-state.json");
             Assert.Contains("\"renderers\": 2973", state);
             Assert.Contains("\"unresolvedTargets\": 1", state);
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 }

@@ -48,8 +48,7 @@ public class PoolsTests
     [Fact]
     public void PoolWaterGetsATintedPrivateCopyUntilDisposedAndIsReported()
     {
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             Game game = World.Solo();
             Character c = Body.Character("Scout", Bed(-60, 300));
@@ -81,8 +80,7 @@ public class PoolsTests
             Engine.Frames(2);
             Assert.All(pools, r => Assert.Equal("M_Water", r.sharedMaterial.name));
             Assert.False(copy);
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 
     [Fact]

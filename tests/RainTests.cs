@@ -21,7 +21,7 @@ public class RainTests
     static Hashtable Room => PhotonNetwork.CurrentRoom.CustomProperties;
     static object Mine(string key) => PhotonNetwork.LocalPlayer.CustomProperties[key];
     static float Poison(Character c) => c.refs.afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison);
-    static string SettingsFile(string root) => Path.Combine(root, "BepInEx", "plugins", "Mivanix", "MilaLioRain", "MilaLioRain.settings.json");
+    static string SettingsFile(string root) => Session.PluginFile(root, "MilaLioRain", "MilaLioRain.settings.json");
 
     // The shipped settings with some values changed before the start.
     static Action<string> Settings(params string[] pairs) => root =>
@@ -85,12 +85,6 @@ public class RainTests
         return new[] { cache.PreciseCanopies, cache.ExposureAt(under), cache.ExposureAt(open) };
     }
 
-    static void Diagnosed(Action test)
-    {
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try { test(); } finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
-    }
-
     [Fact]
     public void StartChecksTheSettingsAndAdvertisesTheirProtocol()
     {
@@ -106,7 +100,7 @@ public class RainTests
     [InlineData(null, null, "FileNotFoundException")]
     [InlineData("poisonPerSecond", "0.5", "Invalid poison rain settings.")]
     [InlineData("cloudLightningMaxSeconds", "2", "Invalid poison rain settings.")]
-    public void MissingOrBadSettingsStopTheRainAndSnapshotTheFailure(string key, string value, string reason) => Diagnosed(() =>
+    public void MissingOrBadSettingsStopTheRainAndSnapshotTheFailure(string key, string value, string reason) => Session.Diagnosed(() =>
     {
         Game game = Session.Start(key == null ? root => File.Delete(SettingsFile(root)) : Settings(key, value));
         Engine.Frames(3);
@@ -240,7 +234,7 @@ public class RainTests
     public void HazeSkyAndLightingAreSwappedInForEachFrameAndRestoredAfter(bool intactStormSky)
     {
         Action<string> settings = Settings("warningSeconds", "0", "hazeFadeSeconds", "0.5", "skyFadeSeconds", "0.5");
-        Game game = Climb(intactStormSky ? settings : root => { settings(root); File.AppendAllText(Path.Combine(root, "BepInEx", "plugins", "Mivanix", "MilaLioRain", "pf-stormsky"), "#\n"); });
+        Game game = Climb(intactStormSky ? settings : root => { settings(root); File.AppendAllText(Session.PluginFile(root, "MilaLioRain", "pf-stormsky"), "#\n"); });
         Storm();
         DayNightManager day = new GameObject("DayNight").AddComponent<DayNightManager>();
         day.sun = new GameObject("Sun").AddComponent<Light>();
@@ -318,7 +312,7 @@ public class RainTests
     }
 
     [Fact]
-    public void SoloPointsTheShelterCacheAtTheAssembledBiomeAndDiagnosticsRecordTheRain() => Diagnosed(() =>
+    public void SoloPointsTheShelterCacheAtTheAssembledBiomeAndDiagnosticsRecordTheRain() => Session.Diagnosed(() =>
     {
         Game game = World.Solo(0, Quick);
         GameObject canopy = World.Node("PF_FoliageCanopy", Biome, new Vector3(20f, 30f, 300f));

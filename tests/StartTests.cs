@@ -23,7 +23,7 @@ public class StartTests
     [Fact]
     public void MissingBiomeBundleBecomesTheFailureNotice()
     {
-        Game game = Session.Start(root => File.Delete(Path.Combine(root, "BepInEx", "plugins", "Mivanix", "PLL_Biomes", "prototype-first-ridge.pll")));
+        Game game = Session.Start(root => File.Delete(Session.PluginFile(root, "PLL_Biomes", "prototype-first-ridge.pll")));
         game.Load("Airport");
         Text notice = Object.FindObjectsByType<Text>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(t => t.transform.parent.name == "Mivanix Load Notice");
         Assert.StartsWith("Mivanix 1.0.7 failed to load: Mivanix's PLL biome was not prepared. Could not find Mivanix's MivanixSolo and PLL_Biomes folders", notice.text);

@@ -28,8 +28,7 @@ public class SteamSessionTests
     [Fact]
     public void HostAdvertisesItsLobbyAndRestoresItWhenTheGameLosesTrackOfIt()
     {
-        Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", "1");
-        try
+        Session.Diagnosed(() =>
         {
             Game game = Session.Start();
             game.Load("Airport", 1);
@@ -52,8 +51,7 @@ public class SteamSessionTests
             Assert.Contains("\"room\":\"host-room\",\"host\":true,\"nativeLobby\":\"" + lobby + "\",\"publishedLobby\":\"" + lobby + "\",\"targetLobby\":\"" + lobby + "\",\"action\":\"publish\"", state);
             Assert.Contains("\"attempts\":1,\"steamMembers\":1,\"photonPlayers\":1,\"admission\":\"\",\"localIsMember\":true}", state);
             Assert.Contains("\"message\":\"" + Requested + "1\"}", File.ReadAllText(Path.Combine(folder, "steam-session-bridge-events.jsonl")));
-        }
-        finally { Environment.SetEnvironmentVariable("MIVANIX_DIAGNOSTICS", null); }
+        });
     }
 
     [Fact]
