@@ -1,6 +1,7 @@
 // The host's part: the game process that BepInEx runs in. It lays out a game folder from the build,
-// runs the preloader patchers and the chain loader, and loads scenes with frames between them. Tests
-// reuse it to play the game.
+// runs the preloader patchers and the chain loader, loads the game's assets (Natives.cs) and scenes
+// with frames between them, and plays a solo climb on the island (World.cs). Tests reuse it to play
+// the game.
 using System;
 using System.IO;
 using System.Linq;
@@ -35,8 +36,8 @@ public sealed class Game
     }
 
     // Starts the game as a new process would: fresh engine and Photon client, the Mivanix
-    // environment cleared, then the preloader and the chain loader. The layout step may be changed
-    // between laying out and starting (prepare).
+    // environment cleared, then the preloader, the chain loader and the game's assets. The layout step
+    // may be changed between laying out and starting (prepare).
     public static Game Start(string root, Action<string> prepare = null)
     {
         Stop();
@@ -50,6 +51,7 @@ public sealed class Game
         Steamworks.SteamHost.Reset();
         Preloader.Run(root);
         Chainloader.Start();
+        Natives.Load();
         return new Game(root);
     }
 
@@ -81,5 +83,19 @@ public sealed class Game
     {
         SceneManager.LoadScene(scene);
         Engine.Frames(frames);
+    }
+
+    // A solo climb as the game starts one: Title, Airport, an offline room, then the island scene with
+    // its content, and frames until the prepared map is assembled.
+    public Game Solo(int frames = 20)
+    {
+        Load("Title", 2);
+        Load("Airport", 2);
+        PhotonNetwork.OfflineMode = true;
+        PhotonNetwork.CreateRoom("solo");
+        Load("WilIsland", 1);
+        World.BuildIsland();
+        Engine.Frames(frames);
+        return this;
     }
 }

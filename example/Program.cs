@@ -1,7 +1,9 @@
 // The start: lays out a game folder from the build, runs the preloader patchers, starts the chain
-// loader, then loads the scenes Title, Airport and WilIsland in turn with frames between them. The
-// BepInEx log goes to the console as it is written, and to <game>/BepInEx/LogOutput.log.
+// loader, then plays a solo climb: Title, Airport, an offline room, the island with its content, the
+// local player spawned at the formation root, then 60 s of game time. The BepInEx log goes to the
+// console as it is written, and to <game>/BepInEx/LogOutput.log.
 using System.IO;
+using UnityEngine;
 
 public static class Program
 {
@@ -9,7 +11,9 @@ public static class Program
     {
         string root = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "mivanix-game");
         Game game = Game.Start(root);
-        foreach (string scene in new[] { "Title", "Airport", "WilIsland" }) game.Load(scene, 120);
+        game.Solo();
+        World.Spawn();
+        Engine.Frames(1200, 0.05f);
         Game.Stop();
     }
 }

@@ -16,11 +16,8 @@ public class ArrivalTests
         PhotonNetwork.OfflineMode = true;
         PhotonNetwork.CreateRoom("solo");
         game.Load("WilIsland", 1);
-        Character prefab = World.Character("Character", Vector3.zero);
-        prefab.gameObject.SetActive(false);
-        foreach (Rigidbody body in prefab.GetComponentsInChildren<Rigidbody>(true)) body.isKinematic = true;
-        CharacterSpawner spawner = new GameObject("CharacterSpawner").AddComponent<CharacterSpawner>();
-        spawner.characterPrefab = prefab.gameObject;
+        CharacterSpawner spawner = World.Spawner();
+        foreach (Rigidbody body in spawner.characterPrefab.GetComponentsInChildren<Rigidbody>(true)) body.isKinematic = true;
         return spawner;
     }
 

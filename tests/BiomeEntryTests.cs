@@ -12,7 +12,7 @@ public class BiomeEntryTests
     [Fact]
     public void FogWaitsUntilThePlayerClimbsPastTheCustomBiomeThresholds()
     {
-        Game game = World.Solo();
+        Game game = Session.Solo();
         GameObject handler = new GameObject("OrbFogHandler");
         handler.AddComponent<PhotonView>();
         FogSphereOrigin[] origins = new FogSphereOrigin[5];
@@ -23,7 +23,7 @@ public class BiomeEntryTests
         }
         World.Node("FogSphere", handler.transform).AddComponent<FogSphere>();
         OrbFogHandler fog = handler.AddComponent<OrbFogHandler>();
-        Character scout = World.Character("Scout", World.Origin + new Vector3(0, 2, 150));
+        Character scout = Body.Player(World.Origin + new Vector3(0, 2, 150));
         fog.InitNewSphere(origins[World.Segment - 1]);
         Assert.Equal(0f, Field(fog, "currentStartHeight"));
         fog.InitNewSphere(origins[World.Segment]);
@@ -41,7 +41,7 @@ public class BiomeEntryTests
     [Fact]
     public void TheRidgeDayNightProfileBecomesTheCachedOvercastCycleUntilTheIslandUnloads()
     {
-        Game game = World.Solo();
+        Game game = Session.Solo();
         DayNightManager manager = new GameObject("DayNightManager").AddComponent<DayNightManager>();
         DayNightProfile ridge = new DayNightProfile { name = "first-ridgeDayNightProfile" }, beach = new DayNightProfile { name = "BeachDayNightProfile" };
         Color grey = new Color(.5f, .5f, .5f);
@@ -63,7 +63,7 @@ public class BiomeEntryTests
     }
 
     [Fact]
-    public void TheRidgeTitleIsRenamedAndShownOncePerRun() => Titles(World.Solo());
+    public void TheRidgeTitleIsRenamedAndShownOncePerRun() => Titles(Session.Solo());
 
     static void Titles(Game game)
     {

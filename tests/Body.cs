@@ -1,24 +1,28 @@
-// The game's player prefab beyond World.Character: knees and feet, each bone a Bodypart of its type,
-// and the movement and climbing components that the prefab's refs point at.
-using System;
+// The players for the tests: the game's player, spawned by the island's CharacterSpawner
+// (World.Spawn) and moved, and other peers' characters (or bots) from the same prefab.
+using Photon.Pun;
 using UnityEngine;
 
 static class Body
 {
-    public static Character Character(string name, Vector3 feet, int owner = 0, bool bot = false)
+    // The local player, spawned as the game spawns it, then moved to stand at feet.
+    public static Character Player(Vector3 feet)
     {
-        Character c = World.Character(name, feet, owner, bot);
-        Transform scout = c.transform.Find("Scout");
-        foreach (string part in new[] { "Knee_L", "Knee_R", "Foot_L", "Foot_R" })
-        {
-            GameObject bone = World.Node(part, scout, new Vector3(part.EndsWith("_L") ? -0.15f : 0.15f, part.StartsWith("Knee") ? 0.5f : 0.08f, 0));
-            bone.AddComponent<Rigidbody>();
-            bone.AddComponent<CapsuleCollider>().radius = 0.1f;
-        }
-        foreach (Transform bone in scout) bone.gameObject.AddComponent<Bodypart>().partType = Enum.Parse<BodypartType>(bone.name);
-        c.refs.movement = c.gameObject.AddComponent<CharacterMovement>();
-        c.refs.climbing = c.gameObject.AddComponent<CharacterClimbing>();
+        Character c = World.Spawn();
+        c.transform.position = feet;
         return c;
+    }
+
+    // Another peer's character (or a bot) from the spawner's player prefab, owned by that peer.
+    public static Character Peer(Vector3 feet, int owner, bool bot = false)
+    {
+        GameObject go = Object.Instantiate(Object.FindObjectsByType<CharacterSpawner>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)[0].characterPrefab, feet, Quaternion.identity);
+        PhotonView view = go.GetComponent<PhotonView>();
+        PhotonNetwork.AllocateViewID(view);
+        view.TransferOwnership(owner);
+        go.GetComponent<Character>().isBot = bot;
+        go.SetActive(true);
+        return go.GetComponent<Character>();
     }
 
     // A point of the island's terrain frame (PF_HybridTerrain) in world space.

@@ -202,7 +202,7 @@ public class CaveSwarmTests
     [InlineData(12, 1, "Incomplete swarm catalog")]
     public void TheCatalogHoldsNoMoreSwarmsThanTheFillLightSlotsAndNothingAfterTheLastSite(int sites, int trailing, string error)
     {
-        byte[] data = World.Data("cave-bugs.bin");
+        byte[] data = Session.Data("cave-bugs.bin");
         byte[] site = data[^44..];
         System.BitConverter.GetBytes(12).CopyTo(site, 0);
         data = data.Concat(sites > 12 ? site : new byte[0]).Concat(new byte[trailing]).ToArray();

@@ -1,10 +1,7 @@
-// The game's part for the cave swarms (008): the island's baked light volume as the game's lighting
-// publishes it (the _LightMap texture with its grid globals), a main camera, the player's own light
-// under Scout/Misc, and lanterns and flares as items in the scene.
+// For the cave swarms (008): climbs beside a swarm, and lanterns and flares as items in the scene.
 using System.IO;
 using RenbeBex;
 using UnityEngine;
-using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
 
 static class Caves
@@ -12,32 +9,17 @@ static class Caves
     public static string Settings(string root) => Session.PluginFile(root, "RenbeBex", "RenbeBex.settings.json");
     public static Transform Frame => Lightning.Biome.Find("FloorRoot/RootsTerrain/PF_HybridTerrain");
     public static Transform Swarm(int i) => Frame.Find("PF_ElectricalSwarm_" + i.ToString("D2"));
-    public static SwarmCatalog Catalog => SwarmCatalog.Read(World.Data("cave-bugs.bin"));
-
-    // A light volume of 4 m voxels over the whole island (world x -200..200, y 80..240, z 1080..1880).
-    public static Texture3D LightMap()
-    {
-        Texture3D map = new Texture3D(100, 40, 200, GraphicsFormat.R16G16B16A16_SFloat, 1) { name = "LightVolume", wrapMode = TextureWrapMode.Clamp };
-        Shader.SetGlobalTexture("_LightMap", map);
-        Shader.SetGlobalVector("_GridOffset", new Vector4(-200, 80, 1080, 0));
-        Shader.SetGlobalFloat("_RaySpacing", 4f);
-        Shader.SetGlobalFloat("_AmbienceMin", .05f);
-        return map;
-    }
+    public static SwarmCatalog Catalog => SwarmCatalog.Read(Session.Data("cave-bugs.bin"));
 
     // A climb (solo, or an online room hosted here) with the local player and the main camera beside
-    // swarm 2 (the nearest other swarm is more than twice the charge radius away), the light volume
-    // published and the personal light off; runs until the lighting has refreshed.
+    // swarm 2 (the nearest other swarm is more than twice the charge radius away); runs until the
+    // lighting has refreshed.
     public static Character Climb(out Light personal, bool online = false)
     {
         Character me = online ? Electrical.Online() : Electrical.Solo();
-        LightMap();
-        personal = World.Node("CharacterLight", World.Node("Misc", me.transform.Find("Scout")).transform).AddComponent<Light>();
-        personal.intensity = 2f; personal.range = 15f; personal.shadows = LightShadows.Soft; personal.enabled = false;
+        personal = me.transform.Find("Scout/Misc/CharacterLight").GetComponent<Light>();
         me.transform.position = Swarm(2).position + new Vector3(1.5f, -2.4f, 0);
-        GameObject camera = new GameObject("MainCamera") { tag = "MainCamera" };
-        camera.AddComponent<Camera>();
-        camera.transform.SetParent(me.transform, false);
+        Camera.main.transform.SetParent(me.transform, false);
         Electrical.Run(1.1f);
         return me;
     }

@@ -21,9 +21,9 @@ public class ContinueTests
     // back at the title with a fresh session's services (no cosmetics loaded yet).
     static Game SavedClimb()
     {
-        Game game = World.Solo();
+        Game game = Session.Solo();
         new GameObject("GameHandler").AddComponent<GameHandler>();
-        World.Character("Scout", World.Origin + new Vector3(0, 2, 160));
+        World.Spawn();
         Engine.Frames(2);
         GameHandler.GetService<PersistentPlayerDataService>().GetPlayerData(PhotonNetwork.LocalPlayer).customizationData = new CharacterCustomizationData { currentSkin = 4, currentHat = 7 };
         Quicksave.SaveNow();
@@ -39,7 +39,7 @@ public class ContinueTests
         Engine.Frames(1);
         World.BuildIsland();
         Engine.Frames(20);
-        Character scout = World.Character("Scout", World.Origin + new Vector3(0, 2, 160));
+        Character scout = World.Spawn();
         Engine.Frames(3);
         return scout.refs.customization;
     }
@@ -59,7 +59,7 @@ public class ContinueTests
 
             CharacterCustomization customization = Continue();
             Assert.True(Ready(), game.Log);
-            Assert.Contains("Selected Mivanix map: Bundled Mivanix [" + Hash(World.Data("manifest.pfm")) + "]", game.Log);
+            Assert.Contains("Selected Mivanix map: Bundled Mivanix [" + Hash(Session.Data("manifest.pfm")) + "]", game.Log);
             Assert.Equal(0, customization.steamFetches);
             Assert.Equal((4, 7), (Cosmetics.currentSkin, Cosmetics.currentHat));
             Assert.Equal("restored native cosmetic snapshot; skin=4", Last());

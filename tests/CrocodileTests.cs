@@ -15,7 +15,7 @@ public class CrocodileTests
     public CrocodileTests() => Session.Start();
 
     const string Settings = "{\"nestCount\":5,\"cooldown\":1}";
-    static Game Solo() => World.Solo(prepare: root => File.WriteAllText(Session.PluginFile(root, "MilaLioCrocodile", "MilaLioCrocodile.settings.json"), Settings));
+    static Game Solo() => Session.Solo(prepare: root => File.WriteAllText(Session.PluginFile(root, "MilaLioCrocodile", "MilaLioCrocodile.settings.json"), Settings));
     static Flock Room() => CrocodileSnapshot.Decode(CrocodileSnapshot.Packet(PhotonNetwork.CurrentRoom.CustomProperties["PF_CState"] as string));
     static string Protocol => PhotonNetwork.LocalPlayer.CustomProperties["PF_CProtocol"] as string;
     static Vector3 World3(P p) => Body.Frame(p.x, p.y, p.z);
@@ -27,7 +27,7 @@ public class CrocodileTests
         Player host = PhotonHost.AddRemotePlayer(2, "Host");
         host.SetCustomProperties(new Hashtable { { "PF_CProtocol", Protocol } });
         PhotonHost.SetMaster(host);
-        NavGrid nav = NavGrid.Read(World.Data("crocodile-navigation.bin"));
+        NavGrid nav = NavGrid.Read(Session.Data("crocodile-navigation.bin"));
         return new Flock { epoch = "remote-run", protocol = Protocol, owner = 2, agents = Enumerable.Range(0, 4).Select(i => Brain.Spawn(i, nav.nests[i])).ToArray() };
     }
     static void Publish(Flock f)
@@ -45,7 +45,7 @@ public class CrocodileTests
         Assert.Equal(5, flock.agents.Length);
         Assert.Contains("Spawned 5 crocodiles at interior pool nests", game.Log);
         Agent a = flock.agents[0];
-        Character c = Body.Character("Scout", World3(a.pos) + new Vector3(4, 0, 0));
+        Character c = Body.Player(World3(a.pos) + new Vector3(4, 0, 0));
         Run(9);
         string log = game.Log;
         string croc = log.Split('\n').First(l => l.Contains("Lunge -> Drag")).Split(' ').SkipWhile(w => w != "Croc").ElementAt(1);
@@ -99,7 +99,7 @@ public class CrocodileTests
         Solo();
         Flock flock = Host();
         Agent swimmer = flock.agents[0];
-        NavGrid nav = NavGrid.Read(World.Data("crocodile-navigation.bin"));
+        NavGrid nav = NavGrid.Read(Session.Data("crocodile-navigation.bin"));
         swimmer.pos.y = nav.water[nav.Index(swimmer.pos)] - 0.3f; swimmer.speed = 1;
         Publish(flock);
         Run(0.5f);
@@ -131,7 +131,7 @@ public class CrocodileTests
         Solo();
         Flock flock = Host();
         Agent captor = flock.agents[0];
-        Character c = Body.Character("Scout", World3(captor.nest) + new Vector3(0, 0, 1.6f));
+        Character c = Body.Player(World3(captor.nest) + new Vector3(0, 0, 1.6f));
         captor.mode = Mode.Drag; captor.serial = 3; captor.target = c.photonView.ViewID;
         Publish(flock);
         Run(0.3f);
@@ -173,7 +173,7 @@ public class CrocodileTests
                 wall.transform.position = at + side * 1.3f + Vector3.up;
                 wall.AddComponent<BoxCollider>().size = new Vector3(side.x == 0 ? 3 : 0.2f, 3, side.z == 0 ? 3 : 0.2f);
             }
-            Body.Character("Scout", at + away * 7);
+            Body.Player(at + away * 7);
             Run(6);
             Assert.Contains("Croc 0 Chase -> Return target=-1 stuck while chasing", game.Log);
             string state = File.ReadAllText(Path.Combine(Application.persistentDataPath, "MilaLioCrocodile", "crocodile-runtime-state.json"));

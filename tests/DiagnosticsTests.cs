@@ -11,7 +11,7 @@ public class DiagnosticsTests
         string folder = Path.Combine(Session.Root, "AppData", "Mivanix");
         Session.Diagnosed(() =>
         {
-            World.Solo();
+            Session.Solo();
             Engine.Frames(1, 2f);
             string solo = File.ReadAllText(Path.Combine(folder, "solo-generation-state.json"));
             Assert.Contains("\"status\": \"Mivanix ready — seed 20261214\"", solo);

@@ -1,57 +1,26 @@
-// The game's part for the electrical status (007): a player rig with the parts the plug-in acts on,
-// the HUD's stamina bar, and an online room whose shared world is committed.
+// Climbs for the electrical status (007): the local player holding an item, solo or in an online
+// room whose shared world is committed.
 using System.IO;
-using System.Linq;
 using MilaLioSolo;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.UI;
 
 static class Electrical
 {
-    // World.Character's rig with afflictions, input, climbing, movement, items, a held item and a body
-    // part on each ragdoll bone, wired as the game's prefab has them.
-    public static Character Player(string name, Vector3 position, int owner = 0)
-    {
-        Character c = World.Character(name, position, owner);
-        GameObject go = c.gameObject;
-        c.input = go.AddComponent<CharacterInput>();
-        c.refs.afflictions = go.AddComponent<CharacterAfflictions>();
-        c.refs.climbing = go.AddComponent<CharacterClimbing>();
-        c.refs.items = go.AddComponent<CharacterItems>();
-        go.AddComponent<CharacterMovement>();
-        foreach (Rigidbody body in c.refs.ragdoll.rigidbodies) body.gameObject.AddComponent<Bodypart>();
-        c.data.currentItem = World.Node("Item", c.transform).AddComponent<Item>();
-        c.data.currentItem.holderCharacter = c;
-        return c;
-    }
-
-    // The HUD: GUIManager's stamina bar beside an Injury and a Poison segment, each with an icon, a
-    // fill and an outline image.
-    public static StaminaBar Bar()
-    {
-        GameObject hud = new GameObject("Hud", typeof(RectTransform));
-        GUIManager gui = hud.AddComponent<GUIManager>();
-        gui.bar = World.Node("Bar", hud.transform).AddComponent<StaminaBar>();
-        gui.bar.afflictions = new[] { CharacterAfflictions.STATUSTYPE.Injury, CharacterAfflictions.STATUSTYPE.Poison }.Select(type =>
-        {
-            GameObject segment = new GameObject(type.ToString(), typeof(RectTransform));
-            segment.transform.SetParent(hud.transform, false);
-            BarAffliction a = segment.AddComponent<BarAffliction>();
-            a.afflictionType = type;
-            a.rtf = (RectTransform)segment.transform;
-            foreach (string part in new[] { "Icon", "Fill", "Outline" }) { Image image = World.Node(part, segment.transform).AddComponent<Image>(); if (part == "Icon") a.icon = image; }
-            return a;
-        }).ToArray();
-        return gui.bar;
-    }
-
     // A solo climb with the local player on the island.
     public static Character Solo()
     {
-        World.Solo();
-        Character c = Player("Scout", World.Origin + new Vector3(0, 3, 160));
+        Session.Solo();
+        Character c = Holding(World.Spawn());
         Engine.Frames(2);
+        return c;
+    }
+
+    // The player with an item in hand.
+    static Character Holding(Character c)
+    {
+        c.data.currentItem = World.Node("Item", c.transform).AddComponent<Item>();
+        c.data.currentItem.holderCharacter = c;
         return c;
     }
 
@@ -66,7 +35,7 @@ static class Electrical
         game.Load("WilIsland", 1);
         World.BuildIsland();
         Commit();
-        Character c = Player("Scout", World.Origin + new Vector3(0, 3, 160));
+        Character c = Holding(World.Spawn());
         Engine.Frames(2);
         return c;
     }

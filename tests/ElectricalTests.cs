@@ -94,7 +94,7 @@ public class ElectricalTests
     [Fact]
     public void BarSegmentShowsChargeInStatusSumAndIsLeftOutOfThePrettyPrint()
     {
-        StaminaBar bar = Electrical.Bar();
+        StaminaBar bar = GUIManager.instance.bar;
         Electrical.Run(1.1f);
         BarAffliction segment = bar.afflictions.Last();
         Assert.Single(bar.afflictions, a => (int)a.afflictionType == ElectricalTrial.BarStatusId);
@@ -151,7 +151,7 @@ public class ElectricalTests
             Electrical.UntilLocked(3);
             Electrical.Run(1.05f);
             string[] events = File.ReadAllLines(Path.Combine(folder, "events.tsv")).Select(l => l.Split('\t')[1]).ToArray();
-            Assert.Equal(new[] { "started", "stiffness", "lock-ended" }, events);
+            Assert.Equal(new[] { "started", "bar-created", "stiffness", "lock-ended" }, events);
             Assert.Contains("\"charge\": 0.99", File.ReadAllText(Path.Combine(folder, "electrical-last-active.json")));
         });
     }
@@ -171,7 +171,7 @@ public class ElectricalRoomTests
     Character Other(out Player p, Vector3 offset)
     {
         p = PhotonHost.AddRemotePlayer(2, "Remote");
-        return Electrical.Player("Remote", me.transform.position + offset, 2);
+        return Body.Peer(me.transform.position + offset, 2);
     }
 
     [Fact]
@@ -225,8 +225,6 @@ public class ElectricalRoomTests
     [Fact]
     public void SparksRibbonStiffPlayersAndAnAuraMarksChargedRemotePlayers()
     {
-        World.Shader("FirstRidge/CampfireParticle", "_BaseColor");
-        new GameObject("Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         Character other = Other(out Player p, new Vector3(5, 0, 0));
         Advertise(p, protocol, .6f, other.photonView.ViewID);
         ElectricalTrial.AddCharge(me, 1f);

@@ -13,17 +13,8 @@ public class GroundcoverTests
     static Transform Terrain => MapHandler.Instance.segments[World.Segment].segmentParent.transform.Find("FloorRoot/RootsTerrain/PF_HybridTerrain");
     static Transform Cover => Terrain.parent.Find("PF_Groundcover");
 
-    // The game's foliage materials that the cover copies, on a foliage shader with dither, squish,
-    // culling, wind and top colours.
-    static Material[] Foliage(params string[] names) => names.Select(name =>
-    {
-        Material m = new Material(World.Shader("GD/Foliage", "_UseCloseDither", "_UsePlayerSquish", "_PlayerPushAmount", "_Cull", "_VertexWindAmount", "_TopColor", "_TopColorSecondary")) { name = name };
-        m.EnableKeyword("_USECLOSEDITHER_ON");
-        m.SetFloat("_Cull", 2f);
-        m.SetVector("_VertexWindAmount", new Vector4(1f, 2f, 3f, 4f));
-        m.SetColor("_TopColor", new Color(.2f, .8f, .2f, .5f));
-        return m;
-    }).ToArray();
+    // The game's foliage materials that the cover copies (World.cs).
+    static Material[] Foliage => Resources.FindObjectsOfTypeAll<Material>().Where(m => Native.Contains(m.name)).ToArray();
 
     // Frames of 0.1 s until the cover is built.
     static Match Built(Game game)
@@ -35,10 +26,9 @@ public class GroundcoverTests
     [Fact]
     public void CatalogIsReadAtStartAndAgainForEachNewRun()
     {
-        Game game = World.Solo(0);
+        Game game = Session.Solo(0);
         Assert.Contains("[Info   :Mivanix Groundcover] Groundcover ready: 600 seeded cosmetic grass/fern candidates", game.Log);
         File.AppendAllText(Path.Combine(Session.Plugins, "Mivanix", "MilaLioGeneratedData", "groundcover-catalog.bin"), "x");
-        Foliage(Native);
         Engine.Frames(30, 0.1f);
         Assert.Contains("Mivanix ready", game.Log);
         Assert.Contains("Generated data mismatch: groundcover-catalog.bin", game.Log.Split('\n').Single(l => l.StartsWith("[Error  :Mivanix Groundcover]")));
@@ -48,11 +38,14 @@ public class GroundcoverTests
     [Fact]
     public void FindsTheBiomeTerrainAndCopiesTheNativeFoliageMaterials()
     {
-        World.Solo();
-        Material[] native = Foliage("M_Grass_GD 1", "Fern");
+        // One of them is not loaded yet when the map is assembled.
+        Session.Solo(0);
+        Material[] native = Foliage;
+        native[2].name = "Loading";
+        Engine.Frames(20);
         Engine.Frames(15, 0.1f);
         Assert.Null(Cover);
-        native = native.Concat(Foliage("Fern Dark purple")).ToArray();
+        native[2].name = "Fern Dark purple";
         Engine.Frames(15, 0.1f);
         Assert.Equal(2, Cover.gameObject.layer);
         Material[] copies = Resources.FindObjectsOfTypeAll<Material>().Where(m => m.name.StartsWith("PF_Groundcover_")).OrderBy(m => m.name).ToArray();
@@ -67,8 +60,7 @@ public class GroundcoverTests
     [Fact]
     public void BuildsGrassAndFernBatchesOnTheTerrainAcrossFrames()
     {
-        Game game = World.Solo();
-        Foliage(Native);
+        Game game = Session.Solo();
         for (int i = 0; i < 30 && !Cover; i++) Engine.Frames(1, 0.1f);
         int early = Cover.GetComponentsInChildren<MeshRenderer>(true).Length;
         Assert.DoesNotContain("Groundcover built", game.Log);
@@ -99,9 +91,8 @@ public class GroundcoverTests
     {
         Session.Diagnosed(() =>
         {
-            Game game = World.Solo();
-            Foliage(Native);
-            Camera camera = new GameObject("MainCamera") { tag = "MainCamera" }.AddComponent<Camera>();
+            Game game = Session.Solo();
+            Camera camera = Camera.main;
             camera.transform.position = Terrain.TransformPoint(new Vector3(0f, 5f, 400f));
             Match built = Built(game);
             Engine.Frames(4, 0.1f);
@@ -127,7 +118,7 @@ public class GroundcoverTests
     public void CatalogRejectsMalformedData(string fault, string reason)
     {
         Session.Start();
-        byte[] bytes = World.Data("groundcover-catalog.bin");
+        byte[] bytes = Session.Data("groundcover-catalog.bin");
         int last = bytes.Length - 36, name = BitConverter.ToInt32(bytes, 16), vertices = BitConverter.ToInt32(bytes, 20 + name);
         switch (fault)
         {

@@ -98,7 +98,7 @@ public class ItemsTests
     public void TheAuthoritySpawnsEachSiteOnceWithItsDataAndOwnersSyncItToOthersAndNewcomers()
     {
         Items.Climb(online: true);
-        ItemSite[] sites = ItemSites.Read(World.Data("item-sites.bin")).sites;
+        ItemSite[] sites = ItemSites.Read(Session.Data("item-sites.bin")).sites;
         Item[] items = Object.FindObjectsByType<Item>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(ItemData.IsCustom).OrderBy(i => ItemData.Integer(i, ItemData.SiteKey)).ToArray();
         Assert.Equal(sites.Select(s => (s.id, s.kind, s.tree, NativeProps.Frame.TransformPoint(s.position))), items.Select(i => (ItemData.Integer(i, ItemData.SiteKey), ItemData.KindOf(i), ItemData.Integer(i, ItemData.TreeKey), i.transform.position)));
         Assert.All(items, i => Assert.Equal(ItemData.KindOf(i) == Kind.StormFruit || ItemData.KindOf(i) == Kind.Owlberry, i.rig.isKinematic));
@@ -196,9 +196,7 @@ public class ItemsTests
     [Fact]
     public void FoodHasItsKindsEffectsAndOwlberryEyeBeamsShowToEveryPlayerWithShaftsForOthers()
     {
-        Character me = Items.Climb(online: true, bodyparts: true);
-        new GameObject("Camera") { tag = "MainCamera" }.AddComponent<Camera>();
-        World.Shader("FirstRidge/CampfireParticle", "_BaseColor");
+        Character me = Items.Climb(online: true);
         ElectricalTrial.AddCharge(me, .2f);
         me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hot, .5f);
         me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Hunger, .5f);
@@ -219,7 +217,7 @@ public class ItemsTests
         object[] mine = (object[])PhotonNetwork.LocalPlayer.CustomProperties["TF_ItemEyes1"];
         Assert.Equal(new object[] { me.photonView.ViewID, PhotonNetwork.Time + 300, SharedWorld.Epoch }, mine);
 
-        Character peer = Body.Character("Peer", me.transform.position + Vector3.forward * 5, 2), late = Body.Character("Late", me.transform.position + Vector3.back * 5, 3);
+        Character peer = Body.Peer(me.transform.position + Vector3.forward * 5, 2), late = Body.Peer(me.transform.position + Vector3.back * 5, 3);
         PhotonHost.AddRemotePlayer(2, "Peer").SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["TF_ItemEyes1"] = new object[] { peer.photonView.ViewID, PhotonNetwork.Time + 60, SharedWorld.Epoch } });
         PhotonHost.AddRemotePlayer(3, "Late").SetCustomProperties(new ExitGames.Client.Photon.Hashtable { ["TF_ItemEyes1"] = new object[] { late.photonView.ViewID, PhotonNetwork.Time + 400, SharedWorld.Epoch } });
         Engine.Frame();
@@ -332,7 +330,7 @@ public class ItemsTests
         Session.Diagnosed(() =>
         {
             Game game = Session.Start();
-            ItemCooking lantern = ItemDatabase.Instance.itemLookup[Items.Lantern].GetComponent<ItemCooking>();
+            ItemCooking lantern = ItemDatabase.Instance.itemLookup[Natives.Lantern].GetComponent<ItemCooking>();
             GameObject blast = lantern.explosionPrefab;
             lantern.explosionPrefab = null;
             Engine.Frames(2);

@@ -1,6 +1,4 @@
-// The game's part for the lightning (014): the biome's twisted trees as the bundle authors them for
-// the storm (a trunk child whose mesh name ends in the variant, a foliage canopy), the camp trees
-// with the same meshes, the particle shader, and climbs with players beside the trees.
+// Climbs for the lightning (014), with players beside the biome's twisted trees.
 using System.IO;
 using MilaLioSolo;
 using Photon.Pun;
@@ -9,21 +7,8 @@ using UnityEngine;
 static class Lightning
 {
     public static string Settings(string root) => Session.PluginFile(root, "MilaLioLightning", "MilaLioLightning.settings.json");
-    public static Transform Biome;
+    public static Transform Biome => MapHandler.Instance.segments[World.Segment].segmentParent.transform;
     public static Transform Tree(int i) => Biome.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees/PF_TwistedFan_" + i.ToString("D3"));
-
-    // Called by World.BuildIsland: each tree gets a trunk and a foliage canopy (a renderer with the
-    // leaves, no mesh of its own), and each camp tree the same meshes.
-    public static void Forest(Transform biome)
-    {
-        Biome = biome;
-        foreach (Transform tree in biome.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees"))
-        {
-            World.Node("TwistedTrunk", tree).AddComponent<MeshFilter>().sharedMesh = World.Quad("TwistedTrunk_" + int.Parse(tree.name.Substring(14)) % 12);
-            World.Node("FoliageCanopy", tree).AddComponent<MeshRenderer>().sharedMaterial = tree.GetComponent<MeshRenderer>().sharedMaterials[1];
-        }
-        foreach (Transform camp in biome.Find("CampfireRoot/PF_CampTrees")) World.Node("TwistedTrunk", camp).AddComponent<MeshFilter>();
-    }
 
     // A climb with the given lightning settings (null: as shipped): solo, or an online room hosted
     // here once the shared world is committed, run until the lightning has polled for the forest. The
@@ -37,7 +22,6 @@ static class Lightning
         PhotonNetwork.CreateRoom(online ? "room" : "solo");
         game.Load("WilIsland", 1);
         Transform built = World.BuildIsland();
-        World.Shader("FirstRidge/CampfireParticle", "_BaseColor");
         biome?.Invoke(built);
         Engine.Frames(20);
         for (int i = 0; i < 100 && !SharedWorld.Ready; i++) Engine.Frames(5);
@@ -45,6 +29,6 @@ static class Lightning
         return game;
     }
 
-    // A player standing beside a tree, inside its transfer field.
-    public static Character Player(string name, int tree, int owner = 0) => Body.Character(name, Tree(tree).position + new Vector3(2, .5f, 0), owner);
+    // A point beside a tree, inside its transfer field.
+    public static Vector3 Beside(int tree) => Tree(tree).position + new Vector3(2, .5f, 0);
 }

@@ -98,7 +98,7 @@ public class LightningTests
         ItemTreeAPI.Struck += listen;
         try
         {
-            Character me = Lightning.Player("Scout", 5);
+            Character me = Body.Player(Lightning.Beside(5));
             Until("warning: actor=1 nearestTree=5 distance=");
             me.transform.position += Vector3.down * 300;
             Electrical.Run(1f);
@@ -122,7 +122,7 @@ public class LightningTests
     {
         Lightning.Climb("{\"firstStrikeDelay\":300,\"transferInterval\":0.3}", online: true);
         int tree = Lit;
-        Character me = Lightning.Player("Scout", tree), other = Lightning.Player("Peer", tree, 2);
+        Character me = Body.Player(Lightning.Beside(tree)), other = Body.Peer(Lightning.Beside(tree), 2);
         Player peer = PhotonHost.AddRemotePlayer(2, "Peer");
         peer.SetCustomProperties(new Hashtable { { "PF_LProtocol", Mine("PF_LProtocol") }, { "PF_ETrial", Mine("PF_ETrial") }, { "PF_EView", 0 } });
         Until("grant-acknowledged: epoch=" + SharedWorld.Epoch + " seq=1 actor=1 used=0.1000");
@@ -176,7 +176,9 @@ public class LightningTests
     {
         Lightning.Climb("{\"firstStrikeDelay\":300,\"transferAmount\":1,\"transferInterval\":2}");
         int tree = Lit;
-        Character me = Lightning.Player("Scout", tree);
+        Character me = Body.Player(Lightning.Beside(tree));
+        // Every tree is in view: the main camera is off.
+        Camera.main.enabled = false;
         Electrical.Run(1f);
         Transform fx = Lightning.Biome.Find("PF_ChargedTree_" + tree);
         ElectricRibbon[] arcs = fx.GetComponentsInChildren<ElectricRibbon>();
@@ -210,7 +212,7 @@ public class LightningTests
             Assert.Contains("\"ready\": false", failed);
             Assert.Contains("Invalid lightning settings.", failed);
             Lightning.Climb("{\"firstStrikeDelay\":1,\"warningSeconds\":0.3}");
-            Lightning.Player("Scout", 5);
+            Body.Player(Lightning.Beside(5));
             Until("strike: serial=1 tree=5");
             Electrical.Run(1.1f);
             string[] events = File.ReadAllLines(Path.Combine(folder, "events.tsv")).Select(l => l.Split('\t')[1]).Distinct().ToArray();

@@ -16,7 +16,7 @@ public class MapTests
     public void SoloClimbTakesTheDayPickAmongTheBaselineAndTheValidVariants()
     {
         string variant = null;
-        Game game = World.Solo(prepare: root =>
+        Game game = Session.Solo(prepare: root =>
         {
             variant = Rooms.Variant("Ridge B", 1);
             File.AppendAllText(Path.Combine(Rooms.Variant("Broken", 2), "groundcover-catalog.bin"), "!");

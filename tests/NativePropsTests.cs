@@ -13,7 +13,7 @@ using Hashtable = ExitGames.Client.Photon.Hashtable;
 // The native props (001) as the chain loader starts them, on climbs with the game's native prefabs.
 public class NativePropsTests
 {
-    static PropCatalog Catalog => PropCatalog.Read(World.Data("native-props.bin"));
+    static PropCatalog Catalog => PropCatalog.Read(Session.Data("native-props.bin"));
     static Transform Frame => NativeProps.Frame;
     static Transform Grass => Frame.Find("PF_GeneratedNativeProps");
     static ElectricalModel Model => ElectricalTrial.Instance.Model;
@@ -69,7 +69,7 @@ public class NativePropsTests
         Transform plant = Grass.GetChild(0);
         Assert.Equal(Frame.TransformPoint(new Vector3(Catalog.sites[0].x, Catalog.sites[0].y, Catalog.sites[0].z)), plant.position);
         Assert.Equal("PF_ArcSedge_" + (Catalog.sites[0].zone == 2 ? "Cave" : "Outdoor"), plant.GetComponent<MeshRenderer>().sharedMaterial.name);
-        Character me = Electrical.Player("Scout", plant.position + new Vector3(1.5f, 0, 0));
+        Character me = Body.Player(plant.position + new Vector3(1.5f, 0, 0));
         for (float end = Time.time + 6; !Shown("PF_GrassPlayerStrike") && Time.time < end;) Engine.Frame(.05f);
         Assert.True(Shown("PF_GrassPlayerStrike") && Shown("PF_GrassCore"));
         float before = Model.Charge;
@@ -96,7 +96,7 @@ public class NativePropsTests
         Engine.Frames(15, .1f);
         Assert.True(SharedWorld.Ready);
         Transform plant = Grass.GetChild(0);
-        Character me = Electrical.Player("Scout", plant.position + new Vector3(1.5f, 0, 0));
+        Character me = Body.Player(plant.position + new Vector3(1.5f, 0, 0));
         peer.SetCustomProperties(new Hashtable { ["PF_ETrial"] = PhotonNetwork.LocalPlayer.CustomProperties["PF_ETrial"] });
         PhotonHost.Sent.Clear();
         Func<object[]> dose = () => PhotonHost.Sent.Select(e => (object[])e.Content).FirstOrDefault(e => e[2] as string == "charge");
@@ -218,7 +218,7 @@ public class NativePropsTests
         });
         manager.RefreshList();
         Transform statue = Lightning.Biome.Find("FloorRoot/TF_NativeAmuletStatue");
-        AmuletStatueSite site = AmuletStatueSite.Read(World.Data("scout-statue.bin"));
+        AmuletStatueSite site = AmuletStatueSite.Read(Session.Data("scout-statue.bin"));
         Assert.Equal(Frame.TransformPoint(site.position), statue.position);
         MivanixAmuletStatue marker = statue.GetComponent<MivanixAmuletStatue>();
         Assert.Equal((20261214, 2, 2), (marker.seed, marker.routeIndex, marker.amuletType));
@@ -286,7 +286,7 @@ public class NativePropsTests
     [Fact]
     public void PropCatalogsThatDoNotHoldTogetherAreRefused()
     {
-        byte[] good = World.Data("native-props.bin");
+        byte[] good = Session.Data("native-props.bin");
         int camp = good.Length - 8 - 12 * 44;
         void Refused(string message, int at, int value)
         {

@@ -35,7 +35,7 @@ public class NoticeTests
     [Fact]
     public void StallIsNoticedAfterTwentySecondsInTheBiomeAndClearsOnceAssembled()
     {
-        Game game = World.Solo(0);
+        Game game = Session.Solo(0);
         MeshRenderer ground = MapHandler.Instance.segments[World.Segment].segmentParent.transform.Find("FloorRoot/RootsTerrain/PF_HybridTerrain/PF_PoolRaisedGround").GetComponent<MeshRenderer>();
         Material rock = ground.sharedMaterial;
         ground.sharedMaterial = new Material(rock.shader);

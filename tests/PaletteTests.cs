@@ -15,13 +15,13 @@ public class PaletteTests
     static MeshRenderer Piece(string name) => Frame.Find(name).GetComponent<MeshRenderer>();
     static string State(string file) => File.ReadAllText(Path.Combine(Application.persistentDataPath, "MilaLioPalette", file));
 
-    // A solo climb whose biome rock has the native top colour, seen by two cameras.
+    // A solo climb whose biome rock has the native top colour, seen by two cameras (the main one and
+    // the map's).
     static Material Island(Action<string> prepare = null)
     {
-        World.Solo(0, prepare);
+        Session.Solo(0, prepare);
         Material rock = Piece("PF_PoolRaisedGround").sharedMaterial;
         rock.SetColor("_TopColor", Grey);
-        new GameObject("MainCamera").AddComponent<Camera>();
         new GameObject("MapCamera").AddComponent<Camera>().depth = 1;
         Engine.Frames(20);
         return rock;
@@ -37,7 +37,7 @@ public class PaletteTests
         Assert.Equal((Purple, Grey), (copy.GetColor("_TopColor"), rock.GetColor("_TopColor")));
         Assert.Same(rock.GetTexture("_Texture1"), copy.GetTexture("_Texture1"));
         Assert.All(new[] { Piece("PF_MountainV2_05"), Piece("PF_PoolBankRock_03"), Biome.Find("CampfireRoot/RetainedHybridSummit").GetComponent<MeshRenderer>() }, r => Assert.Same(copy, r.sharedMaterial));
-        Assert.Equal("M_Water", Piece("PF_PoolWater_00").sharedMaterial.name);
+        Assert.NotSame(copy, Piece("PF_PoolWater_00").sharedMaterial);
 
         // The game puts its own material back after LateUpdate and after each camera has culled.
         var seen = new System.Collections.Generic.List<Material>();

@@ -12,7 +12,7 @@ public class PoolsTests
     // The part's types come from the plug-in the chain loader loads, so a game is started before a test names them.
     public PoolsTests() => Session.Start();
 
-    static readonly PoolField Catalog = PoolField.Read(World.Data("pool-catalog.bin"));
+    static readonly PoolField Catalog = PoolField.Read(Session.Data("pool-catalog.bin"));
 
     // Feet on the pool bed at a frame point (x, z) of the first pool, which is 1.25 deep at its centre.
     static Vector3 Bed(float x, float z) { Catalog.Query(x, z, out float bottom, out _); return Body.Frame(x, bottom, z); }
@@ -20,8 +20,8 @@ public class PoolsTests
     [Fact]
     public void WadingRaisesInWaterByHipOrKneeDepth()
     {
-        World.Solo();
-        Character c = Body.Character("Scout", Body.Frame(-60, 4.4f, 340));
+        Session.Solo();
+        Character c = Body.Player(Body.Frame(-60, 4.4f, 340));
         float InWater(Vector3 feet) { c.transform.position = feet; c.data.inWater = 0; Engine.Frames(2); return c.data.inWater; }
         Assert.Equal(0f, InWater(Body.Frame(-60, 4.4f, 340)));
         Assert.Equal(0.25f, InWater(Bed(-60, 300)));
@@ -32,9 +32,9 @@ public class PoolsTests
     [Fact]
     public void WadingHalvesTheLocalCharactersMovementAfterEachReset()
     {
-        World.Solo();
-        Character other = Body.Character("Other", Bed(-58, 300), bot: true);
-        Character c = Body.Character("Scout", Bed(-60, 300));
+        Session.Solo();
+        Character c = Body.Player(Bed(-60, 300));
+        Character other = Body.Peer(Bed(-58, 300), 1, bot: true);
         Engine.Frames(2);
         Assert.Equal(0.5f, c.refs.movement.movementModifier);
         Assert.Equal(Mathf.Sqrt(0.5f), c.refs.movement.jumpModifier);
@@ -50,15 +50,9 @@ public class PoolsTests
     {
         Session.Diagnosed(() =>
         {
-            Game game = World.Solo();
-            Character c = Body.Character("Scout", Bed(-60, 300));
-            string[] properties = { "_WaterColorPrimary", "_WaterColorSecodary", "_WaterColorShallow", "_FoamTint", "_WaterTint", "_WaterTintPreFoam", "_UseRadialMask", "_VertexOffset", "_CloudIntensity", "_SpecularIntensity", "_FoamDepth", "_Foam", "_SeaNoise" };
-            Material onsen = new Material(new Shader("GD/Water-GD", properties)) { name = "M_Water_Onsen (Instance)" };
-            onsen.SetColor("_WaterTint", new Color(1, 1, 1, 0.4f));
-            onsen.SetFloat("_FoamDepth", 0.2f);
-            onsen.SetTexture("_Foam", new Texture2D(4, 4));
-            onsen.SetTexture("_SeaNoise", new Texture2D(4, 4));
-            onsen.EnableKeyword("_USERADIALMASK_ON");
+            Game game = Session.Solo();
+            Character c = Body.Player(Bed(-60, 300));
+            Material onsen = Resources.FindObjectsOfTypeAll<Material>().Single(m => m.name == "M_Water_Onsen (Instance)");
             Engine.Frames(130);
             MeshRenderer[] pools = UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsInactive.Include, FindObjectsSortMode.None).Where(r => r.name.StartsWith("PF_PoolWater_")).ToArray();
             Assert.Equal(3, pools.Length);
@@ -74,7 +68,7 @@ public class PoolsTests
             Assert.Contains("\"nativeWaterReady\": true", state);
             Assert.Contains("\"nativeWaterRenderers\": 3", state);
             Assert.Contains("\"immersion\": 2", state);
-            Assert.Contains("\"catalogSha256\": \"" + BitConverter.ToString(System.Security.Cryptography.SHA256.HashData(World.Data("pool-catalog.bin"))).Replace("-", "") + "\"", state);
+            Assert.Contains("\"catalogSha256\": \"" + BitConverter.ToString(System.Security.Cryptography.SHA256.HashData(Session.Data("pool-catalog.bin"))).Replace("-", "") + "\"", state);
 
             UnityEngine.Object.Destroy(Chainloader.PluginInfos["local.peak.milalio.pools"].Instance);
             Engine.Frames(2);
@@ -86,7 +80,7 @@ public class PoolsTests
     [Fact]
     public void CatalogRejectsWrongTotalsAndTrailingBytesAndQueriesTheCellTriangle()
     {
-        byte[] data = World.Data("pool-catalog.bin");
+        byte[] data = Session.Data("pool-catalog.bin");
         byte[] totals = (byte[])data.Clone(); totals[8] = 4;
         Assert.Equal("Pool catalog totals/trailing data", Assert.Throws<InvalidDataException>(() => PoolField.Read(totals)).Message);
         Assert.Equal("Pool catalog totals/trailing data", Assert.Throws<InvalidDataException>(() => PoolField.Read(data.Concat(new byte[4]).ToArray())).Message);

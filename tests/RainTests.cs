@@ -35,36 +35,17 @@ public class RainTests
     // A solo climb whose camp stands high above the biome floor, as a summit does.
     static Game Climb(Action<string> prepare = null)
     {
-        Game game = World.Solo(20, prepare ?? Quick);
+        Game game = Session.Solo(20, prepare ?? Quick);
         Biome.Find("CampfireRoot").localPosition = new Vector3(0f, 80f, 800f);
         return game;
     }
 
-    // The local player, rigged as the game's prefab with body parts and afflictions, standing on the
-    // biome floor at frame-local (x, z), or lifted above it.
+    // The local player standing on the biome floor at frame-local (x, z), or lifted above it.
     static Character Player(float x = 0f, float z = 200f, float lift = 0f)
     {
         Vector3 top = Biome.TransformPoint(new Vector3(x, 300f, z));
         float ground = top.y - Physics.RaycastAll(top, Vector3.down, 600f, 1 << World.TerrainLayer, QueryTriggerInteraction.Ignore).Min(h => h.distance);
-        Character c = World.Character("Scout", new Vector3(top.x, ground + lift, top.z));
-        foreach (Transform bone in c.transform.Find("Scout")) bone.gameObject.AddComponent<Bodypart>().partType = Enum.Parse<BodypartType>(bone.name);
-        c.gameObject.AddComponent<CharacterAfflictions>();
-        return c;
-    }
-
-    // What the game has loaded that the rain borrows: the Tropics storm (its particles with a gameplay
-    // script, and its fog), the campfire particle shader, the heavy-rain ambience and the main camera.
-    static Camera Storm()
-    {
-        new Shader("FirstRidge/CampfireParticle", "_BaseColor");
-        GameObject storm = World.Node("RainStorm", MapHandler.Instance.segments[1].segmentParent.transform);
-        FogConfig fog = storm.AddComponent<FogConfig>();
-        fog.windFogDensity = 80f; fog.windTint = new Color(.5f, .5f, .6f, 1f); fog.straightDown = true;
-        GameObject drops = World.Node("Rain", storm.transform);
-        drops.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(World.Shader("GD/Particles")) { name = "M_VFX_Rain" };
-        drops.AddComponent<Campfire>();
-        AudioClip.Create("Au_Ambience_Rain_Heavy", 44100, 1, 44100, false);
-        return new GameObject("MainCamera") { tag = "MainCamera" }.AddComponent<Camera>();
+        return Body.Player(new Vector3(top.x, ground + lift, top.z));
     }
 
     // Frames of 0.1 s until the log shows the rain's phase, at most 10 s.
@@ -200,7 +181,6 @@ public class RainTests
     public void RainStreaksAndAudioSurroundThePlayerOnlyWhileItRains()
     {
         Game game = Climb(Settings("warningSeconds", "0", "wetSeconds", "3", "clearSeconds", "3"));
-        Storm();
         Character player = Player();
         Until(game, "raining=True");
         Engine.Frames(5, 0.1f);
@@ -235,7 +215,6 @@ public class RainTests
     {
         Action<string> settings = Settings("warningSeconds", "0", "hazeFadeSeconds", "0.5", "skyFadeSeconds", "0.5");
         Game game = Climb(intactStormSky ? settings : root => { settings(root); File.AppendAllText(Session.PluginFile(root, "MilaLioRain", "pf-stormsky"), "#\n"); });
-        Storm();
         DayNightManager day = new GameObject("DayNight").AddComponent<DayNightManager>();
         day.sun = new GameObject("Sun").AddComponent<Light>();
         day.sun.intensity = 1.2f;
@@ -283,7 +262,7 @@ public class RainTests
     public void CloudLightningFlashesOverheadWhileThePlayerIsInTheBiome()
     {
         Game game = Climb();
-        Camera camera = Storm();
+        Camera camera = Camera.main;
         Character player = Player();
         camera.transform.position = player.Center;
         MonoBehaviour[] ribbons = new MonoBehaviour[0];
@@ -314,7 +293,7 @@ public class RainTests
     [Fact]
     public void SoloPointsTheShelterCacheAtTheAssembledBiomeAndDiagnosticsRecordTheRain() => Session.Diagnosed(() =>
     {
-        Game game = World.Solo(0, Quick);
+        Game game = Session.Solo(0, Quick);
         GameObject canopy = World.Node("PF_FoliageCanopy", Biome, new Vector3(20f, 30f, 300f));
         canopy.AddComponent<MeshFilter>().sharedMesh = World.Quad("Canopy", 3f);
         canopy.AddComponent<MeshRenderer>();
@@ -330,6 +309,6 @@ public class RainTests
             Assert.Contains(field, state);
         Assert.True(File.Exists(Path.Combine(Folder, "rain-last-active.json")));
         string[] events = File.ReadAllLines(Path.Combine(Folder, "events.tsv")).Select(l => l.Split('\t')[1]).ToArray();
-        Assert.Equal(new[] { "started", "biome-found", "weather-start", "weather-phase" }, events);
+        Assert.Equal(new[] { "started", "biome-found", "haze-configured", "visuals-ready", "weather-start", "weather-phase" }, events);
     });
 }

@@ -1,5 +1,5 @@
-// Helpers that play the game's part for the tests: one game folder per test process, started afresh
-// by each test, with frames run as the engine would.
+// Helpers for the tests: one game folder per test process, where the start (example/Game.cs) plays
+// the game afresh for each test, with frames run as the engine would.
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -26,8 +26,10 @@ static class Session
         return dll == null ? null : context.LoadFromAssemblyPath(dll);
     };
 
-    // The game's items are loaded with the game (Items.cs).
-    public static Game Start(System.Action<string> prepare = null) { Game game = Game.Start(Root, prepare); Items.Natives(); return game; }
+    public static Game Start(System.Action<string> prepare = null) => Game.Start(Root, prepare);
+    // The start's solo climb (Game.Solo) in the test game folder.
+    public static Game Solo(int frames = 20, System.Action<string> prepare = null) => Start(prepare).Solo(frames);
+    public static byte[] Data(string name) => File.ReadAllBytes(Path.Combine(Plugins, "Mivanix", "MilaLioGeneratedData", name));
     public static void Frames(int count = 1) => Engine.Frames(count);
 
     // A test with the plug-ins' diagnostic files switched on (MIVANIX_DIAGNOSTICS), off again after.

@@ -72,7 +72,7 @@ public class SharedWorldTests
 
             Assert.True(SharedWorld.ClaimSite("camp-2") && !SharedWorld.ClaimSite("camp-2") && SharedWorld.ClaimSite("camp-1"));
             object[] claims = (object[])room.CustomProperties["TF_Sites"];
-            Assert.Equal(new object[] { run, new[] { "camp-1", "camp-2" } }, new[] { claims[0], ((string[])claims[1]).Where(s => !s.StartsWith("items:")).ToArray() });
+            Assert.Equal(new object[] { run, new[] { "camp-1", "camp-2" } }, new[] { claims[0], ((string[])claims[1]).Where(s => s.StartsWith("camp-")).ToArray() });
 
             object[] storm = { "MivanixMP1", run, "storm", "2:1", new object[0] };
             PhotonHost.Deliver(2, 180, storm);
@@ -105,7 +105,7 @@ public class SharedWorldTests
     [Fact]
     public void SoloClaimsLastOneRunAndEventsStayLocal()
     {
-        World.Solo();
+        Session.Solo();
         string heard = null;
         System.Action<string, string, object[]> listen = (kind, id, data) => heard = kind + " " + id;
         SharedWorld.Message += listen;

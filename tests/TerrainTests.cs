@@ -11,8 +11,13 @@ public class TerrainTests
     [Fact]
     public void SoloRunAssemblesThePreparedLayoutIntoTheBiomeAndBindsTheBark()
     {
-        Game game = World.Solo();
-        LayoutPacket layout = LayoutPacket.Read(World.Data("runtime-layout.bin"));
+        // The bark textures are not loaded yet while the map is assembled.
+        Game game = Session.Solo(0);
+        Material redWood = Resources.FindObjectsOfTypeAll<Material>().Single(m => m.name == "RedWood");
+        Texture first = redWood.GetTexture("_Texture1"), second = redWood.GetTexture("_Texture2");
+        first.name = second.name = "Loading";
+        Engine.Frames(20);
+        LayoutPacket layout = LayoutPacket.Read(Session.Data("runtime-layout.bin"));
         Transform frame = Frame, library = Biome.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees");
         Assert.True(SoloGenerationPlugin.LocalMapReady && RunData.Dynamic && !RunData.Pending);
         Assert.Equal(20261214, RunData.Seed);
@@ -25,17 +30,16 @@ public class TerrainTests
         }
         foreach (LayoutPacket.Prop p in layout.props) Assert.True(frame.Find(p.name).localPosition == (Vector3)p.matrix.GetColumn(3));
         foreach (LayoutPacket.Tree t in layout.trees) Assert.True(Vector3.Distance(library.Find(t.name).position, frame.TransformPoint(t.position)) < .01f);
-        foreach (PreparedCampTrees.Tree t in PreparedCampTrees.Read(World.Data("native-props.bin")))
+        foreach (PreparedCampTrees.Tree t in PreparedCampTrees.Read(Session.Data("native-props.bin")))
         {
             Transform camp = Biome.Find("CampfireRoot/PF_CampTrees/PF_CampTree_" + t.site);
             Assert.Same(library.Find("PF_TwistedFan_" + t.model.ToString("D3")).GetComponent<MeshFilter>().sharedMesh, camp.GetComponent<MeshFilter>().sharedMesh);
             Assert.True(Vector3.Distance(camp.position, frame.TransformPoint(t.position - Vector3.up * 3.5f * t.scale)) < .01f);
         }
 
-        Texture2D first = new Texture2D(4, 4) { name = "A_Texture 30" }, second = new Texture2D(4, 4) { name = "A_Texture 70" };
-        Material redWood = new Material(World.Shader("W/Peak_Bark", "_Texture1", "_Texture2")) { name = "RedWood" };
-        redWood.SetTexture("_Texture1", first);
-        redWood.SetTexture("_Texture2", second);
+        Assert.DoesNotContain("bark textures", game.Log);
+        first.name = "A_Texture 30";
+        second.name = "A_Texture 70";
         // The lookup that found nothing during assembly is retried after 2 s of unscaled time.
         Engine.Frames(1, 2f);
         Material[] tree = library.Find("PF_TwistedFan_000").GetComponent<MeshRenderer>().sharedMaterials;
@@ -46,7 +50,7 @@ public class TerrainTests
     [Fact]
     public void AssemblyWaitsForTheBiomeToBeTheActiveSegmentWithoutCallingItAStall()
     {
-        World.Solo(0);
+        Session.Solo(0);
         MapHandler.Instance.currentSegment = World.Segment - 1;
         Engine.Frames(30, 1f);
         Assert.False(SoloGenerationPlugin.LocalMapReady);

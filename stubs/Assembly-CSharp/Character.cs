@@ -29,7 +29,9 @@ public class Character : MonoBehaviourPun
     void Awake()
     {
         data = GetComponent<CharacterData>() ?? gameObject.AddComponent<CharacterData>();
-        refs = new CharacterRefs { customization = GetComponentInChildren<CharacterCustomization>(true), ragdoll = GetComponentInChildren<CharacterRagdoll>(true) };
+        refs = new CharacterRefs { customization = GetComponentInChildren<CharacterCustomization>(true), ragdoll = GetComponentInChildren<CharacterRagdoll>(true),
+            afflictions = GetComponent<CharacterAfflictions>(), climbing = GetComponent<CharacterClimbing>(), items = GetComponent<CharacterItems>(), movement = GetComponent<CharacterMovement>() };
+        input = GetComponent<CharacterInput>();
         AllCharacters.Add(this);
         if (photonView && photonView.IsMine && !isBot) localCharacter = this;
     }
@@ -133,7 +135,7 @@ public class CharacterSpawner : MonoBehaviour
         Vector3 target = at ? at.position : position;
         GameObject go = Object.Instantiate(characterPrefab, target, at ? at.rotation : Quaternion.identity);
         PhotonView view = go.GetComponent<PhotonView>();
-        if (view) view.TransferOwnership(PhotonNetwork.LocalPlayer.ActorNumber);
+        if (view) { PhotonNetwork.AllocateViewID(view); view.TransferOwnership(PhotonNetwork.LocalPlayer.ActorNumber); }
         go.SetActive(true);
         return go.GetComponent<Character>();
     }

@@ -210,6 +210,7 @@ namespace Photon.Pun
             return true;
         }
 
+        public static bool AllocateViewID(PhotonView view) { view.ViewID = ++lastViewId; return true; }
         public static PhotonView GetPhotonView(int viewID) => UnityEngine.Object.FindObjectsByType<PhotonView>(FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault(v => v.ViewID == viewID);
 
         public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)

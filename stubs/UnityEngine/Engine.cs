@@ -240,6 +240,7 @@ namespace UnityEngine
                 if (c is Transform || !c) continue;
                 Component copy = (Component)Activator.CreateInstance(c.GetType(), true);
                 go.Attach(copy);
+                if (c is Behaviour b) ((Behaviour)copy).enabledValue = b.enabledValue;
                 map[c] = copy;
             }
             foreach (Transform child in source.transform.children)

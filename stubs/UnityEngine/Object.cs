@@ -159,7 +159,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool enabledValue = true;
+        internal bool enabledValue = true;
         public bool enabled
         {
             get => enabledValue;
