@@ -69,7 +69,7 @@ public class BiomeEntryTests
     {
         try
         {
-            GUIManager gui = new GameObject("GUIManager").AddComponent<GUIManager>();
+            GUIManager gui = GUIManager.instance;
             PllBiomeDefinition ridge = new PllBiomeDefinition { BiomeId = new BiomeIdentifier("prototype/first-ridge"), title = "喵喵" };
             PllBiomeDefinition other = new PllBiomeDefinition { BiomeId = new BiomeIdentifier("prototype/other-ridge"), title = "Other" };
             Assert.Equal(("Mivanix", "Other"), (ridge.DisplayTitle, other.DisplayTitle));

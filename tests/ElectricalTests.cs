@@ -247,7 +247,6 @@ public class ElectricalRoomTests
     [Fact]
     public void ChargedPlayersInContactBurstThroughClaimAcknowledgementCommitAndLaunch()
     {
-        World.Shader("FirstRidge/CampfireParticle", "_BaseColor");
         Character other = Other(out Player p, new Vector3(.4f, 0, 0));
         int mine = me.photonView.ViewID, theirs = other.photonView.ViewID;
         Advertise(p, protocol, .6f, theirs);
