@@ -88,7 +88,7 @@ namespace MilaLioCrocodile
                     // The lunge ends with the jaw over the player's feet, at most biteLungeDistance away.
                     float reach = Math.Max(0, Math.Min(rules.biteLungeDistance, Flat(a.pos, target.pos) - MouthForward)); double r = a.yaw * Math.PI / 180;
                     P end = new P(a.pos.x + (float)Math.Sin(r) * reach, 0, a.pos.z + (float)Math.Cos(r) * reach); end.y = Surface(nav, end.x, end.z);
-                    a.lungeFrom = a.pos; a.lungeEnd = nav.Index(end) >= 0 && clear(a.pos, end) ? end : a.pos; a.lungeAt = now; a.until = now + rules.biteLungeSeconds;
+                    a.lungeFrom = a.pos; a.lungeEnd = nav.Open(nav.Index(end)) && clear(a.pos, end) ? end : a.pos; a.lungeAt = now; a.until = now + rules.biteLungeSeconds;
                     Set(a, Mode.Lunge, now, "lunging at player " + target.id); break;
                 case Mode.Lunge:
                     float t = (float)Math.Min(1, (now - a.lungeAt) / rules.biteLungeSeconds);
