@@ -6,8 +6,8 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 namespace MilaLioNativeProps {
  public static class PropKind { public const int Bomb=1; }
- // A network prop made before the map frame can hold it is kept through the scene change that
- // brings the map; parenting it under the frame later moves it into the map's scene.
+ // A network prop is kept through the scene change that brings the map; it is parented under the
+ // frame only when it is made while a frame is set, which moves it into the map's scene.
  internal static class SceneTransitionFence { public static void Preserve(GameObject go)=>Object.DontDestroyOnLoad(go); }
  internal sealed class DeferredBombGroup:MonoBehaviour {
   string run; Room room;
