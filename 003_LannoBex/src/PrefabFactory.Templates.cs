@@ -18,7 +18,7 @@ public sealed partial class PrefabFactory
         go.SetActive(false); go.name = ItemData.Prefab(kind); item.itemID = ItemData.Id(kind);
         if (kind != Kind.ColdlightLantern) foreach (var renderer in go.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
         var model = models.Build(kind, go.transform);
-        var view = go.AddComponent<ItemModelView>(); view.kind = kind; view.root = model;
+        go.AddComponent<ItemModelView>();
         go.AddComponent<ItemStateBehaviour>();
         // Only food kinds have an effect; ItemRules.Food throws for the orb and the lantern.
         if (kind != Kind.StormOrb && kind != Kind.ColdlightLantern) go.AddComponent<FoodAction>();
@@ -39,7 +39,6 @@ public sealed partial class PrefabFactory
     {
         if (prefabId == FieldId)
         {
-            if (!gravity) throw new InvalidOperationException("Native AntiSphere unavailable");
             var field = UnityEngine.Object.Instantiate(gravity, position, rotation);
             field.AddComponent<NativeOrbField>();
             return field;
