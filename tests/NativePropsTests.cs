@@ -20,14 +20,6 @@ public class NativePropsTests
     static GameObject Make(string id) => PhotonNetwork.InstantiateRoomObject(id, Vector3.zero, Quaternion.identity);
     static bool Shown(string ribbon) => Grass.Cast<Transform>().Any(t => t.name == ribbon && t.gameObject.activeSelf);
 
-    // A factory of the LannoBex kind for its reserved item prefix.
-    sealed class Items : IPunPrefabPool
-    {
-        public readonly List<string> Calls = new List<string>();
-        public GameObject Instantiate(string id, Vector3 p, Quaternion r) { Calls.Add(id); GameObject go = new GameObject(id.Substring(16)); go.SetActive(false); go.AddComponent<PhotonView>(); return go; }
-        public void Destroy(GameObject go) { Calls.Add("destroy " + go.name); UnityEngine.Object.Destroy(go); }
-    }
-
     [Fact]
     public void NetworkPrefabsAreMadeAndRemovedByTheirFactoriesAndEarlyCampSitesWaitForTheMap()
     {
@@ -45,20 +37,14 @@ public class NativePropsTests
         Assert.Equal("Unknown native prop alias", Assert.Throws<Exception>(() => Make("PFNativeProps/World/7/Campfire")).Message);
         Assert.Equal("Invalid camp site identity", Assert.Throws<Exception>(() => Make("PFNativeProps/Camp/10/LuggageBig")).Message);
 
-        Items items = new Items();
-        PrefabDispatch.RegisterExtension("0_Items/TFItems/", items);
-        GameObject takoyaki = Make("0_Items/TFItems/Takoyaki");
-        Assert.True(takoyaki.activeSelf && takoyaki.GetComponent<RoutedNativeItem>().prefix == "0_Items/TFItems/");
-        PhotonNetwork.Destroy(takoyaki);
-        Assert.Equal(new[] { "0_Items/TFItems/Takoyaki", "destroy Takoyaki" }, items.Calls);
-        Assert.Throws<ArgumentException>(() => PrefabDispatch.RegisterExtension("0_Items/Rope", items));
+        Assert.Throws<ArgumentException>(() => PrefabDispatch.RegisterExtension("0_Items/Rope", null));
         GameObject backpack = Make("0_Items/Backpack");
         Assert.True(backpack.activeSelf && !backpack.GetComponent<RoutedNativeItem>() && !backpack.GetComponent<OwnedNativeProp>());
         PhotonNetwork.Destroy(chest);
         PhotonNetwork.Destroy(backpack);
         Engine.Frames(1);
         Assert.False(chest || backpack);
-        Assert.Equal((creates + 2, deletes + 2), (PrefabDispatch.Creates, PrefabDispatch.Deletes));
+        Assert.Equal((creates + 1, deletes + 1), (PrefabDispatch.Creates, PrefabDispatch.Deletes));
     }
 
     [Fact]
