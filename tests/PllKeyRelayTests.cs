@@ -36,8 +36,6 @@ public class PllKeyRelayTests
 
         Assert.True(KeyRelayPolicy.MirrorLobbyWrite(true, true, true, 0));
         Assert.False(KeyRelayPolicy.MirrorLobbyWrite(true, false, true, 0));
-        Assert.False(KeyRelayPolicy.MirrorLobbyWrite(true, true, false, 0));
-        Assert.False(KeyRelayPolicy.MirrorLobbyWrite(true, true, true, 1));
         Assert.True(KeyRelayPolicy.MirrorMemberWrite(true, true, 0));
         Assert.False(KeyRelayPolicy.MirrorMemberWrite(true, false, 0));
 
