@@ -71,7 +71,7 @@ public class ElectricalTests
         ElectricalTrial.AddCharge(me, 1f);
         Electrical.UntilLocked(3);
         Assert.False(me.data.isClimbing || me.data.isSprinting || me.refs.items.placingClimbingSpike || item.isUsingPrimary);
-        Assert.All(me.refs.ragdoll.partList, p => Assert.True(p.Rig.linearVelocity == new Vector3(0, 5, 2.5f)));
+        Assert.All(me.refs.ragdoll.partList, p => Assert.Equal(new Vector3(0, 5, 2.5f), p.Rig.linearVelocity));
         Assert.True(ElectricalTrial.IsLocked(me));
         me.input.movementInput = Vector2.one; me.input.jumpWasPressed = me.input.pauseWasPressed = true; me.input.slotPressed = 2;
         me.input.Sample(true);

@@ -78,21 +78,25 @@ public class SteamSessionTests
     [Fact]
     public void ResumedSaveCreatesItsRoomUnderANativeFormatNameOnce()
     {
-        Game game = Session.Start();
-        game.Load("Title", 1);
-        Quicksave.SaveNow();
-        Quicksave.ShouldUseSaveData = true;
-        Quicksave.LoadSavedGameScene();
-        Engine.Frames(1);
-        new GameObject("NetworkConnector").AddComponent<NetworkConnector>();
-        string guid = Guid.NewGuid().ToString();
-        Assert.True(PhotonNetwork.JoinOrCreateRoom(guid, new RoomOptions(), null, null));
-        Assert.Matches("^eu-steam-mods-[A-Z0-9]{6}$", PhotonNetwork.CurrentRoom.Name);
+        try
+        {
+            Game game = Session.Start();
+            game.Load("Title", 1);
+            Quicksave.SaveNow();
+            Quicksave.ShouldUseSaveData = true;
+            Quicksave.LoadSavedGameScene();
+            Engine.Frames(1);
+            new GameObject("NetworkConnector").AddComponent<NetworkConnector>();
+            string guid = Guid.NewGuid().ToString();
+            Assert.True(PhotonNetwork.JoinOrCreateRoom(guid, new RoomOptions(), null, null));
+            Assert.Matches("^eu-steam-mods-[A-Z0-9]{6}$", PhotonNetwork.CurrentRoom.Name);
 
-        // Created under that name, so the next room keeps the name it is given.
-        PhotonNetwork.LeaveRoom();
-        PhotonNetwork.CreateRoom(guid);
-        Assert.Equal(guid, PhotonNetwork.CurrentRoom.Name);
+            // Created under that name, so the next room keeps the name it is given.
+            PhotonNetwork.LeaveRoom();
+            PhotonNetwork.CreateRoom(guid);
+            Assert.Equal(guid, PhotonNetwork.CurrentRoom.Name);
+        }
+        finally { Quicksave.ShouldUseSaveData = false; }
     }
 
     [Fact]
