@@ -41,11 +41,12 @@ public class GroundcoverTests
         // One of them is not loaded yet when the map is assembled.
         Session.Solo(0);
         Material[] native = Foliage;
-        native[2].name = "Loading";
+        Material purple = native.Single(m => m.name == "Fern Dark purple");
+        purple.name = "Loading";
         Engine.Frames(20);
         Engine.Frames(15, 0.1f);
         Assert.Null(Cover);
-        native[2].name = "Fern Dark purple";
+        purple.name = "Fern Dark purple";
         Engine.Frames(15, 0.1f);
         Assert.Equal(2, Cover.gameObject.layer);
         Material[] copies = Resources.FindObjectsOfTypeAll<Material>().Where(m => m.name.StartsWith("PF_Groundcover_")).OrderBy(m => m.name).ToArray();

@@ -37,7 +37,7 @@ public class PaletteTests
         Assert.Equal((Purple, Grey), (copy.GetColor("_TopColor"), rock.GetColor("_TopColor")));
         Assert.Same(rock.GetTexture("_Texture1"), copy.GetTexture("_Texture1"));
         Assert.All(new[] { Piece("PF_MountainV2_05"), Piece("PF_PoolBankRock_03"), Biome.Find("CampfireRoot/RetainedHybridSummit").GetComponent<MeshRenderer>() }, r => Assert.Same(copy, r.sharedMaterial));
-        Assert.NotSame(copy, Piece("PF_PoolWater_00").sharedMaterial);
+        Assert.Equal("PF_PrivateNativePoolWater", Piece("PF_PoolWater_00").sharedMaterial.name);
 
         // The game puts its own material back after LateUpdate and after each camera has culled.
         var seen = new System.Collections.Generic.List<Material>();
