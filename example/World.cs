@@ -21,8 +21,9 @@ public static class World
     public static Shader Shader(string name, params string[] properties) => UnityEngine.Shader.Find(name) ?? new Shader(name, properties);
     public static Material Rock()
     {
-        Material m = new Material(Shader("W/Peak_Rock", "_Texture1")) { name = "M_Rock" };
+        Material m = new Material(Shader("W/Peak_Rock", "_Texture1", "_TopColor")) { name = "M_Rock" };
         m.SetTexture("_Texture1", new Texture2D(4, 4) { name = "Rock_Albedo" });
+        m.SetColor("_TopColor", new Color(.5f, .5f, .5f, .25f));
         return m;
     }
 
@@ -68,7 +69,7 @@ public static class World
         for (int i = 0; i < names.Length; i++)
         {
             GameObject parent = Node(names[i], global, new Vector3(0, 0, i * 1000f));
-            GameObject camp = Node("CampfireRoot", parent.transform, new Vector3(0, 10, 800));
+            GameObject camp = Node("CampfireRoot", parent.transform, new Vector3(0, 80, 800));
             camp.AddComponent<Campfire>();
             segments[i] = new MapHandler.MapSegment { segmentParent = parent, segmentCampfire = camp };
         }

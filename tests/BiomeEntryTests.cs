@@ -28,8 +28,8 @@ public class BiomeEntryTests
         Assert.Equal(0f, Field(fog, "currentStartHeight"));
         fog.InitNewSphere(origins[World.Segment]);
         Engine.Frames(60);
-        // 35 % of the way from the fog anchor (height 100, z 1150) to the camp (height 110, z 1800).
-        Assert.Equal((103.5f, 1377.5f), ((float)Field(fog, "currentStartHeight"), (float)Field(fog, "currentStartForward")));
+        // 35 % of the way from the fog anchor (height 100, z 1150) to the camp (height 180, z 1800).
+        Assert.Equal((128f, 1377.5f), ((float)Field(fog, "currentStartHeight"), (float)Field(fog, "currentStartForward")));
         Assert.False((bool)Field(fog, "isMoving"));
         scout.transform.position = World.Origin + new Vector3(0, 8, 400);
         Engine.Frames(2);

@@ -260,7 +260,8 @@ public class NativePropsTests
     [Fact]
     public void ARuntimeFailureStopsThePropsUntilTheTitleLoads()
     {
-        Game game = NativeProps.Climb(biome: b => b.Find("CampfireRoot/RetainedHybridSummit/PF_RetainedSummitWall").GetComponent<MeshRenderer>().sharedMaterial = World.Rock());
+        Material bare = new Material(World.Shader("W/Peak_Moss")) { name = "M_Moss" };
+        Game game = NativeProps.Climb(biome: b => { foreach (MeshRenderer r in b.Find("CampfireRoot/RetainedHybridSummit").GetComponentsInChildren<MeshRenderer>()) r.sharedMaterial = bare; });
         Assert.Contains("Mivanix native props failed: System.Exception: Native summit rock material unavailable", game.Log);
         Assert.False(Grass);
         Assert.Equal("Mivanix Hazards and Luggage", SharedWorld.UnhealthyModule());

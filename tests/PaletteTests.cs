@@ -15,13 +15,11 @@ public class PaletteTests
     static MeshRenderer Piece(string name) => Frame.Find(name).GetComponent<MeshRenderer>();
     static string State(string file) => File.ReadAllText(Path.Combine(Application.persistentDataPath, "MilaLioPalette", file));
 
-    // A solo climb whose biome rock has the native top colour, seen by two cameras (the main one and
-    // the map's).
+    // A solo climb seen by two cameras (the main one and the map's).
     static Material Island(Action<string> prepare = null)
     {
         Session.Solo(0, prepare);
         Material rock = Piece("PF_PoolRaisedGround").sharedMaterial;
-        rock.SetColor("_TopColor", Grey);
         new GameObject("MapCamera").AddComponent<Camera>().depth = 1;
         Engine.Frames(20);
         return rock;
@@ -63,7 +61,6 @@ public class PaletteTests
         Material summit = World.Rock(), stone = World.Rock(), gold = new Material(World.Shader("W/Peak_Metal", "_TopColor")) { name = "Gold" };
         summit.SetTexture("_Texture1", new Texture2D(4, 4) { name = "Summit_Albedo" });
         summit.SetColor("_TopColor", new Color(.3f, .3f, .3f, .75f));
-        stone.SetColor("_TopColor", Grey);
         gold.SetColor("_TopColor", Grey);
         mountain.sharedMaterial = summit;
         GameObject statue = World.Node("TF_NativeAmuletStatue", Biome.Find("FloorRoot")), body = World.Node("Statue", statue.transform);
@@ -98,7 +95,6 @@ public class PaletteTests
             Engine.Frames(1);
             World.BuildIsland();
             Material rock = Piece("PF_PoolRaisedGround").sharedMaterial;
-            rock.SetColor("_TopColor", Grey);
             Engine.Frames(1, 2f);
             Assert.False(old);
             Assert.Equal("PF_PurpleTerrain_" + rock.GetInstanceID(), Piece("PF_PoolRaisedGround").sharedMaterial.name);
@@ -146,7 +142,6 @@ public class PaletteTests
             Game game = Session.Start();
             game.Load("WilIsland", 1);
             Material rock = World.Rock();
-            rock.SetColor("_TopColor", Grey);
             Transform biome = World.Node("prototype-first-ridge", World.Node("Global", new GameObject("Map").transform).transform).transform;
             World.Node("CampfireRoot", biome);
             Transform roots = World.Node("RootsTerrain", World.Node("FloorRoot", biome).transform).transform;

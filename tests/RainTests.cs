@@ -32,13 +32,8 @@ public class RainTests
     };
     static readonly Action<string> Quick = Settings("warningSeconds", "0");
 
-    // A solo climb whose camp stands high above the biome floor, as a summit does.
-    static Game Climb(Action<string> prepare = null)
-    {
-        Game game = Session.Solo(20, prepare ?? Quick);
-        Biome.Find("CampfireRoot").localPosition = new Vector3(0f, 80f, 800f);
-        return game;
-    }
+    // A solo climb, the rain's warning skipped unless the settings say otherwise.
+    static Game Climb(Action<string> prepare = null) => Session.Solo(20, prepare ?? Quick);
 
     // The local player standing on the biome floor at frame-local (x, z), or lifted above it.
     static Character Player(float x = 0f, float z = 200f, float lift = 0f)
@@ -300,7 +295,6 @@ public class RainTests
         Engine.Frames(20);
         Assert.Contains("Mivanix ready", game.Log);
         Assert.Equal(new[] { 1f, 0f, 1f }, Shelter(Biome.TransformPoint(new Vector3(20f, 25f, 300f)), Biome.TransformPoint(new Vector3(20f, 25f, 310f))));
-        Biome.Find("CampfireRoot").localPosition = new Vector3(0f, 80f, 800f);
         Player(20f, 300f);
         Until(game, "raining=True");
         Engine.Frames(12, 0.1f);
