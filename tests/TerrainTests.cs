@@ -60,4 +60,16 @@ public class TerrainTests
         Engine.Frames(20);
         Assert.True(SoloGenerationPlugin.LocalMapReady);
     }
+
+    [Fact]
+    public void AMisnamedTreeStopsTheAssemblyBeforeAnythingIsChanged()
+    {
+        // Same tree count, one name out of the packet's roster.
+        Game game = Session.Solo(0);
+        Biome.Find("FloorRoot/RootsTerrain/PF_TwistedFanTrees/PF_TwistedFan_000").name = "PF_TwistedFan_000b";
+        Engine.Frames(20);
+        Assert.False(SoloGenerationPlugin.LocalMapReady);
+        Assert.Contains("Runtime tree roster mismatch", game.Log);
+        Assert.Equal("PF_PoolRaisedGround_Authored", Frame.Find("PF_PoolRaisedGround").GetComponent<MeshFilter>().sharedMesh.name);
+    }
 }

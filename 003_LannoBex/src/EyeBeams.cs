@@ -174,7 +174,7 @@ public sealed class EyeBeamShaft : MonoBehaviour {
                 // Alpha peaks on the centre line and falls to 0 at both edges. Past 60% of the
                 // length it also smooths to 0, and it is divided by (1 + 0.18z). At z = 9 that
                 // divisor is 2.62.
-                float core = 1 - Mathf.SmoothStep(0, 1, Mathf.Abs(twist)), axialFade = (1 - Mathf.SmoothStep(.6f, 1, along)) / (1 + z * .18f);
+                float core = 1 - Mathf.SmoothStep(0, 1, Mathf.Abs(twist)), axialFade = (1 - Mathf.SmoothStep(0, 1, (along - .6f) / .4f)) / (1 + z * .18f);
                 colors[index] = new Color(.75f, .91f, 1, .16f * core * core * axialFade);
             }
         }

@@ -13,7 +13,7 @@ public sealed class ItemStateBehaviour : MonoBehaviourPun {
  /// The glow only exists after Start, so re-registering it here covers re-enabling after it was
  /// created.
  /// </summary>
- void OnEnable(){Active.Add(this);if(glow) ItemLampAPI.RegisterFill(glow);nextSync=Time.unscaledTime+2;}
+ void OnEnable(){Active.Add(this);if(glow) ItemLampAPI.RegisterFill(glow);if(lantern&&ItemData.KindOf(source)==Kind.ColdlightLantern)ItemLampAPI.Register(lantern.lanternLight,ColdlightMultiplier);nextSync=Time.unscaledTime+2;}
  void OnDisable(){Active.Remove(this);if(glow)ItemLampAPI.RemoveFill(glow);if(lantern)ItemLampAPI.Remove(lantern.lanternLight);}
  void Start(){
   // Lantern brightness and range are scaled once in Start; running it again would compound the 1.5

@@ -99,10 +99,8 @@ namespace MilaLioPools
             var p=root.InverseTransformPoint(hip.transform.position);
             if(field.Query(p.x,p.z,out bottom,out level)){report.waterLevel=level;report.bedLevel=bottom;report.poolDepth=level-bottom;}
             else report.poolDepth=report.bedLevel=report.waterLevel=0;
-            // This samples the left knee despite the name, so headToFootHeight is a foot-to-knee
-            // difference.
-            var head=Part(c,BodypartType.Knee_L);
-            report.headToFootHeight=head?foot.transform.position.y-head.transform.position.y:0;
+            var head=Part(c,BodypartType.Head);
+            report.headToFootHeight=head?head.transform.position.y-foot.transform.position.y:0;
             report.character=p;
         }
         private void Update()

@@ -196,7 +196,7 @@ public sealed class ElectricalTrial:BaseUnityPlugin{
         if(c.refs.items)AccessTools.Method(typeof(CharacterItems),"CancelClimbingSpike").Invoke(c.refs.items,null);
         c.data.isSprinting=false;Mask(c.input);
     }
-    public void EnsureBar(StaminaBar bar){if(!ready||failed||!bar||bars.Contains(bar))return;try{EnsureBarCore(bar);}catch(Exception e){Fail(e);}}
+    public void EnsureBar(StaminaBar bar){if(!ready||failed||!bar||bars.Contains(bar))return;try{EnsureBarCore(bar);}catch(Exception e){RemoveHooks();Fail(e);}}
     void EnsureBarCore(StaminaBar bar){
         var all=bar.transform.parent.GetComponentsInChildren<BarAffliction>(true);
         var template=all.FirstOrDefault(a=>!a.isPetrify&&a.afflictionType==CharacterAfflictions.STATUSTYPE.Poison)??all.FirstOrDefault(a=>!a.isPetrify);

@@ -52,8 +52,8 @@ namespace RenbeBex {
    if(!copy.Create()){Release(copy);throw new InvalidOperationException("Could not allocate private native light volume.");}
    map=copy;original=source;grid=nativeOffset;spacing=nativeSpacing;matrix=frame.localToWorldMatrix;SourceFormat=nativeMap.graphicsFormat.ToString();
    // The copy starts identical to the source, so voxels outside every region keep the original
-   // lighting.
-   Graphics.CopyTexture(nativeMap,0,0,map,0,0);
+   // lighting. A 3D texture copies one depth slice per element.
+   for(int z=0;z<nativeMap.depth;z++)Graphics.CopyTexture(nativeMap,z,0,map,z,0);
    kernel=compute.FindKernel("DarkenCaves");compute.SetTexture(kernel,"_NativeLightMap",nativeMap);compute.SetTexture(kernel,"_CaveLightMap",map);
    compute.SetMatrix("_WorldToAuthoring",frame.worldToLocalMatrix);compute.SetVector("_NativeOffset",nativeOffset);compute.SetFloat("_NativeSpacing",nativeSpacing);compute.SetFloat("_DarkLevel",darkness);compute.SetInts("_NativeDimensions",new[]{nativeMap.width,nativeMap.height,nativeMap.depth});compute.SetInt("_ItemCount",0);compute.SetVectorArray("_ItemSources",itemSources);compute.SetVectorArray("_ItemFill",itemFill);compute.SetInt("_SwarmCount",0);compute.SetVectorArray("_SwarmSources",swarmSources);compute.SetVectorArray("_SwarmFill",swarmFill);
    regions.Clear();nextIndirect=0;

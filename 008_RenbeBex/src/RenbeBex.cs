@@ -39,8 +39,8 @@ static float Smooth(float v){v=Mathf.Clamp01(v);return v*v*(3-2*v);}
 /// and 1.1, and over 7 units beyond the floor and ceiling.
 /// </summary>
 public float Weight(Vector3 p){float dx=Mathf.Abs(p.x-x)/(width+4),dz=Mathf.Abs(p.z-Front(p.y)-depth/2)/(depth/2+4);float outer=Mathf.Pow(Mathf.Pow(dx,3.5f)+Mathf.Pow(dz,3.5f),1f/3.5f);float w=Smooth((1.1f-outer)/.16f)*Smooth((p.y-y+5)/7)*Smooth((y+height+5-p.y)/7);
-// Portals come in pairs (0,1) and (2,3); the catalog rejects pairs closer than 2 units, so len is
-// never zero here.
+// Portals come in pairs (0,1) and (2,3); the catalog rejects pairs closer than 2 units across, so
+// len is never zero here.
 for(int k=0;k<4;k+=2){Vector3 a=portals[k],b=portals[k+1],ab=b-a;float len=new Vector2(ab.x,ab.z).magnitude,along=Vector3.Dot(p-a,ab/len),tt=Mathf.Clamp01(along/len);
 float lateral=Mathf.Abs((p.x-a.x)*-(ab.z/len)+(p.z-a.z)*(ab.x/len));float H=p.y-Mathf.Lerp(a.y,b.y,tt),M=Mathf.Lerp(mouth,throat,tt)+4;
 // Each passage fades out 8 to 20 units from its own chamber end (start for k 0, end for k 2) and
@@ -60,7 +60,7 @@ var c=new SwarmCatalog{seed=r.ReadInt32()};c.rooms=new Chamber[Count(r,2,2)];
 // Chamber ids must equal their index, so rooms[i] can be looked up by id.
 for(int i=0;i<c.rooms.Length;i++){int expected=i;var ch=new Chamber{id=Count(r,expected,expected),x=Number(r),y=Number(r),height=Number(r),width=Number(r),depth=Number(r),
 mouth=Number(r),throat=Number(r),front=new float[Count(r,17,17)],portals=new Vector3[4]};if(ch.height<80||ch.height>110||ch.width<25||ch.width>45||ch.depth<45||ch.depth>80||ch.mouth<10||ch.mouth>25||ch.throat<5||ch.throat>20)throw new InvalidDataException("Invalid swarm chamber");
-for(int j=0;j<ch.front.Length;j++)ch.front[j]=Number(r);for(int j=0;j<4;j++)ch.portals[j]=Point(r);for(int j=0;j<4;j+=2)if((ch.portals[j+1]-ch.portals[j]).sqrMagnitude<4)throw new InvalidDataException("Degenerate swarm portal");c.rooms[i]=ch;}
+for(int j=0;j<ch.front.Length;j++)ch.front[j]=Number(r);for(int j=0;j<4;j++)ch.portals[j]=Point(r);for(int j=0;j<4;j+=2)if(new Vector2(ch.portals[j+1].x-ch.portals[j].x,ch.portals[j+1].z-ch.portals[j].z).sqrMagnitude<4)throw new InvalidDataException("Degenerate swarm portal");c.rooms[i]=ch;}
 c.sites=new SwarmSite[Count(r,8,12)];var counts=new int[2];
 // Site ids must equal their index because SwarmVisuals stores each swarm at swarms[id] and Tick
 // reads clocks by the same id.

@@ -337,7 +337,7 @@ public sealed class PllKeyRelay : BaseUnityPlugin
         // Identical events are written once per session. Because of the short-circuit, only new
         // events advance the counter, and writes stop after about 2000 lines.
         if (!once.Add(what + "|" + key + "|" + lobby + "|" + detail) || lines++ > 2000) return;
-        try { File.AppendAllText(logPath!, "{\"version\":\"" + Version + "\",\"utc\":\"" + DateTime.UtcNow.ToString("O") + "\",\"event\":\"" + what + "\",\"key\":\"" + key + "\",\"lobby\":\"" + lobby + "\",\"detail\":\"" + detail + "\"}" + Environment.NewLine); }
+        try { File.AppendAllText(logPath!, "{\"version\":\"" + Version + "\",\"utc\":\"" + DateTime.UtcNow.ToString("O") + "\",\"event\":\"" + what + "\",\"key\":\"" + System.Text.Json.JsonEncodedText.Encode(key) + "\",\"lobby\":\"" + System.Text.Json.JsonEncodedText.Encode(lobby) + "\",\"detail\":\"" + System.Text.Json.JsonEncodedText.Encode(detail) + "\"}" + Environment.NewLine); }
         catch { }
     }
 }

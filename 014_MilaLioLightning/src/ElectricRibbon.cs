@@ -12,10 +12,9 @@ namespace MilaLioLightning {
   Mesh mesh; MeshRenderer renderer; Vector3[] points, vertices; Color[] colors; Vector2[] uv; int[] indices; static Camera view; static int cameraFrame = -1;
   void Awake() { mesh = new Mesh { name="PF_ElectricalRibbon" }; mesh.MarkDynamic(); gameObject.AddComponent<MeshFilter>().sharedMesh = mesh; renderer = gameObject.AddComponent<MeshRenderer>(); renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows=false; }
   /// <summary>
-  /// Needs at least two points. With fewer, the (Length-1) sizes are zero or negative, and
-  /// LateUpdate skips drawing.
+  /// Needs at least two points. With fewer, the sizes are zero, and LateUpdate skips drawing.
   /// </summary>
-  public void SetPositions(Vector3[] value) { points = (Vector3[])value.Clone(); positionCount = points.Length; int v = (points.Length - 1) * 4; if (vertices != null && vertices.Length == v) return; vertices = new Vector3[v]; colors = new Color[v]; uv = new Vector2[v]; indices = new int[(points.Length - 1) * 6];
+  public void SetPositions(Vector3[] value) { points = (Vector3[])value.Clone(); positionCount = points.Length; int v = Mathf.Max(0, points.Length - 1) * 4; if (vertices != null && vertices.Length == v) return; vertices = new Vector3[v]; colors = new Color[v]; uv = new Vector2[v]; indices = new int[v / 4 * 6];
    for (int s = 0; s < points.Length - 1; s++) { int i = s * 4, j = s * 6; uv[i] = uv[i + 2] = new Vector2(.5f, 0f); uv[i + 1] = uv[i + 3] = new Vector2(.5f, 1f); indices[j] = i; indices[j + 1] = i + 2; indices[j + 2] = i + 1; indices[j + 3] = i + 1; indices[j + 4] = i + 2; indices[j + 5] = i + 3; }
    mesh.Clear(); mesh.vertices = vertices; mesh.triangles = indices; mesh.uv = uv; }
   /// <summary>

@@ -115,7 +115,7 @@ namespace MilaLioLightning {
    var node=new GameObject("PF_TreeToPlayerZap_"+hit.seq);node.transform.SetParent(parent,false);
    var bolt=Line(node.transform,material,.62f,"VioletTransferBolt");bolt.startColor=bolt.endColor=new Color(.64f,.37f,1,.85f);
    var core=Line(node.transform,material,.18f,"WhiteCore");core.startColor=core.endColor=new Color(.95f,.98f,1,1);
-   var sourceAt=new GameObject("DischargeSnap");sourceAt.transform.SetParent(node.transform,false);sourceAt.transform.position=impact;
+   var sourceAt=new GameObject("DischargeSnap");sourceAt.transform.SetParent(node.transform,false);sourceAt.transform.position=source;
    var source_audio=sourceAt.AddComponent<AudioSource>();source_audio.playOnAwake=false;source_audio.spatialBlend=1;source_audio.minDistance=3;source_audio.maxDistance=28;
    source_audio.PlayOneShot(crackle,.65f);
    var impactNode=new GameObject("PlayerHitSparks");impactNode.transform.SetParent(node.transform,false);var impactSparks=impactNode.AddComponent<ParticleSystem>();

@@ -37,7 +37,7 @@ namespace MilaLioPalette {
         /// rebinds from scratch, and Dispose restores the old originals first. Targets are
         /// otherwise rescanned at most once a second, or right away while no renderer is found.
         /// </summary>
-        private void Step(){ if(!ready) return; try{ Transform found=root?root:FindRoot(); if(found!=root || (!found && root!=null)){ root=found; bindings.SetRoot(root,targets); nextRefresh=Time.unscaledTime+1; scans=0; } else if(root && (bindings.Renderers==0 || Time.unscaledTime>=nextRefresh)){ bindings.RefreshTargets(); nextRefresh=Time.unscaledTime+1; } if(root){ bindings.Apply(settings.topColor); scans++; } }catch(Exception e){Stop(e);} }
+        private void Step(){ if(!ready) return; try{ Transform found=root?root:FindRoot(); if(found!=root || (!found && (object)root!=null)){ root=found; bindings.SetRoot(root,targets); nextRefresh=Time.unscaledTime+1; scans=0; } else if(root && (bindings.Renderers==0 || Time.unscaledTime>=nextRefresh)){ bindings.RefreshTargets(); nextRefresh=Time.unscaledTime+1; } if(root){ bindings.Apply(settings.topColor); scans++; } }catch(Exception e){Stop(e);} }
         private void LateUpdate(){ Step(); if(Time.unscaledTime>=nextReport){ nextReport=Time.unscaledTime+2; Report(); } }
         /// <summary>
         /// This runs before every camera in both render paths, so it can run several times per
@@ -71,7 +71,7 @@ namespace MilaLioPalette {
         /// Setting the same root again does nothing. Any other value first restores and frees
         /// everything bound to the old root.
         /// </summary>
-        public void SetRoot(Transform value,Target[] routes){ if(root==value) return; Dispose(); root=value;legacy=routes;RefreshTargets(); }
+        public void SetRoot(Transform value,Target[] routes){ if((object)root==value) return; Dispose(); root=value;legacy=routes;RefreshTargets(); }
         private static bool RuntimeBranch(Transform node,Transform boundary){ for(Transform cursor=node;cursor&&cursor!=boundary;cursor=cursor.parent) if(cursor.name=="PF_GeneratedNativeProps"||cursor.name=="PF_Groundcover") return true; return false; }
         /// <summary>
         /// A null slot set means every slot of the renderer is targeted. Pool water, renderers

@@ -16,6 +16,7 @@ public static IEnumerator Build(Transform frame,LayoutPacket data,List<Mesh> own
 // ToDictionary throws if two children share a name. Trees are paired by ordinal name sort, which
 // matches the packet's zero-padded numbering.
 var existing=frame.GetComponentsInChildren<Transform>(true).ToDictionary(t=>t.name,t=>t);var treeFolder=frame.parent.Find("PF_TwistedFanTrees");if(!treeFolder)throw new Exception("Custom tree group missing");var oldTrees=treeFolder.Cast<Transform>().OrderBy(t=>t.name,System.StringComparer.Ordinal).ToArray();if(oldTrees.Length!=data.trees.Length)throw new Exception("Custom tree library population differs");
+for(int i=0;i<oldTrees.Length;i++)if(oldTrees[i].name!=data.trees[i].name)throw new Exception("Runtime tree roster mismatch");
 foreach(LayoutPacket.Prop p in data.props)if(!existing.ContainsKey(p.name))throw new Exception("Reusable rock missing: "+p.name);
 Transform ground=existing["PF_PoolRaisedGround"];MeshRenderer[] mats=frame.GetComponentsInChildren<MeshRenderer>(true).Where(r=>r.name.StartsWith("PF_PoolWater_",StringComparison.Ordinal)).ToArray();
 if(mats.Length==0)throw new Exception("Reusable pool material missing");
