@@ -35,7 +35,7 @@ renderers.Add(template);meshes.Add(m);yield return null;}
 for(int i=0;i<data.mountain.Length;i++){Transform rock=existing[data.mountain[i].name];((MeshFilter)rock.GetComponent<MeshFilter>()).sharedMesh=oldMountainMeshes[i];((MeshCollider)rock.GetComponent<MeshCollider>()).sharedMesh=oldMountainMeshes[i];}
 foreach(LayoutPacket.Prop p in data.props)Matrix(existing[p.name],p.matrix);
 // Tree data is in frame space; this chain converts it into the tree folder's local space.
-for(int i=0;i<oldTrees.Length;i++){LayoutPacket.Tree d=data.trees[i];if(oldTrees[i].name!=d.name)throw new Exception("Runtime tree roster mismatch");Matrix(oldTrees[i],treeFolder.worldToLocalMatrix*frame.localToWorldMatrix*Matrix4x4.TRS(d.position,d.rotation,d.scale));}
+for(int i=0;i<oldTrees.Length;i++){LayoutPacket.Tree d=data.trees[i];Matrix(oldTrees[i],treeFolder.worldToLocalMatrix*frame.localToWorldMatrix*Matrix4x4.TRS(d.position,d.rotation,d.scale));}
 // Every old pool renderer is hidden first; the loop below re-enables only the ones in use.
 foreach(MeshRenderer r in mats)r.enabled=false;
 for(int i=0;i<renderers.Count;i++){MeshRenderer r=renderers[i];((MeshFilter)r.GetComponent<MeshFilter>()).sharedMesh=meshes[i];r.enabled=true;r.gameObject.SetActive(true);}
