@@ -20,7 +20,7 @@ namespace MilaLioLightning {
   /// Fades out over the last 0.8 s and starts from a flash that decays. With reduced flashes, the
   /// 22 rad/s flicker is dropped.
   /// </summary>
-  public static float BoltAlpha(double age,bool reducedFlashes){if(age<0||age>=Duration)return 0;double fade=Clamp((Duration-age)/.8);double flash=.55+.45*Math.Exp(-age*1.4);double entropy=reducedFlashes?1:.9+.1*Math.Sin(age*22);return (float)(fade*flash*entropy);}
+  public static float BoltAlpha(double age,bool reducedFlashes){if(age<0||age>=Duration)return 0;double fade=Clamp((Duration-age)/.8);double flash=.55+.45*Math.Exp(-age*1.4);double flicker=reducedFlashes?1:.9+.1*Math.Sin(age*22);return (float)(fade*flash*flicker);}
   public static float LightStrength(double age){return age<0||age>=Duration?0:(float)((3.6*Math.Exp(-age*3)+.55)*BoltAlpha(age,true));}
   /// <summary>
   /// The fixed seed makes the thunder identical every call. Length is ceil(3.2 × rate), so 48000 Hz

@@ -87,7 +87,7 @@ namespace MilaLioLightning {
    for(int branch=0;branch<7;branch++){
     // Forks start at points 3,5,…,15 of the 23, which keeps them clear of the top and of the
     // impact end.
-    int start_i=3+branch*2;Vector3 origin=points[start_i];
+    int forkStart=3+branch*2;Vector3 origin=points[forkStart];
     Vector3 next=origin+new Vector3((float)(seeded.NextDouble()-.5)*38,-(10+18*(float)seeded.NextDouble()),(float)(seeded.NextDouble()-.5)*38);
     var branchPoints=new Vector3[7];
     for(int i=0;i<branchPoints.Length;i++)branchPoints[i]=Vector3.Lerp(origin,next,i/6f)+new Vector3((float)(seeded.NextDouble()-.5)*2,0,(float)(seeded.NextDouble()-.5)*2);
@@ -116,8 +116,8 @@ namespace MilaLioLightning {
    var bolt=Line(node.transform,material,.62f,"VioletTransferBolt");bolt.startColor=bolt.endColor=new Color(.64f,.37f,1,.85f);
    var core=Line(node.transform,material,.18f,"WhiteCore");core.startColor=core.endColor=new Color(.95f,.98f,1,1);
    var sourceAt=new GameObject("DischargeSnap");sourceAt.transform.SetParent(node.transform,false);sourceAt.transform.position=source;
-   var source_audio=sourceAt.AddComponent<AudioSource>();source_audio.playOnAwake=false;source_audio.spatialBlend=1;source_audio.minDistance=3;source_audio.maxDistance=28;
-   source_audio.PlayOneShot(crackle,.65f);
+   var sourceAudio=sourceAt.AddComponent<AudioSource>();sourceAudio.playOnAwake=false;sourceAudio.spatialBlend=1;sourceAudio.minDistance=3;sourceAudio.maxDistance=28;
+   sourceAudio.PlayOneShot(crackle,.65f);
    var impactNode=new GameObject("PlayerHitSparks");impactNode.transform.SetParent(node.transform,false);var impactSparks=impactNode.AddComponent<ParticleSystem>();
    var impactMain=impactSparks.main;impactMain.playOnAwake=false;impactMain.loop=false;impactMain.simulationSpace=ParticleSystemSimulationSpace.World;
    impactMain.maxParticles=32;impactMain.startSpeed=0;
@@ -215,8 +215,8 @@ namespace MilaLioLightning {
      fx.nextSpark=Time.time+(settings.reducedFlashes?R(.45f,.75f):R(.18f,.34f));
      fx.sparkUntil=Time.time+(settings.reducedFlashes?.38f:.18f);
      for(int i=0;i<fx.arcs.Length;i++){if(i<8)Arc(fx,fx.arcs[i]);else CrownArc(fx,fx.arcs[i]);}
-     var metal=tree.variant.anchors[random.Next(tree.variant.anchors.Length)];
-     Vector3 p=tree.root.TransformPoint(metal.p),n=tree.root.TransformDirection(metal.normal).normalized;
+     var anchor=tree.variant.anchors[random.Next(tree.variant.anchors.Length)];
+     Vector3 p=tree.root.TransformPoint(anchor.p),n=tree.root.TransformDirection(anchor.normal).normalized;
      Burst(fx,p,n,12,.18f,new Color(.72f,.53f,1,.95f),.45f,2,1.4f);
      if(charge>0&&Time.time>=fx.nextCrackle){
       fx.nextCrackle=Time.time+R(.45f,.85f);fx.audio.transform.position=p;fx.audio.PlayOneShot(crackle,.12f+.1f*progress);
