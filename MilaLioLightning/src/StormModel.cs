@@ -12,7 +12,7 @@ public static class StormModel {
  /// Shuffles tree indices with a seeded Fisher-Yates pass so every peer with the same seed lights
  /// the same trees. The lit count rounds to nearest: 10 trees at 0.25 gives 3.
  /// </summary>
- public static float[] InitialCharges(int count, int seed, float fraction, float amount) { if (count < 0 || !Finite(fraction) || fraction < 0 || fraction > 1 || !Finite(amount) || amount < 0) throw new ArgumentOutOfRangeException(); var q = new float[count]; var order = Enumerable.Range(0, count).ToArray(); var random = new Random(seed ^ unchecked((int)0x54F10A)); for (int i = count - 1; i > 0; --i) { int j = random.Next(i + 1), t = order[i]; order[i] = order[j]; order[j] = t; } int lit = (int)Math.Floor((double)count * fraction + 0.5); for (int i = 0; i < lit; ++i) q[order[i]] = amount; return q; }
+ public static float[] InitialCharges(int count, int seed, float fraction, float amount) { if (count < 0 || !Finite(fraction) || fraction < 0 || fraction > 1 || !Finite(amount) || amount < 0) throw new ArgumentOutOfRangeException(); var q = new float[count]; var order = Enumerable.Range(0, count).ToArray(); var random = new Random(seed ^ 0x54F10A); for (int i = count - 1; i > 0; --i) { int j = random.Next(i + 1), t = order[i]; order[i] = order[j]; order[j] = t; } int lit = (int)Math.Floor((double)count * fraction + 0.5); for (int i = 0; i < lit; ++i) q[order[i]] = amount; return q; }
  public static bool Finite(double n) { return !double.IsNaN(n) && !double.IsInfinity(n); }
  public static double Next(double now, double random, double min, double max) { return now + min + Math.Max(0, Math.Min(1, random)) * (max - min); }
  /// <summary>

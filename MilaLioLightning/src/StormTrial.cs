@@ -105,10 +105,10 @@ public sealed class StormTrial : BaseUnityPlugin{
     var now=PhotonNetwork.Time;
     // Strike visuals play only within 0.9 s of the strike. This keeps late joiners or delayed
     // snapshots from flashing old strikes.
-    if(shared.serial!=lastStrike){lastStrike=shared.serial;if(shared.lastTree>=0&&now-shared.lastStrikeAt<.9)visuals.Strike(trees[shared.lastTree],shared.serial);}var bursts=shared.bursts;
+    if(shared.serial!=lastStrike){lastStrike=shared.serial;if(shared.lastTree>=0&&now-shared.lastStrikeAt<.9)visuals.Strike(trees[shared.lastTree],shared.serial);}
     // Bursts are shown in the window [-0.1 s, 1 s) around their time. The small negative allowance
     // absorbs clock skew between clients.
-    foreach(var x in bursts)if(now-x.at<1&&now-x.at>=-.1)ShowTransfer(x);visuals.Tick(trees,shared,localInside?local:null,now);
+    foreach(var x in shared.bursts)if(now-x.at<1&&now-x.at>=-.1)ShowTransfer(x);visuals.Tick(trees,shared,localInside?local:null,now);
    }
    else if(visuals!=null)visuals.Clear();
   }
@@ -226,7 +226,7 @@ public sealed class StormTrial : BaseUnityPlugin{
  /// Only one warning is active at a time. It targets the tree nearest a random person in the biome,
  /// whatever its charge. Clearing nextStrikeAt marks the schedule as consumed.
  /// </summary>
- void Warn(List<Person> people){if(shared.warningTree>=0||people.Count==0)return;var p=people[random.Next(people.Count)];Vector3 contact;float distance;int nearest=Nearest(p.c.Center,false,out contact,out distance);if(nearest<0)return;shared.warningTree=nearest;shared.warningActor=p.actor;shared.warningAt=PhotonNetwork.Time+settings.warningSeconds;shared.nextStrikeAt=0;Publish();Log("warning","actor="+p.actor+" nearestTree="+nearest+" distance="+distance.ToString("F2"));}
+ void Warn(List<Person> people){if(shared.warningTree>=0||people.Count==0)return;var p=people[random.Next(people.Count)];float distance;int nearest=Nearest(p.c.Center,false,out _,out distance);if(nearest<0)return;shared.warningTree=nearest;shared.warningActor=p.actor;shared.warningAt=PhotonNetwork.Time+settings.warningSeconds;shared.nextStrikeAt=0;Publish();Log("warning","actor="+p.actor+" nearestTree="+nearest+" distance="+distance.ToString("F2"));}
  void HostTick(){
   // Elapsed time is clamped to 0..0.3 s, so a hitch or a master handover cannot fast-forward the
   // transfer timers.
@@ -258,7 +258,7 @@ public sealed class StormTrial : BaseUnityPlugin{
    var grant=StormModel.FireTransfer(shared,tree.id,target.actor,target.view,settings.transferAmount,now,settings.grantLifetime,settings.transferInterval);if(grant==null)continue;grant.targetX=point.x;grant.targetY=point.y;grant.targetZ=point.z;
    // The arc starts at the trunk point nearest 3 m above the target and is nudged 0.15 toward the
    // target.
-   float unused;var trunk=Closest(tree,point+Vector3.up*3,out unused);var delta=point-trunk;if(delta.sqrMagnitude>.0001f)trunk+=delta.normalized*.15f;
+   var trunk=Closest(tree,point+Vector3.up*3,out _);var delta=point-trunk;if(delta.sqrMagnitude>.0001f)trunk+=delta.normalized*.15f;
    var hit=new TransferStrike{seq=grant.seq,tree=tree.id,actor=target.actor,view=target.view,amount=grant.amount,at=now,sx=trunk.x,sy=trunk.y,sz=trunk.z,tx=point.x,ty=point.y,tz=point.z};
    shared.bursts=shared.bursts.Concat(new[]{hit}).ToArray();StormModel.PruneBursts(shared,now);SendOffer(grant,false);Log("tree-discharge","seq="+grant.seq+" tree="+tree.id+" actor="+target.actor+" offeredPoints="+(grant.amount*100).ToString("F2")+" next="+settings.transferInterval);
   }
