@@ -102,7 +102,7 @@ namespace MilaLioLightning {
    audio.PlayOneShot(thunder,.85f);
    // A lifetime of 3.35 s covers the bolt fade; the base colours are stored because Tick rescales
    // alpha from them every frame and never from the already faded value.
-   transient.Add(new Transient{node=node,start=Time.time,end=Time.time+3.2f+.15f,lines=lines.ToArray(),light=light,
+   transient.Add(new Transient{node=node,start=Time.time,end=Time.time+StormPresentation.Duration+.15f,lines=lines.ToArray(),light=light,
     baseStarts=lines.Select(l=>l.startColor).ToArray(),baseEnds=lines.Select(l=>l.endColor).ToArray()});
    var fx=Get(tree);Burst(fx,target,Vector3.up,64,.26f,new Color(.85f,.78f,1,1),.7f,2.5f,2);
    // Setting nextSpark to zero makes the next Tick fire arcs at once if the tree is charged and in
