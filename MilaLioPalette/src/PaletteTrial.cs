@@ -62,10 +62,10 @@ namespace MilaLioPalette {
     }
     public sealed class TerrainPaletteBindings : IDisposable {
         private sealed class Binding { public Renderer renderer; public int slot; public Material original,copy; public bool statue; }
-        private readonly System.Collections.Generic.Dictionary<Renderer,System.Collections.Generic.HashSet<int>> targets = new System.Collections.Generic.Dictionary<Renderer,System.Collections.Generic.HashSet<int>>();
-        private readonly System.Collections.Generic.Dictionary<long,Binding> bindings = new System.Collections.Generic.Dictionary<long,Binding>();
-        private readonly System.Collections.Generic.Dictionary<int,Material> copies = new System.Collections.Generic.Dictionary<int,Material>();
-        private readonly System.Collections.Generic.HashSet<Renderer> statueRenderers = new System.Collections.Generic.HashSet<Renderer>();
+        private readonly Dictionary<Renderer,HashSet<int>> targets = new Dictionary<Renderer,HashSet<int>>();
+        private readonly Dictionary<long,Binding> bindings = new Dictionary<long,Binding>();
+        private readonly Dictionary<int,Material> copies = new Dictionary<int,Material>();
+        private readonly HashSet<Renderer> statueRenderers = new HashSet<Renderer>();
         private Transform root; private Target[] legacy; public int Renderers {get;private set;} public int Slots {get;private set;} public int Bound {get;private set;} public int Pending {get;private set;} public int Unresolved {get;private set;} public int Replacements {get;private set;} public int Repairs {get;private set;} public int Clones {get{return copies.Count;}}
         /// <summary>
         /// Setting the same root again does nothing. Any other value first restores and frees
@@ -78,7 +78,7 @@ namespace MilaLioPalette {
         /// without a MeshCollider and generated prop or groundcover branches are skipped.
         /// </summary>
         private void AddTerrain(Transform parent){ if(!parent) return; foreach(MeshRenderer renderer in parent.GetComponentsInChildren<MeshRenderer>(true)){ if(renderer.name.StartsWith("PF_PoolWater",StringComparison.Ordinal)||!renderer.GetComponent<MeshCollider>()||RuntimeBranch(renderer.transform,parent)) continue; targets[renderer]=null; } }
-        private void AddStatueTerrain(){ Transform statue=root.Find("FloorRoot/TF_NativeAmuletStatue"); if(!statue) return; foreach(MeshRenderer renderer in statue.GetComponentsInChildren<MeshRenderer>(true)){ Material[] materials=renderer.sharedMaterials; var slots=new System.Collections.Generic.HashSet<int>(); for(int i=0;i<materials.Length;i++){ Material m=materials[i]; if(m && m.shader && m.shader.name=="W/Peak_Rock" && m.HasProperty("_TopColor")) slots.Add(i); } if(slots.Count>0){ targets[renderer]=slots; statueRenderers.Add(renderer); } } }
+        private void AddStatueTerrain(){ Transform statue=root.Find("FloorRoot/TF_NativeAmuletStatue"); if(!statue) return; foreach(MeshRenderer renderer in statue.GetComponentsInChildren<MeshRenderer>(true)){ Material[] materials=renderer.sharedMaterials; var slots=new HashSet<int>(); for(int i=0;i<materials.Length;i++){ Material m=materials[i]; if(m && m.shader && m.shader.name=="W/Peak_Rock" && m.HasProperty("_TopColor")) slots.Add(i); } if(slots.Count>0){ targets[renderer]=slots; statueRenderers.Add(renderer); } } }
         /// <summary>
         /// If the PF_HybridTerrain hierarchy exists, it alone decides the targets and the manifest
         /// routes are ignored.
