@@ -236,11 +236,11 @@ namespace LannoBex
         {
             if (LootData.AllSpawnWeightData == null) LootData.PopulateLootData();
             var all = LootData.AllSpawnWeightData!;
-            var n0 = all[SpawnPool.Items]; var e0 = all[SpawnPool.LuggageItems];
+            var nativeNormal = all[SpawnPool.Items]; var nativeEpic = all[SpawnPool.LuggageItems];
             System.Collections.Generic.Dictionary<ushort, int> knownNormal, knownEpic;
             // If the table, both native sources and both installed private pools are the same
             // objects as last time, the existing copies are reused.
-            if (ReferenceEquals(cache, all) && ReferenceEquals(n0, normalSource) && ReferenceEquals(e0, epicSource) &&
+            if (ReferenceEquals(cache, all) && ReferenceEquals(nativeNormal, normalSource) && ReferenceEquals(nativeEpic, epicSource) &&
                 all.TryGetValue(Ordinary, out knownNormal) && ReferenceEquals(knownNormal, normal) &&
                 all.TryGetValue(Epic, out knownEpic) && ReferenceEquals(knownEpic, epic)) return;
             // A private key held by a dictionary this instance did not install is refused rather
@@ -252,8 +252,8 @@ namespace LannoBex
             // Single throws if either name is missing or appears more than once, which sends the
             // draw to the native fallback.
             var lantern = items.Single(i => i && i.name == "Lantern"); var cookies = items.Single(i => i && i.name == "ScoutCookies");
-            var nextNormal = new System.Collections.Generic.Dictionary<ushort, int>(n0);
-            var nextEpic = new System.Collections.Generic.Dictionary<ushort, int>(e0);
+            var nextNormal = new System.Collections.Generic.Dictionary<ushort, int>(nativeNormal);
+            var nextEpic = new System.Collections.Generic.Dictionary<ushort, int>(nativeEpic);
             // The private ids are removed before weights are assigned, so a rebuild never keeps
             // stale weights from an earlier copy.
             for (int id = 62101; id <= 62106; id++) { nextNormal.Remove((ushort)id); nextEpic.Remove((ushort)id); }
@@ -264,7 +264,7 @@ namespace LannoBex
             // Earlier private pools are removed from the old table before the new ones are
             // installed.
             Dispose();
-            cache = all; normalSource = n0; epicSource = e0;
+            cache = all; normalSource = nativeNormal; epicSource = nativeEpic;
             normal = nextNormal; epic = nextEpic;
             all[Ordinary] = normal; all[Epic] = epic;
         }

@@ -132,14 +132,14 @@ namespace LannoBex
                 {
                     nextPoll=Time.unscaledTime+.5f;
                     var found=FindFrame();
-                    bool ready=SoloGenerationPlugin.LocalMapReady;
+                    bool mapReady=SoloGenerationPlugin.LocalMapReady;
                     // Any change of map frame or run revision, or a map that is not ready, drops
                     // the cached sites so they are read again for the current map.
-                    if(found!=frame || revision!=RunData.Revision || !ready)
+                    if(found!=frame || revision!=RunData.Revision || !mapReady)
                     {
                         frame=found; revision=RunData.Revision; sites=null;
                     }
-                    if(frame && sites==null && ready)
+                    if(frame && sites==null && mapReady)
                     {
                         var read=ItemSites.Read(GeneratedData.Read("item-sites.bin"));
                         // Sites from another seed are kept back until the selected map's data
@@ -384,9 +384,9 @@ namespace LannoBex
                 var shader=Shader.Find("Mivanix/OwlberryGlow") ??
                     Resources.FindObjectsOfTypeAll<Shader>().FirstOrDefault(s=>s && s.name=="Mivanix/OwlberryGlow");
                 if(!shader || !shader.isSupported) throw new InvalidOperationException("Owlberry colour-preserving glow shader unavailable");
-                var source=new Material(shader) { name="TFItem_"+key+"_GentleGlow", hideFlags=HideFlags.HideAndDontSave };
-                materials.Add(cacheKey,source);
-                return source;
+                var material=new Material(shader) { name="TFItem_"+key+"_GentleGlow", hideFlags=HideFlags.HideAndDontSave };
+                materials.Add(cacheKey,material);
+                return material;
             }
             // Glass, and ice that is not a glow key, count as transparent; transparent materials
             // never glow.

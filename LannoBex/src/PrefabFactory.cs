@@ -51,8 +51,8 @@ public sealed partial class PrefabFactory : IPunPrefabPool, IDisposable
         var db = ItemDatabase.Instance;
         if (!db || db.itemLookup == null || db.itemLookup.Count == 0) return false;
         if (Ready) return true;
-        var milk = Source("Sports Drink"); var orb = Source("Lantern"); var takoyaki = Source("ScoutCookies"); var fruit = Source("Snowball"); var owlberry = Source("Napberry");
-        if (!milk || !orb || !takoyaki || !fruit || !owlberry) return false;
+        var milk = Source("Sports Drink"); var lantern = Source("Lantern"); var takoyaki = Source("ScoutCookies"); var orb = Source("Snowball"); var owlberry = Source("Napberry");
+        if (!milk || !lantern || !takoyaki || !orb || !owlberry) return false;
         // Only an asset outside any loaded scene qualifies, so a live sphere already spawned in
         // the world is never cloned.
         var sphere = Resources.FindObjectsOfTypeAll<Peak.AntiSphere>().FirstOrDefault(s => s && !s.gameObject.scene.IsValid() && s.gameObject.name == "AntiSphere_Projectile");
@@ -66,7 +66,7 @@ public sealed partial class PrefabFactory : IPunPrefabPool, IDisposable
         }
         if (!OrbExplosion)
         {
-            var sourceExplosion = orb.GetComponent<ItemCooking>().explosionPrefab;
+            var sourceExplosion = lantern.GetComponent<ItemCooking>().explosionPrefab;
             if (!sourceExplosion) throw new InvalidOperationException("Native Lantern cooking explosion missing");
             OrbExplosion = UnityEngine.Object.Instantiate(sourceExplosion, storage.transform);
             OrbExplosion.name = "TFItem_OrbCookExplosion"; OrbExplosion.SetActive(false);
@@ -86,7 +86,7 @@ public sealed partial class PrefabFactory : IPunPrefabPool, IDisposable
             if (prefabs.ContainsKey(kind)) continue;
             // Every kind not matched here, including StormFruit and Owlberry, is built from the
             // Napberry.
-            var source = kind == Kind.Milk ? milk : kind == Kind.StormOrb ? fruit : kind == Kind.Takoyaki ? takoyaki : kind == Kind.ColdlightLantern ? orb : owlberry;
+            var source = kind == Kind.Milk ? milk : kind == Kind.StormOrb ? orb : kind == Kind.Takoyaki ? takoyaki : kind == Kind.ColdlightLantern ? lantern : owlberry;
             Build(kind, source);
         }
         // Registration runs after all builds so a collision throws before any later item is
