@@ -94,7 +94,7 @@ namespace LannoBex
             }
             // Full charge is 0.3, so a charge of 0.15 fills half the bar and anything at or above
             // 0.3 fills it completely.
-            fill!.fillAmount = Mathf.Clamp01(ItemData.Charge(slot!.data) / 0.3f);
+            fill!.fillAmount = Mathf.Clamp01(ItemData.Charge(slot!.data) / ItemRules.ChargeCost);
         }
 
         public void Clear()
@@ -256,7 +256,7 @@ namespace LannoBex
             var nextEpic = new System.Collections.Generic.Dictionary<ushort, int>(nativeEpic);
             // The private ids are removed before weights are assigned, so a rebuild never keeps
             // stale weights from an earlier copy.
-            for (int id = 62101; id <= 62106; id++) { nextNormal.Remove((ushort)id); nextEpic.Remove((ushort)id); }
+            for (int id = ItemData.FirstId; id <= ItemData.LastId; id++) { nextNormal.Remove((ushort)id); nextEpic.Remove((ushort)id); }
             nextNormal.Remove(lantern.itemID); nextNormal.Remove(cookies.itemID);
             nextNormal[ItemData.Id(Kind.Takoyaki)] = 15;
             nextNormal[ItemData.Id(Kind.ColdlightLantern)] = 20; nextNormal[ItemData.Id(Kind.StormOrb)] = 20; nextNormal[ItemData.Id(Kind.Milk)] = 15;

@@ -35,7 +35,7 @@ public sealed class ItemModelView:MonoBehaviour{
   var owl=kind==Kind.Owlberry?GetComponent<OwlberryPlant>():null;if(owl!=null)owl.Apply();var planted=owl!=null&&owl.Planted;
   // Charge is normalised against 0.3, so a stored value of 0.15 gives progress 0.5 and anything at
   // or above 0.3 gives 1.
-  float progress=Mathf.Clamp01(stored/.3f);
+  float progress=Mathf.Clamp01(stored/ItemRules.ChargeCost);
   // Skips the work when progress moved less than 0.002 and uses and planted state are unchanged;
   // force bypasses this, and the first call always runs because block is still null.
   if(!force&&block!=null&&Mathf.Abs(progress-lastProgress)<.002f&&uses==lastUses&&planted==lastPlanted)return;

@@ -49,7 +49,7 @@ namespace LannoBex
         [Serializable] sealed class Report
         {
             public string utc, error;
-            public string version="1.0.1";
+            public string version=Version;
             public bool ready, failed, chestLootEnabled;
             public int seed, sites, spawned, liveItems, naturalOwlberrySites;
             public int resyncPasses, resyncItems, eyeObservedPlayers, eyeVisibleShafts;
@@ -187,9 +187,8 @@ namespace LannoBex
             ItemData.SetCharge(item,0f);
             if(site!=null)
             {
-                const DataEntryKey seedKey=(DataEntryKey)242, treeKey=(DataEntryKey)241;
-                ItemData.SetInteger(item,seedKey,site.id);
-                ItemData.SetInteger(item,treeKey,site.tree);
+                ItemData.SetInteger(item,ItemData.SiteKey,site.id);
+                ItemData.SetInteger(item,ItemData.TreeKey,site.tree);
                 // Storm fruit and owlberries hang at their site, so they are made kinematic over
                 // the network to stay in place.
                 if(kind==Kind.StormFruit || kind==Kind.Owlberry)
@@ -265,7 +264,7 @@ namespace LannoBex
                 chestLootFallbacks=Chests==null?0:Chests.Fallbacks,
                 items=ItemStateBehaviour.Active.Where(s=>s).Select(s=>{
                     var i=s.GetComponent<Item>();
-                    return ItemData.KindOf(i)+" view="+i.photonView.ViewID+" charge="+ItemData.Charge(i).ToString("F4")+" cooked="+ItemData.Cooked(i)+" uses="+ItemData.Uses(i)+" site="+ItemData.Integer(i,(DataEntryKey)242,-1)+" position="+i.transform.position;
+                    return ItemData.KindOf(i)+" view="+i.photonView.ViewID+" charge="+ItemData.Charge(i).ToString("F4")+" cooked="+ItemData.Cooked(i)+" uses="+ItemData.Uses(i)+" site="+ItemData.Integer(i,ItemData.SiteKey,-1)+" position="+i.transform.position;
                 }).ToArray()
             };
             string json=JsonUtility.ToJson(r, true);
