@@ -241,7 +241,7 @@ public sealed class ElectricalBlast : MonoBehaviour {
         // local character's colliders is inside.
         if (!aoe || !local || !local.photonView || !local.photonView.IsMine || !MilaLio.ElectricalTrial.CanReceive(local) || Vector3.Distance(aoe.transform.position, local.Center) > aoe.range) return;
         bool inZone = false;
-        foreach (var hit in Physics.OverlapSphere(aoe.transform.position, aoe.range, (int)HelperFunctions.GetMask(aoe.mask))) { Character target; if (CharacterRagdoll.TryGetCharacterFromCollider(hit, out target) && target == local) { inZone = true; break; } }
+        foreach (var hit in Physics.OverlapSphere(aoe.transform.position, aoe.range, HelperFunctions.GetMask(aoe.mask))) { Character target; if (CharacterRagdoll.TryGetCharacterFromCollider(hit, out target) && target == local) { inZone = true; break; } }
         if (!inZone) return;
         // Terrain between the blast and the character blocks the dose when the AOE asks for line
         // of sight.
