@@ -37,7 +37,7 @@ namespace MilaLio
         {
             // Status type 62001 is answered from the electrical charge and the native lookup is
             // skipped; every other type falls through to the original method.
-            if((int)__0!=62001)return true;
+            if((int)__0!=ElectricalTrial.BarStatusId)return true;
             __result=ElectricalTrial.ChargeFor(__instance.character);
             return false;
         }
@@ -144,9 +144,9 @@ namespace MilaLio
         {
             // When no entry has type 62001 the same array is returned and FilteredReads is not
             // incremented; null entries are kept as they are.
-            if(entries==null||!entries.Any(a=>a!=null&&(int)a.afflictionType==62001))return entries;
+            if(entries==null||!entries.Any(a=>a!=null&&(int)a.afflictionType==ElectricalTrial.BarStatusId))return entries;
             FilteredReads++;
-            return entries.Where(a=>a==null||(int)a.afflictionType!=62001).ToArray();
+            return entries.Where(a=>a==null||(int)a.afflictionType!=ElectricalTrial.BarStatusId).ToArray();
         }
         public static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {

@@ -286,14 +286,14 @@ public sealed class ElectricalTrial:BaseUnityPlugin{
         double now=PhotonNetwork.Time;bool fresh=StaticBurstRules.Fresh(b.createdAt,now,13);if(!fresh)return;
         // The visual plays once per token on every client, whether or not that client is a
         // participant.
-        if(b.phase==1&&StaticBurstRules.Fresh(b.committedAt,now,5)&&burstVisualReceipts.Take(b.token))
+        if(b.phase==1&&StaticBurstRules.Fresh(b.committedAt,now,StaticBurstRules.LaunchLifetime)&&burstVisualReceipts.Take(b.token))
             staticVisuals.Burst(new Vector3(b.x,b.y,b.z),new Vector3(b.dx,b.dy,b.dz),System.Math.Max(b.qa,b.qb),b.token.GetHashCode());
         if(!LocalBurstOwner(c))return;
         int v=c.photonView.ViewID;int n=PhotonNetwork.LocalPlayer.ActorNumber;
         // The local character must match one side of the pair by both view and actor number.
         if(!(v==b.a&&n==b.actorA||v==b.b&&n==b.actorB))return;
         if(b.phase==0){
-            if(!StaticBurstRules.Fresh(b.createdAt,now,8))return;
+            if(!StaticBurstRules.Fresh(b.createdAt,now,StaticBurstRules.OfferLifetime))return;
             // Consume succeeds once per token and returns the stored receipt on repeats. The ack
             // is still resent, which lets the authority recover from a lost ack.
             if(staticReceipts.Consume(b.token,Model.Charge,out var claimed)){ConsumeStaticCharge(c,claimed.consumed,b.token);burstClaims++;Publish(true);}
@@ -301,7 +301,7 @@ public sealed class ElectricalTrial:BaseUnityPlugin{
         }else{
             // Launch succeeds once. A repeat only re-acks an already launched receipt.
             if(!staticReceipts.Launch(b.token,out var launch)){if(launch!=null&&launch.launched)SendBurstAck(launch);return;}
-            if(StaticBurstRules.Fresh(b.committedAt,now,5)){
+            if(StaticBurstRules.Fresh(b.committedAt,now,StaticBurstRules.LaunchLifetime)){
                 // The stored direction points from b to a, so side a keeps it and side b is pushed
                 // the opposite way.
                 Vector3 away=new Vector3(b.dx,b.dy,b.dz)*(v==b.a?1:-1);LaunchStatic(c,away,System.Math.Max(b.qa,b.qb));burstLaunches++;
@@ -416,7 +416,7 @@ public sealed class ElectricalTrial:BaseUnityPlugin{
                 Log("static-burst-commit","token="+b.token+" consumedA="+b.qa+" consumedB="+b.qb+" force="+StaticBurstRules.Force(System.Math.Max(b.qa,b.qb)));}
             // A claim expires after 8s. A committed burst is removed once both sides have
             // launched, or 5s after commit.
-            if(b.phase==0&&!StaticBurstRules.Fresh(b.createdAt,now,8)||b.phase==1&&(ra!=null&&ra.launched&&rb!=null&&rb.launched||!StaticBurstRules.Fresh(b.committedAt,now,5))){
+            if(b.phase==0&&!StaticBurstRules.Fresh(b.createdAt,now,StaticBurstRules.OfferLifetime)||b.phase==1&&(ra!=null&&ra.launched&&rb!=null&&rb.launched||!StaticBurstRules.Fresh(b.committedAt,now,StaticBurstRules.LaunchLifetime))){
                 if(b.phase==0){burstCancellations++;
                     Log("static-burst-expired","token="+b.token+" missing owner consumption receipt; a="+b.actorA+":"+b.a+" received="+(ra!=null)+" b="+b.actorB+":"+b.b+" received="+(rb!=null));}
                 ledger.Remove(b);changed=true;
