@@ -218,9 +218,9 @@ public sealed class ElectricalTrial:BaseUnityPlugin{
         var list=(bar.afflictions??all).Where(a=>a&&a!=entry).ToList();list.Add(entry);bar.afflictions=list.ToArray();bars.Add(bar);Log("bar-created","Electrical segment added to native stamina bar.");
     }
     void EnsureBars(){foreach(var bar in Resources.FindObjectsOfTypeAll<StaminaBar>())if(bar&&bar.gameObject.scene.IsValid())EnsureBar(bar);}
-    static Sprite CreateBolt(){var t=new Texture2D(32,32,TextureFormat.RGBA32,false);t.name="PF_ElectricBolt";t.filterMode=FilterMode.Point;var c=new Color[1024];
-        for(int y=3;y<29;y++)for(int x=0;x<32;x++){bool s=y>=15&&x>=12+(y-15)*.25f&&x<=23+(y-15)*.15f;bool d=y<=17&&x>=7+(y-3)*.35f&&x<=10+(y-3)*.8f;if(s||d)c[y*32+x]=Color.white;}
-        t.SetPixels(c);t.Apply();return Sprite.Create(t,new Rect(0,0,32,32),new Vector2(.5f,.5f));}
+    static Sprite CreateBolt(){var t=new Texture2D(32,32,TextureFormat.RGBA32,false);t.name="PF_ElectricBolt";t.filterMode=FilterMode.Point;var pixels=new Color[1024];
+        for(int y=3;y<29;y++)for(int x=0;x<32;x++){bool upper=y>=15&&x>=12+(y-15)*.25f&&x<=23+(y-15)*.15f;bool lower=y<=17&&x>=7+(y-3)*.35f&&x<=10+(y-3)*.8f;if(upper||lower)pixels[y*32+x]=Color.white;}
+        t.SetPixels(pixels);t.Apply();return Sprite.Create(t,new Rect(0,0,32,32),new Vector2(.5f,.5f));}
     /// <summary>
     /// This is shared by all callers and throttled to once per .1s of unscaled time.
     /// </summary>
@@ -423,19 +423,19 @@ public sealed class ElectricalTrial:BaseUnityPlugin{
             }else if(now-b.lastSent>=.75){b.lastSent=now;send.Add(b);changed=true;}
         }
         var charged=Character.AllCharacters.Where(p=>p&&CanReceive(p)&&p.photonView&&p.photonView.Owner!=null).OrderBy(p=>p.photonView.ViewID).ToArray();
-        var active=new HashSet<int>(ledger.SelectMany(b=>new[]{b.a,b.b}));
+        var paired=new HashSet<int>(ledger.SelectMany(b=>new[]{b.a,b.b}));
         // Characters are sorted by view id, so a is always the lower view. A player already in a
         // pending pair, a same-actor pair or an ineligible charge pair is skipped.
         for(int i=0;i<charged.Length;i++)for(int j=i+1;j<charged.Length;j++){
             var x=charged[i];var y=charged[j];int a=x.photonView.ViewID,b=y.photonView.ViewID;
             float qa=ChargeFor(x),qb=ChargeFor(y);
-            if(active.Contains(a)||active.Contains(b)||x.photonView.Owner.ActorNumber==y.photonView.Owner.ActorNumber||!StaticBurstRules.Eligible(qa,qb))continue;
-            if(!bodyContacts.Touching(x,y,out var attack))continue;
+            if(paired.Contains(a)||paired.Contains(b)||x.photonView.Owner.ActorNumber==y.photonView.Owner.ActorNumber||!StaticBurstRules.Eligible(qa,qb))continue;
+            if(!bodyContacts.Touching(x,y,out var point))continue;
             Vector3 away=Vector3.ProjectOnPlane(x.Center-y.Center,Vector3.up);if(away.sqrMagnitude<.001f)away=Vector3.right;away.Normalize();
             var pair=new StaticBurstEvent{token=Guid.NewGuid().ToString("N"),protocol=protocol,epoch=electricalEpoch,a=a,b=b,actorA=x.photonView.Owner.ActorNumber,
-                actorB=y.photonView.Owner.ActorNumber,qa=qa,qb=qb,createdAt=now,lastSent=now,x=attack.x,y=attack.y,z=attack.z,dx=away.x,dy=away.y,dz=away.z};
-            ledger.Add(pair);active.Add(a);active.Add(b);send.Add(pair);burstContacts++;changed=true;
-            Log("static-burst-contact","token="+pair.token+" a="+a+" b="+b+" advertisedA="+qa+" advertisedB="+qb+" point="+attack);
+                actorB=y.photonView.Owner.ActorNumber,qa=qa,qb=qb,createdAt=now,lastSent=now,x=point.x,y=point.y,z=point.z,dx=away.x,dy=away.y,dz=away.z};
+            ledger.Add(pair);paired.Add(a);paired.Add(b);send.Add(pair);burstContacts++;changed=true;
+            Log("static-burst-contact","token="+pair.token+" a="+a+" b="+b+" advertisedA="+qa+" advertisedB="+qb+" point="+point);
         }
         if(changed){burstLedger.records=ledger.ToArray();
             // The ledger lives in room properties, so a new master can pick it up after an
