@@ -141,8 +141,7 @@ namespace MilaLio
                 }
                 // The seed changes 14 times a second, so arcs flicker at that rate yet stay stable
                 // between frames within one step.
-                int throttle=(int)(Time.unscaledTime*14);
-                var random=new System.Random(id*397^throttle);
+                var random=new System.Random(id*397^(int)(Time.unscaledTime*14));
                 Bodypart[]visible=c.refs.ragdoll.partList.Where(p=>p).ToArray();
                 Camera cam=Camera.main;
                 if(!cam)cam=Camera.allCameras.FirstOrDefault(view=>view&&view.enabled&&!view.orthographic&&!view.targetTexture);

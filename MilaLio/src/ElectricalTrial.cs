@@ -87,7 +87,7 @@ public sealed class ElectricalTrial:BaseUnityPlugin{
             // The protocol string mixes a fixed prefix with the first 12 hex digits of the
             // settings JSON hash, so two players whose settings differ in any field advertise
             // different protocols and the room counts as incompatible.
-            string hash=Sha(Encoding.UTF8.GetBytes(JsonUtility.ToJson(settings)));protocol="0.4.2:"+hash.Substring(0,12);
+            protocol="0.4.2:"+Sha(Encoding.UTF8.GetBytes(JsonUtility.ToJson(settings))).Substring(0,12);
             MilaLioSolo.NativeCompatibility.Require(typeof(CharacterItems),"CancelClimbingSpike",typeof(void),System.Array.Empty<Type>());
             NativeStaticBurst.Check();
             bolt=CreateBolt();
@@ -111,8 +111,7 @@ public sealed class ElectricalTrial:BaseUnityPlugin{
         var view=c.photonView;var p=view?view.Owner:null;
         if(p==null||p.CustomProperties[PropertyProtocol] as string!=instance.protocol
             ||!(p.CustomProperties[PropertyView] is int viewId)||viewId!=view.ViewID)return 0;
-        var value=p.CustomProperties[PropertyCharge];
-        return value is float c2&&Finite(c2,0,1)?c2:0;}
+        return p.CustomProperties[PropertyCharge] is float charge&&Finite(charge,0,1)?charge:0;}
     void Update(){
         if(!ready||failed)return;
         try{
@@ -283,7 +282,7 @@ public sealed class ElectricalTrial:BaseUnityPlugin{
         if(b==null||!b.Valid(protocol,MilaLioSolo.SharedWorld.Epoch))return;
         // Events older than 13s are ignored outright. Claims have a tighter 8s window and launches
         // must fall within 5s of commit.
-        double now=PhotonNetwork.Time;bool fresh=StaticBurstRules.Fresh(b.createdAt,now,13);if(!fresh)return;
+        double now=PhotonNetwork.Time;if(!StaticBurstRules.Fresh(b.createdAt,now,13))return;
         // The visual plays once per token on every client, whether or not that client is a
         // participant.
         if(b.phase==1&&StaticBurstRules.Fresh(b.committedAt,now,StaticBurstRules.LaunchLifetime)&&burstVisualReceipts.Take(b.token))
