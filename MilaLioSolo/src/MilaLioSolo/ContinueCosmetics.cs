@@ -2,6 +2,7 @@ namespace MilaLioSolo;
 
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -244,7 +245,7 @@ static class MapRotation
     const string ChoiceKey = "TF_MapChoice2";
     internal const string RunKey = "TF_MapRun2";
     const int MaxVariants = 32;
-    static System.Collections.Generic.Dictionary<string, Variant> maps;
+    static Dictionary<string, Variant> maps;
     static Variant baseline;
     static Variant selected;
     static Room scopedRoom;
@@ -254,8 +255,8 @@ static class MapRotation
     static bool? prepared;
     static SavedChoice resume;
     static string resumeError;
-    static System.Collections.Generic.HashSet<string> requiredFiles;
-    static readonly System.Collections.Generic.HashSet<int> receivedInventories = new System.Collections.Generic.HashSet<int>();
+    static HashSet<string> requiredFiles;
+    static readonly HashSet<int> receivedInventories = new HashSet<int>();
     static float inventoryWaitSince = -1f;
     internal static string Status { get; private set; }
     internal static string SelectedFolder => selected?.Folder;
@@ -380,7 +381,7 @@ static class MapRotation
     static Variant ReadVariant(string folder, string name)
     {
         var manifest = MilaLioGeneration.GeneratedData.Inspect(folder, out var hash);
-        var names = new System.Collections.Generic.HashSet<string>(
+        var names = new HashSet<string>(
             manifest.files.Select(entry => entry.name), StringComparer.Ordinal);
         // The first catalog read, always the baseline, defines the required file names. Every
         // other variant must contain at least those names or it is rejected.
@@ -393,7 +394,7 @@ static class MapRotation
     {
         if (maps != null) return;
         baseline = ReadVariant(Baseline, "Bundled Mivanix");
-        maps = new System.Collections.Generic.Dictionary<string, Variant>(StringComparer.Ordinal) { [baseline.Hash] = baseline };
+        maps = new Dictionary<string, Variant>(StringComparer.Ordinal) { [baseline.Hash] = baseline };
         // The baseline takes one of the MaxVariants slots, so at most 31 extra folders are read.
         // Variants whose hash repeats an earlier one are skipped, so the first folder wins.
         foreach (var folder in ContentPaths.MapFolders().Take(MaxVariants - 1))
@@ -517,8 +518,8 @@ static class MapRotation
         }
         if (Time.unscaledTime < nextPublish) return Wait("Publishing Mivanix map selection.");
 
-        var inventories = new System.Collections.Generic.List<string[]>();
-        var missing = new System.Collections.Generic.List<string>();
+        var inventories = new List<string[]>();
+        var missing = new List<string>();
         foreach (var player in PhotonNetwork.PlayerList)
         {
             // Inactive players and the host itself are excluded. The host's own maps enter Pick

@@ -15,7 +15,7 @@ static void Matrix(Transform t,Matrix4x4 m){Vector3 scale=new Vector3(m.GetColum
 public static IEnumerator Build(Transform frame,LayoutPacket data,List<Mesh> owned){
 // ToDictionary throws if two children share a name. Trees are paired by ordinal name sort, which
 // matches the packet's zero-padded numbering.
-var existing=frame.GetComponentsInChildren<Transform>(true).ToDictionary(t=>t.name,t=>t);var treeFolder=frame.parent.Find("PF_TwistedFanTrees");if(!treeFolder)throw new Exception("Custom tree group missing");var oldTrees=treeFolder.Cast<Transform>().OrderBy(t=>t.name,System.StringComparer.Ordinal).ToArray();if(oldTrees.Length!=data.trees.Length)throw new Exception("Custom tree library population differs");
+var existing=frame.GetComponentsInChildren<Transform>(true).ToDictionary(t=>t.name,t=>t);var treeFolder=frame.parent.Find("PF_TwistedFanTrees");if(!treeFolder)throw new Exception("Custom tree group missing");var oldTrees=treeFolder.Cast<Transform>().OrderBy(t=>t.name,StringComparer.Ordinal).ToArray();if(oldTrees.Length!=data.trees.Length)throw new Exception("Custom tree library population differs");
 for(int i=0;i<oldTrees.Length;i++)if(oldTrees[i].name!=data.trees[i].name)throw new Exception("Runtime tree roster mismatch");
 foreach(LayoutPacket.Prop p in data.props)if(!existing.ContainsKey(p.name))throw new Exception("Reusable rock missing: "+p.name);
 Transform ground=existing["PF_PoolRaisedGround"];MeshRenderer[] mats=frame.GetComponentsInChildren<MeshRenderer>(true).Where(r=>r.name.StartsWith("PF_PoolWater_",StringComparison.Ordinal)).ToArray();
@@ -31,13 +31,13 @@ Mesh groundMesh=MakeMesh(data.ground);owned.Add(groundMesh);Physics.BakeMesh(gro
 // shadows.
 foreach(LayoutPacket.Geometry g in data.water){Mesh m=MakeMesh(g);owned.Add(m);var template=mats.FirstOrDefault(r=>r.name==g.name);if(!template){GameObject o=new GameObject(g.name);o.SetActive(false);o.layer=0;o.transform.SetParent(frame,false);o.AddComponent<MeshFilter>();template=o.AddComponent<MeshRenderer>();template.sharedMaterial=mats[0].sharedMaterial;template.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;template.receiveShadows=false;}
 renderers.Add(template);meshes.Add(m);yield return null;}
-((MeshFilter)ground.GetComponent<MeshFilter>()).sharedMesh=groundMesh;((MeshCollider)ground.GetComponent<MeshCollider>()).sharedMesh=groundMesh;
-for(int i=0;i<data.mountain.Length;i++){Transform rock=existing[data.mountain[i].name];((MeshFilter)rock.GetComponent<MeshFilter>()).sharedMesh=oldMountainMeshes[i];((MeshCollider)rock.GetComponent<MeshCollider>()).sharedMesh=oldMountainMeshes[i];}
+ground.GetComponent<MeshFilter>().sharedMesh=groundMesh;ground.GetComponent<MeshCollider>().sharedMesh=groundMesh;
+for(int i=0;i<data.mountain.Length;i++){Transform rock=existing[data.mountain[i].name];rock.GetComponent<MeshFilter>().sharedMesh=oldMountainMeshes[i];rock.GetComponent<MeshCollider>().sharedMesh=oldMountainMeshes[i];}
 foreach(LayoutPacket.Prop p in data.props)Matrix(existing[p.name],p.matrix);
 // Tree data is in frame space; this chain converts it into the tree folder's local space.
 for(int i=0;i<oldTrees.Length;i++){LayoutPacket.Tree d=data.trees[i];Matrix(oldTrees[i],treeFolder.worldToLocalMatrix*frame.localToWorldMatrix*Matrix4x4.TRS(d.position,d.rotation,d.scale));}
 // Every old pool renderer is hidden first; the loop below re-enables only the ones in use.
 foreach(MeshRenderer r in mats)r.enabled=false;
-for(int i=0;i<renderers.Count;i++){MeshRenderer r=renderers[i];((MeshFilter)r.GetComponent<MeshFilter>()).sharedMesh=meshes[i];r.enabled=true;r.gameObject.SetActive(true);}
+for(int i=0;i<renderers.Count;i++){MeshRenderer r=renderers[i];r.GetComponent<MeshFilter>().sharedMesh=meshes[i];r.enabled=true;r.gameObject.SetActive(true);}
 Physics.SyncTransforms();}
 }}
