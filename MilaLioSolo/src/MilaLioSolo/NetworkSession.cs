@@ -42,7 +42,7 @@ namespace MilaLioSolo
         public static bool Ready { get { return !Online || (instance && instance.ready); } }
         public static bool Authority { get { return PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient; } }
         public static string Epoch { get { return instance?.epoch ?? ""; } }
-        public static string RoomRun { get { return Online && PhotonNetwork.CurrentRoom.CustomProperties["TF_MapRun2"] is string s ? s : null; } }
+        public static string RoomRun { get { return Online && PhotonNetwork.CurrentRoom.CustomProperties[MapRotation.RunKey] is string s ? s : null; } }
         public static double Elapsed { get { return Online ? Math.Max(0, PhotonNetwork.Time - (instance?.epochAt ?? PhotonNetwork.Time)) : Time.time; } }
         public static string Status { get { return instance?.status ?? "Network bootstrap not installed"; } }
         public static event Action<string, string, object[]> Message;
@@ -171,7 +171,7 @@ namespace MilaLioSolo
         private float nextReport;
         [Serializable] private sealed class NetworkReport
         {
-            public string protocol = "MivanixMP1";
+            public string protocol = Magic;
             public string utc, fingerprint, epoch, status;
             public bool online, ready, admitted, committed, healthy, localMapReady;
             public int revision, actor, master, seed;
@@ -299,7 +299,7 @@ namespace MilaLioSolo
                     // TF_MapRun2 still holds the selected run, so a stale publish cannot overwrite
                     // a newer run. A start time of 0 marks the epoch as not yet started.
                     room.SetCustomProperties(new Hashtable { { WorldKey, new object[] { fingerprint, selected, 0d } } },
-                        new Hashtable { { "TF_MapRun2", selected } });
+                        new Hashtable { { MapRotation.RunKey, selected } });
                 }
                 ready = false;
                 RunData.Pending = true;
@@ -384,7 +384,7 @@ namespace MilaLioSolo
             // s lead gives the property time to reach every client before the shared clock passes
             // it.
             if (Authority && matched == expected && loaded == expected && epochAt == 0)
-                room.SetCustomProperties(new Hashtable { { WorldKey, new object[] { fingerprint, epoch, PhotonNetwork.Time + 0.75 } } }, new Hashtable { { "TF_MapRun2", selected } });
+                room.SetCustomProperties(new Hashtable { { WorldKey, new object[] { fingerprint, epoch, PhotonNetwork.Time + 0.75 } } }, new Hashtable { { MapRotation.RunKey, selected } });
             ready = PeerGate.StaysReady(committed, expected, matched, loaded, epochAt, PhotonNetwork.Time);
             if (ready && !committed) { committed = true; RunData.Pending = false; Debug.Log("Mivanix multiplayer map committed: " + fingerprint + " seed=" + RunData.Seed + " peers=" + expected); }
             if (committed) RunData.Pending = false;

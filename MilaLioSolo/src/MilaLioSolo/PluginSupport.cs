@@ -197,7 +197,7 @@ namespace MilaLioSolo
             // DeclaredOnly and ExactBinding require the method to be declared on this type with
             // exactly these parameter types, so an inherited or loosely matching overload fails
             // the check.
-            MethodInfo method = owner.GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly | BindingFlags.ExactBinding, null, args, null);
+            MethodInfo method = owner.GetMethod(name, Members | BindingFlags.DeclaredOnly | BindingFlags.ExactBinding, null, args, null);
             // A null result skips the return-type comparison.
             if (method == null || result != null && method.ReturnType != result)
                 throw new MissingMethodException(owner.FullName, name + "(" + string.Join(", ", args.Select(t => t.FullName)) + ")");
