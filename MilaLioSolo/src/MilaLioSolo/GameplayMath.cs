@@ -85,11 +85,11 @@ namespace MilaLioSolo
 
     public static class ElectricalBurstMath
     {
-        public static bool Eligible(float a, float b, float squaredDistance)
+        public static bool Eligible(float firstCharge, float secondCharge, float squaredDistance)
         {
             // Both charges must be positive and at least one above 0.25; 3.0625 is 1.75 squared,
             // so the distance must be no more than 1.75.
-            return a > 0f && b > 0f && Math.Max(a, b) > 0.25f && squaredDistance <= 3.0625f;
+            return firstCharge > 0f && secondCharge > 0f && Math.Max(firstCharge, secondCharge) > 0.25f && squaredDistance <= 3.0625f;
         }
 
         public static float Injury(float ownCharge)

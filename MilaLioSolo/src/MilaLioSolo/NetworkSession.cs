@@ -37,7 +37,7 @@ namespace MilaLioSolo
         private int stable;
         private Transform frame;
         private float[] admittedPose;
-        private float az(int i) { return frame.localToWorldMatrix[i]; }
+        private float FrameMatrix(int i) { return frame.localToWorldMatrix[i]; }
         public static bool Online { get { return PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode; } }
         public static bool Ready { get { return !Online || (instance && instance.ready); } }
         public static bool Authority { get { return PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient; } }
@@ -326,8 +326,8 @@ namespace MilaLioSolo
                 Transform segment = null;
                 if (Singleton<MapHandler>.Instance && MapHandler.CurrentMapSegment != null && MapHandler.CurrentMapSegment.segmentParent)
                     segment = MapHandler.CurrentMapSegment.segmentParent.transform;
-                string reason = ""; int rogue = 0;
-                bool assemblyReady = SoloGenerationPlugin.LocalMapReady && AssemblyReadiness.CanAdmit(frame, segment, out reason, out rogue);
+                string reason = ""; int pendingMaterials = 0;
+                bool assemblyReady = SoloGenerationPlugin.LocalMapReady && AssemblyReadiness.CanAdmit(frame, segment, out reason, out pendingMaterials);
                 bool props = modules.Contains("nativeprops");
                 bool localReady = assemblyReady && props;
                 stable = localReady ? stable + 1 : 0;
@@ -341,7 +341,7 @@ namespace MilaLioSolo
                     // when admission is granted; peers compare these to confirm the terrain sits
                     // at the same placement on every machine.
                     admittedPose = Enumerable.Range(0, 16).Select(i => frame.localToWorldMatrix[i]).ToArray();
-                    if (rogue > 0) Debug.LogWarning("Mivanix joined the shared world with " + rogue + " terrain renderers lacking native PEAK materials; they may look plain.");
+                    if (pendingMaterials > 0) Debug.LogWarning("Mivanix joined the shared world with " + pendingMaterials + " terrain renderers lacking native PEAK materials; they may look plain.");
                 }
                 status = localReady ? "Confirming matching Mivanix scene"
                     : !SoloGenerationPlugin.LocalMapReady ? "Waiting for this PC's Mivanix map"
@@ -396,8 +396,8 @@ namespace MilaLioSolo
             if (!Online) { string local = "solo:" + Guid.NewGuid().ToString("N"); Dispatch(kind, local, data); return local; }
             if (!instance || !Authority || !Ready) return null;
             string id = PhotonNetwork.LocalPlayer.ActorNumber + ":" + (++instance.sequence);
-            object[] event_data = new object[] { Magic, Epoch, kind, id, data };
-            PhotonNetwork.RaiseEvent(EventCode, event_data, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, reliable ? SendOptions.SendReliable : SendOptions.SendUnreliable);
+            object[] envelope = new object[] { Magic, Epoch, kind, id, data };
+            PhotonNetwork.RaiseEvent(EventCode, envelope, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, reliable ? SendOptions.SendReliable : SendOptions.SendUnreliable);
             // The host already dispatches its own events locally, so the id is recorded as seen; a
             // later echo of the same event is then dropped instead of being applied twice.
             instance.receipts.Take(id); // the host applies locally already; an echo after reconnect must not duplicate

@@ -180,10 +180,10 @@ namespace MilaLioSolo
             Texture2D[] seconds = loaded.Where(texture => texture != null && texture.name == Second).Take(2).ToArray();
             return firsts.Length == 1 && seconds.Length == 1 && Cache(firsts[0], seconds[0]);
         }
-        static bool Cache(Texture a, Texture b)
+        static bool Cache(Texture firstTexture, Texture secondTexture)
         {
-            first = a;
-            second = b;
+            first = firstTexture;
+            second = secondTexture;
             Debug.Log("Mivanix bound the installed PEAK bark textures.");
             return true;
         }

@@ -72,16 +72,16 @@ public static class PreparedCampTrees
         if (!trees || !library) throw new InvalidOperationException("Prepared camp tree library absent");
         foreach (Tree preparedTree in Read(bytes))
         {
-            Transform gameObject = trees.Find("PF_CampTree_" + preparedTree.site);
+            Transform campTree = trees.Find("PF_CampTree_" + preparedTree.site);
             // Models are named with three digits, so model 7 maps to PF_TwistedFan_007.
-            Transform mesh = library.Find("PF_TwistedFan_" + preparedTree.model.ToString("D3"));
-            if (!gameObject || !mesh) throw new InvalidOperationException("Prepared camp tree identity absent");
-            foreach (MeshFilter source in mesh.GetComponentsInChildren<MeshFilter>(true))
+            Transform template = library.Find("PF_TwistedFan_" + preparedTree.model.ToString("D3"));
+            if (!campTree || !template) throw new InvalidOperationException("Prepared camp tree identity absent");
+            foreach (MeshFilter source in template.GetComponentsInChildren<MeshFilter>(true))
             {
-                string path = Path(source.transform, mesh);
+                string path = Path(source.transform, template);
                 // The template and the placed tree must share their hierarchy, because meshes are
                 // matched by relative path.
-                Transform target = string.IsNullOrEmpty(path) ? gameObject : gameObject.Find(path);
+                Transform target = string.IsNullOrEmpty(path) ? campTree : campTree.Find(path);
                 if (!target || !target.GetComponent<MeshFilter>()) throw new InvalidOperationException("Prepared camp tree mesh hierarchy mismatch");
                 target.GetComponent<MeshFilter>().sharedMesh = source.sharedMesh;
                 MeshRenderer sourceRenderer = source.GetComponent<MeshRenderer>(), targetRenderer = target.GetComponent<MeshRenderer>();
@@ -91,9 +91,9 @@ public static class PreparedCampTrees
             }
             // Sinks the tree by 3.5 times its scale, so a tree at scale 2 sits 7 units lower and
             // its base is buried.
-            gameObject.SetPositionAndRotation(frame.TransformPoint(preparedTree.position - Vector3.up * (3.5f * preparedTree.scale)),
+            campTree.SetPositionAndRotation(frame.TransformPoint(preparedTree.position - Vector3.up * (3.5f * preparedTree.scale)),
                 frame.rotation * Quaternion.Euler(0, preparedTree.yaw, 0));
-            gameObject.localScale = Vector3.one * preparedTree.scale;
+            campTree.localScale = Vector3.one * preparedTree.scale;
         }
     }
 }
