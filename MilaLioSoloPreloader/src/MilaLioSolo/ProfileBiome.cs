@@ -59,9 +59,9 @@ namespace MilaLioSolo
         private static void PatchQueries(Harmony harmony, System.Type owner, string name, System.Type result, string callback)
         {
             BindingFlags access = BindingFlags.Public | (owner == typeof(Directory) ? BindingFlags.Static : BindingFlags.Instance);
-            HarmonyMethod generic = new HarmonyMethod(AccessTools.DeclaredMethod(typeof(ProfileBiome), callback));
+            HarmonyMethod patch = new HarmonyMethod(AccessTools.DeclaredMethod(typeof(ProfileBiome), callback));
             foreach (MethodInfo method in owner.GetMethods(access))
-                if (method.Name == name && method.ReturnType == result) harmony.Patch(method, postfix: generic);
+                if (method.Name == name && method.ReturnType == result) harmony.Patch(method, postfix: patch);
         }
 
         private static bool Include(string? path, string? pattern)
@@ -116,9 +116,9 @@ namespace MilaLioSolo
 
         internal static void Verify(string plugins)
         {
-            string? conventional = Environment.GetEnvironmentVariable(DiscoveryKey);
-            if (string.IsNullOrEmpty(conventional)) throw new InvalidOperationException(PreloaderStatus.Describe("Mivanix's PLL biome was not prepared."));
-            CheckVisible(plugins, conventional);
+            string? expected = Environment.GetEnvironmentVariable(DiscoveryKey);
+            if (string.IsNullOrEmpty(expected)) throw new InvalidOperationException(PreloaderStatus.Describe("Mivanix's PLL biome was not prepared."));
+            CheckVisible(plugins, expected);
         }
 
         private static void CheckVisible(string plugins, string expected)
