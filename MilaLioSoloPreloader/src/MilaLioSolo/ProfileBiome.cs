@@ -27,7 +27,7 @@ namespace MilaLioSolo
             string source = Path.GetFullPath(Path.Combine(package, Folder, BundleName));
             RequireBundle(source);
             string conventional = Path.Combine(root, BundleName);
-            if (string.Equals(conventional, source, StringComparison.OrdinalIgnoreCase) || File.Exists(conventional) && Hash(conventional) == ExpectedHash)
+            if (string.Equals(conventional, source, PathComparison) || File.Exists(conventional) && Hash(conventional) == ExpectedHash)
             {
                 Environment.SetEnvironmentVariable(DiscoveryKey, conventional);
                 return;
@@ -66,7 +66,7 @@ namespace MilaLioSolo
 
         private static bool Include(string? path, string? pattern)
         {
-            if (discoveryFolder == null || string.IsNullOrEmpty(path) || !string.Equals(Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), discoveryFolder, StringComparison.OrdinalIgnoreCase) || !File.Exists(bundle)) return false;
+            if (discoveryFolder == null || string.IsNullOrEmpty(path) || !string.Equals(Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), discoveryFolder, PathComparison) || !File.Exists(bundle)) return false;
             if (string.IsNullOrEmpty(pattern) || pattern == "*" || pattern == "*.*") return true;
             return Regex.IsMatch(BundleName, "^" + Regex.Escape(pattern).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
@@ -125,7 +125,7 @@ namespace MilaLioSolo
         {
             string[] files = Directory.GetFiles(RootFolder(plugins), "*.pll");
             if (!files.Contains(expected, System.StringComparer.OrdinalIgnoreCase)) throw new InvalidOperationException("Mivanix is missing from PLL's biome search in BepInEx/plugins/PLL_Biomes.");
-            if (files.Count(file => string.Equals(Path.GetFileName(file), BundleName, StringComparison.OrdinalIgnoreCase)) != 1) throw new InvalidOperationException("PLL would load two copies of Mivanix's biome. Remove the extra prototype-first-ridge.pll.");
+            if (files.Count(file => string.Equals(Path.GetFileName(file), BundleName, PathComparison)) != 1) throw new InvalidOperationException("PLL would load two copies of Mivanix's biome. Remove the extra prototype-first-ridge.pll.");
         }
 
         internal static void RemoveLegacyCopy(string plugins, string? package)
@@ -133,7 +133,7 @@ namespace MilaLioSolo
             string root = RootFolder(plugins);
             string conventional = Path.Combine(root, BundleName), marker = conventional + ".mivanix-owned";
             if (!File.Exists(marker)) return;
-            if (package != null && string.Equals(conventional, Path.GetFullPath(Path.Combine(package, Folder, BundleName)), StringComparison.OrdinalIgnoreCase)) return;
+            if (package != null && string.Equals(conventional, Path.GetFullPath(Path.Combine(package, Folder, BundleName)), PathComparison)) return;
             string recorded = File.ReadAllText(marker).Trim();
             if (File.Exists(conventional))
             {
