@@ -313,11 +313,11 @@ public sealed class PllKeyRelay : BaseUnityPlugin
         Apply(KeyRelayPolicy.Decide(__result, relayed), ref __result, relayed, "member:" + __1.m_SteamID, __2, __0.m_SteamID.ToString());
     }
 
-    private static void Apply(RelayRead d, ref string result, string relayed, string scope, string key, string lobby)
+    private static void Apply(RelayRead decision, ref string result, string relayed, string scope, string key, string lobby)
     {
         // Only UseRelay replaces the result. A mismatch keeps the native value and is only logged.
-        if (d == RelayRead.UseRelay) { result = relayed; Log("read-relayed", key, lobby, scope); }
-        else if (d == RelayRead.MismatchKeepNative) Log("read-mismatch-kept-native", key, lobby, scope);
+        if (decision == RelayRead.UseRelay) { result = relayed; Log("read-relayed", key, lobby, scope); }
+        else if (decision == RelayRead.MismatchKeepNative) Log("read-mismatch-kept-native", key, lobby, scope);
     }
 
     private static string? Sha(string path)
