@@ -139,24 +139,24 @@ namespace WelreNex
     }
     public static class SteamSessionPolicy
     {
-        public static SessionPlan Plan(SessionInput x)
+        public static SessionPlan Plan(SessionInput input)
         {
             // Outside an online room in the Airport or WilIsland scene nothing is planned, and
             // lobby 0 means no target.
-            if (!x.online || !(x.airport || x.gameplay) || string.IsNullOrEmpty(x.room)) return new SessionPlan("inactive", 0UL);
-            if (x.host)
+            if (!input.online || !(input.airport || input.gameplay) || string.IsNullOrEmpty(input.room)) return new SessionPlan("inactive", 0UL);
+            if (input.host)
             {
-                if (x.nativeLobby != 0 && x.nativeOwnedMember) return new SessionPlan("publish", x.nativeLobby);
+                if (input.nativeLobby != 0 && input.nativeOwnedMember) return new SessionPlan("publish", input.nativeLobby);
                 // Restoring needs the cached lobby to still be owned by this user and bound to
                 // this very room; a lobby from a different room is never reused.
-                if (x.cachedLobby != 0 && x.cachedOwnedMember && x.boundRoom == x.room) return new SessionPlan("restore-host", x.cachedLobby);
+                if (input.cachedLobby != 0 && input.cachedOwnedMember && input.boundRoom == input.room) return new SessionPlan("restore-host", input.cachedLobby);
                 return new SessionPlan("wait-host-lobby", 0UL);
             }
-            if (x.publishedLobby == 0) return new SessionPlan("wait-host-advertisement", 0UL);
+            if (input.publishedLobby == 0) return new SessionPlan("wait-host-advertisement", 0UL);
             // A client is ready only when its native lobby equals the advertised one and it is
             // listed as a member; either alone still leads to a join.
-            if (x.nativeLobby == x.publishedLobby && x.targetMember) return new SessionPlan("ready", x.publishedLobby);
-            return new SessionPlan("join-session-lobby", x.publishedLobby);
+            if (input.nativeLobby == input.publishedLobby && input.targetMember) return new SessionPlan("ready", input.publishedLobby);
+            return new SessionPlan("join-session-lobby", input.publishedLobby);
         }
     }
     public static class ResumeRoomCode
