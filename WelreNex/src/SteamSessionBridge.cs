@@ -79,8 +79,8 @@ namespace WelreNex
                 // Only a master client that owns and belongs to the native lobby records it,
                 // binding it to the current room for a later restore.
                 if (host && nativeOwned) { cachedLobby = native; boundRoom = room; }
-                ulong published = PublishedLobby(); bool target = IsMember(published);
-                SessionPlan plan = SteamSessionPolicy.Plan(new SessionInput { online = online, airport = SceneManager.GetActiveScene().name == "Airport", gameplay = SceneManager.GetActiveScene().name == "WilIsland", host = host, room = room, boundRoom = boundRoom, nativeLobby = native, cachedLobby = cachedLobby, publishedLobby = published, nativeOwnedMember = nativeOwned, cachedOwnedMember = OwnedMember(cachedLobby), targetMember = target });
+                ulong published = PublishedLobby();
+                SessionPlan plan = SteamSessionPolicy.Plan(new SessionInput { online = online, airport = SceneManager.GetActiveScene().name == "Airport", gameplay = SceneManager.GetActiveScene().name == "WilIsland", host = host, room = room, boundRoom = boundRoom, nativeLobby = native, cachedLobby = cachedLobby, publishedLobby = published, nativeOwnedMember = nativeOwned, cachedOwnedMember = OwnedMember(cachedLobby), targetMember = IsMember(published) });
                 if (plan.action == "publish" && Time.unscaledTime >= nextPublish)
                 {
                     // The csid property is rewritten only when it differs, while lobby data is
