@@ -116,8 +116,7 @@ namespace MilaLioRain
             try
             {
                 string path = Path.Combine(Path.GetDirectoryName(Info.Location), "MilaLioRain.settings.json");
-                byte[] master = File.ReadAllBytes(path);
-                settings = JsonUtility.FromJson<Settings>(Encoding.UTF8.GetString(master));
+                settings = JsonUtility.FromJson<Settings>(Encoding.UTF8.GetString(File.ReadAllBytes(path)));
                 // Every setting must be finite and in range, or startup fails; the lightning
                 // maximum may not be below the minimum.
                 if (settings == null || !Valid(settings.poisonPerSecond, 0f, 0.1f) || !Valid(settings.wetSeconds, 1f, 600f) ||
@@ -410,10 +409,9 @@ namespace MilaLioRain
             ParticleSystem source = Resources.FindObjectsOfTypeAll<ParticleSystem>().FirstOrDefault(p => p && PathOf(p.transform).Contains("RainStorm/") && PathOf(p.transform).IndexOf("Tropics", StringComparison.OrdinalIgnoreCase) >= 0);
             Material sourceMaterial = source ? source.GetComponent<ParticleSystemRenderer>().sharedMaterial : Resources.FindObjectsOfTypeAll<Material>().FirstOrDefault(m => m && m.name.StartsWith("M_VFX_Rain", StringComparison.OrdinalIgnoreCase));
             Shader visibleShader = Shader.Find("FirstRidge/CampfireParticle") ?? Resources.FindObjectsOfTypeAll<Shader>().FirstOrDefault(s => s && s.name == "FirstRidge/CampfireParticle");
-            Shader supported = visibleShader;
             // Visuals need a supported streak shader and a native rain material; otherwise
             // building stops and is retried on the next one-second poll because rain stays null.
-            if (!supported || !supported.isSupported || !sourceMaterial) return;
+            if (!visibleShader || !visibleShader.isSupported || !sourceMaterial) return;
             FogConfig realFog = source ? source.GetComponentInParent<FogConfig>(true) : Resources.FindObjectsOfTypeAll<FogConfig>().FirstOrDefault(f => f && PathOf(f.transform).Contains("RainStorm") && PathOf(f.transform).Contains("Tropics"));
             if (haze != null) haze.Configure(realFog);
             Log("haze-configured", "source=" + (haze != null ? haze.Source : "none") + " native=" + (haze != null && haze.NativeSource) + " strength=" + settings.hazeStrength + " fade=" + settings.hazeFadeSeconds + " greenMix=" + settings.hazeGreenMix + " density=" + (haze != null ? haze.TargetDensity : 0f));
@@ -450,13 +448,13 @@ namespace MilaLioRain
             ParticleSystemRenderer renderer = rain.GetComponent<ParticleSystemRenderer>(); renderer.enabled = true; renderer.forceRenderingOff = false;
             renderer.renderMode = ParticleSystemRenderMode.Stretch; renderer.lengthScale = 3f; renderer.velocityScale = .025f; renderer.cameraVelocityScale = 0f;
             renderer.enableGPUInstancing = false; renderer.SetActiveVertexStreams(new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV });
-            rainMaterial = new Material(supported) { name = "PF_PoisonRain_VisibleStreaks" }; rainMaterial.SetColor("_BaseColor", new Color(.85f,.96f,.90f,.85f)); rainMaterial.renderQueue = 3000;
+            rainMaterial = new Material(visibleShader) { name = "PF_PoisonRain_VisibleStreaks" }; rainMaterial.SetColor("_BaseColor", new Color(.85f,.96f,.90f,.85f)); rainMaterial.renderQueue = 3000;
             renderer.sharedMaterial = rainMaterial;
             clone.SetActive(true);
             AudioClip rainSound = Resources.FindObjectsOfTypeAll<AudioClip>().FirstOrDefault(a => a && a.name == "Au_Ambience_Rain_Heavy");
             if (rainSound) { audio = effects.AddComponent<AudioSource>(); audio.clip = rainSound; audio.loop = true; audio.playOnAwake = false; audio.spatialBlend = 0f; audio.volume = 0f; }
             effects.SetActive(true);
-            Log("visuals-ready", "Cloned particle-only source " + sourcePath + "; visibleShader=" + supported.name + "; streakWidth=" + settings.streakWidth + "; native audio=" + (rainSound ? rainSound.name : "not loaded") + "; visual-only particles; exact sky exposure drives poison.");
+            Log("visuals-ready", "Cloned particle-only source " + sourcePath + "; visibleShader=" + visibleShader.name + "; streakWidth=" + settings.streakWidth + "; native audio=" + (rainSound ? rainSound.name : "not loaded") + "; visual-only particles; exact sky exposure drives poison.");
         }
         void Report()
         {
