@@ -61,7 +61,7 @@ namespace MilaLioRain
             renderer.enabled = true;
             // Points are world-space; vertices are stored in this object's local space so the
             // ribbon lands on them wherever the transform sits.
-            Matrix4x4 to_local = transform.worldToLocalMatrix;
+            Matrix4x4 toLocal = transform.worldToLocalMatrix;
             for (int i = 0; i < points.Length; i++)
             {
                 // Ends use the single neighbouring segment; interior points add the two unit
@@ -84,8 +84,8 @@ namespace MilaLioRain
                 // zero there.
                 side *= widthMultiplier * .5f * Mathf.Lerp(.1f, 1, envelope);
                 int v = i * 2;
-                vertices[v] = to_local.MultiplyPoint3x4(points[i] - side);
-                vertices[v + 1] = to_local.MultiplyPoint3x4(points[i] + side);
+                vertices[v] = toLocal.MultiplyPoint3x4(points[i] - side);
+                vertices[v + 1] = toLocal.MultiplyPoint3x4(points[i] + side);
                 Color color = Color.Lerp(startColor, endColor, along);
                 color.a *= envelope;
                 colors[v] = colors[v + 1] = color;

@@ -91,8 +91,8 @@ namespace MilaLioRain {
                 // Inside an LOD group only the LOD0 renderers count, so one tree is not tested
                 // once per detail level.
                 if(mr.GetComponentInParent<LODGroup>()&&!detailRenderers.Contains(mr))continue;
-                var mesh=mr.GetComponent<MeshFilter>(); if(!mesh||!mesh.sharedMesh)continue;
-                var shared=mesh.sharedMesh;
+                var filter=mr.GetComponent<MeshFilter>(); if(!filter||!filter.sharedMesh)continue;
+                var shared=filter.sharedMesh;
                 if(!meshes.TryGetValue(shared,out var data)){ data=null; if(shared.isReadable){ try{data=new MeshData{vertices=shared.vertices.Select(v=>new V3(v.x,v.y,v.z)).ToArray(),triangles=shared.triangles};}catch{data=null;} } meshes.Add(shared,data); }
                 roofs.Add(new Roof{bounds=mr.bounds,inverse=mr.transform.worldToLocalMatrix,forward=mr.transform.localToWorldMatrix,data=data}); if(data!=null)PreciseCanopies++;else ApproximateCanopies++;
             }

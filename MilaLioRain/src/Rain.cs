@@ -137,12 +137,12 @@ namespace MilaLioRain
         public bool Applied => applied;
         public float Daylight { get; private set; }
         public Color Diffuse { get; private set; }
-        public void Apply(Light a, Light b, float daylight)
+        public void Apply(Light sunLight, Light moonLight, float daylight)
         {
             // Undoing any earlier Apply first means the saved values are the real originals, not
             // the overcast settings from a previous call.
             Restore();
-            sun = a; moon = b;
+            sun = sunLight; moon = moonLight;
             sunIntensity = sun ? sun.intensity : 0; moonIntensity = moon ? moon.intensity : 0;
             mode = RenderSettings.ambientMode; ambient = RenderSettings.ambientLight;
             ambientIntensity = RenderSettings.ambientIntensity; probe = RenderSettings.ambientProbe;

@@ -75,8 +75,8 @@ namespace MilaLioRain
             subscribed = true;
         }
 
-        public void ConfigureLighting(Light a, Light b, float day)
-        { sun = a; moon = b; daylight = day; }
+        public void ConfigureLighting(Light sunLight, Light moonLight, float day)
+        { sun = sunLight; moon = moonLight; daylight = day; }
 
         // Convert a native weather asset into the global values sent to the
         // wind shader. This avoids applying a scene shader as a whole.

@@ -365,7 +365,7 @@ namespace MilaLioRain
                 PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { ModeKey, 0 }, { ModeUntilKey, 0.0 }, { EpochKey, PhotonNetwork.Time + settings.clearSeconds } });
                 Log("weather-mode", "Timed test override ended; automatic weather resumes after clear interval");
             }
-            double currentEpoch = PhotonNetwork.CurrentRoom.CustomProperties[EpochKey] is double value2 ? value2 : 0.0;
+            double currentEpoch = PhotonNetwork.CurrentRoom.CustomProperties[EpochKey] is double epochValue ? epochValue : 0.0;
             // Without an active biome the epoch returns to 0, meaning no running clock; the next
             // entry starts a fresh warning period.
             if (!RootActive)
@@ -375,7 +375,7 @@ namespace MilaLioRain
             }
             // The clock starts when any player, local or remote, reports being inside; an epoch of
             // 0.0 is the "not started" marker.
-            bool presence = inside || PhotonNetwork.PlayerList.Any(p => p.CustomProperties[InsideKey] is bool value3 && value3);
+            bool presence = inside || PhotonNetwork.PlayerList.Any(p => p.CustomProperties[InsideKey] is bool playerInside && playerInside);
             if (currentEpoch == 0.0 && presence)
             {
                 // The epoch is set warningSeconds in the future, giving players that much notice
@@ -431,7 +431,7 @@ namespace MilaLioRain
             main.startSpeed = 0f; main.startLifetime = 2f; main.startSize = settings.streakWidth; main.maxParticles = 5000; main.gravityModifier = 0f; main.simulationSpeed = 1f;
             // Emission and shape are disabled because every drop is emitted by hand in LateUpdate
             // with its own lifetime.
-            ParticleSystem.EmissionModule e = rain.emission; e.enabled = false; ParticleSystem.ShapeModule shape = rain.shape; shape.enabled = false;
+            ParticleSystem.EmissionModule emission = rain.emission; emission.enabled = false; ParticleSystem.ShapeModule shape = rain.shape; shape.enabled = false;
             ParticleSystem.ColorOverLifetimeModule color = rain.colorOverLifetime; color.enabled = false; ParticleSystem.SizeOverLifetimeModule size = rain.sizeOverLifetime; size.enabled = false;
             ParticleSystem.VelocityOverLifetimeModule velocity = rain.velocityOverLifetime; velocity.enabled = false;
             ParticleSystem.ForceOverLifetimeModule force = rain.forceOverLifetime; force.enabled = false;
