@@ -216,7 +216,7 @@ namespace MilaLioRain
                     message = !InRun() ? "Waiting for a run" : (!compatible ? "Waiting for matching rain trial on every player" :
                         (!RootActive ? "Waiting for MilaLio" : (!inside ? "Rain applies inside MilaLio" :
                         (summitProtected ? "Summit - sheltered from poison weather" : (!wet ? (settings.skyEnabled ? "Overcast - no rain" : "Clear weather") :
-                        (exposure <= 0f ? "Sheltered from rain" : (continuousExposure < 2.0 ? "Exposed to poison rain - grace period" : "Exposed to poison rain - gaining poison")))))));
+                        (exposure <= 0f ? "Sheltered from rain" : (continuousExposure < RainMath.PoisonExposureDelay ? "Exposed to poison rain - grace period" : "Exposed to poison rain - gaining poison")))))));
                 }
                 Report();
             }
