@@ -125,8 +125,8 @@ namespace MilaLioRain {
                 var lo=roof.inverse.MultiplyPoint3x4(origin); var dir=roof.inverse.MultiplyVector(Vector3.down); var localOrigin=new V3(lo.x,lo.y,lo.z); var localDirection=new V3(dir.x,dir.y,dir.z);
                 var v=roof.data.vertices; var tris=roof.data.triangles;
                 // Each hit passes the current distance as max, so later roofs only win when
-                // strictly nearer; triangles are tested in mesh-local space, so d is a local
-                // length, not a world one.
+                // strictly nearer; triangles are tested in mesh-local space along the unnormalised
+                // local down, so d is still the world distance along down.
                 for(int i=0;i+2<tris.Length;i+=3){TriangleTests++;if(RainMath.Triangle(localOrigin,localDirection,v[tris[i]],v[tris[i+1]],v[tris[i+2]],distance,out var d)){distance=(float)d;world=true;}}
             }
             return world;
