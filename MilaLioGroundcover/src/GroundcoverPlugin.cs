@@ -16,7 +16,7 @@ namespace MilaLioGroundcover
     /// the native foliage materials, use seeded clusters, add no colliders,
     /// and are batched across construction and culled by camera distance.
     /// </summary>
-    [BepInPlugin("local.peak.milalio.groundcover", "Mivanix Groundcover", "1.0.0")]
+    [BepInPlugin("local.peak.milalio.groundcover", "Mivanix Groundcover", Version)]
     [BepInDependency("local.peak.milalio.solo", "0.6.0")]
     public sealed class GroundcoverPlugin : BaseUnityPlugin
     {
@@ -240,7 +240,7 @@ namespace MilaLioGroundcover
             // elsewhere.
             if (Mathf.Abs(position.y - p.y) > (p.zone == 0 ? 3f : 7f)) { rejectedHeight++; return false; }
             // A small lift keeps the clump base from sinking into the surface.
-            position.y += p.Fern ? .04f : .025f;
+            position.y += p.Fern ? .04f : GroundFit.Clearance;
             return true;
         }
 
