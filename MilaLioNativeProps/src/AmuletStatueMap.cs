@@ -45,7 +45,7 @@ public static class AmuletStatue
     static readonly MethodInfo Select = AccessTools.Method(typeof(PropSpawner_AmuletStatues), "GetPropToSpawn", Type.EmptyTypes);
     public static string Status = "waiting for published custom root";
     static GameObject[] variants;
-    public static string Describe() => string.Join(";", UnityEngine.Object.FindObjectsByType<MivanixAmuletStatue>(FindObjectsInactive.Include, FindObjectsSortMode.None).Select(s => "seed=" + s.seed + " route=" + s.routeIndex + " type=" + s.amuletType + " fakeIndex=" + (s.item ? s.item.index : -1) + " active=" + s.gameObject.activeInHierarchy + " picked=" + ((bool)s.item && s.item.pickedUp)));
+    public static string Describe() => string.Join(";", UnityEngine.Object.FindObjectsByType<MivanixAmuletStatue>(FindObjectsInactive.Include, FindObjectsSortMode.None).Select(s => "seed=" + s.seed + " route=" + s.routeIndex + " type=" + s.amuletType + " fakeIndex=" + (s.item ? s.item.index : -1) + " active=" + s.gameObject.activeInHierarchy + " picked=" + (s.item && s.item.pickedUp)));
     /// <summary>
     /// True when any ancestor named Global sits directly under an object named Map.
     /// </summary>

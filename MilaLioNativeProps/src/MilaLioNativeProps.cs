@@ -536,7 +536,7 @@ namespace MilaLioNativeProps
 
         public static GameObject Install(UnityEngine.Component target, UnityEngine.Component source)
         {
-            if (!target || !source || !(bool)Get<Transform>(source, "logRoot")) throw new Exception("Native campfire presentation is incomplete");
+            if (!target || !source || !Get<Transform>(source, "logRoot")) throw new Exception("Native campfire presentation is incomplete");
             // The target's own children stay inactive; only the copies are shown.
             foreach (Transform child in target.transform) child.gameObject.SetActive(false);
             GameObject visuals = new GameObject("PF_NativeCampfireVisuals");
