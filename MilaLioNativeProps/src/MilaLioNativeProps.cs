@@ -135,7 +135,7 @@ namespace MilaLioNativeProps
             target = endpoint ?? throw new ArgumentNullException("endpoint");
             // Each strike lasts 0.55 seconds from the time given. Calling Begin again restarts
             // that window.
-            end = now + 0.55;
+            end = now + GrassStrikeClock.VisualDuration;
             EnsureRibbon();
             ribbon.gameObject.SetActive(true);
             Render(now);

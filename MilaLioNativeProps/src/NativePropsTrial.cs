@@ -47,7 +47,7 @@ namespace MilaLioNativeProps {
         private readonly List<GameObject> spawned = new List<GameObject>();
         private readonly List<Plant> plants = new List<Plant>();
         private PropCatalog activeCatalog;
-        private readonly int[] variantCounts = new int[6];
+        private readonly int[] variantCounts = new int[ChargedGrassStyle.Variants];
         private Harmony harmony;
         private AssetBundle grassBundle;
         private GameObject[] grassVariants;
@@ -70,7 +70,7 @@ namespace MilaLioNativeProps {
                 storage = new GameObject("PF_NativePropTemplates"); storage.SetActive(false); DontDestroyOnLoad(storage);
                 grassBundle = AssetBundle.LoadFromFile(Path.Combine(Path.GetDirectoryName(Info.Location), "pf-chargedgrass"));
                 if (!grassBundle) throw new Exception("Charged-grass model bundle missing");
-                grassVariants = Enumerable.Range(0, 6).Select(i => grassBundle.LoadAsset<GameObject>("ArcSedge_V" + i)).ToArray();
+                grassVariants = Enumerable.Range(0, ChargedGrassStyle.Variants).Select(i => grassBundle.LoadAsset<GameObject>("ArcSedge_V" + i)).ToArray();
                 // Every variant must have a mesh and a supported shader and no colliders.
                 // Otherwise startup fails and every loaded resource is released.
                 if (grassVariants.Any(v => !v || !v.GetComponent<MeshFilter>() || !v.GetComponent<MeshFilter>().sharedMesh || !v.GetComponent<MeshRenderer>() || !v.GetComponent<MeshRenderer>().sharedMaterial.shader.isSupported || v.GetComponentsInChildren<Collider>(true).Length > 0)) throw new Exception("Charged-grass model library is invalid");
@@ -110,7 +110,7 @@ namespace MilaLioNativeProps {
                 CampfireSiteRuntime.TryBuild(frame, activeCatalog, templates); pool.PruneBombs();
                 // Every peer populates the bomb groups it holds; only the master spawns them.
                 if (Names.Skip(1).Any(NotCached)) message = "Waiting for native prefab references";
-                else { message = "Generated props active"; EnsureWorldSpawns(); pool.PopulateBombs(frame, activeCatalog, templates[Names[1]]); }
+                else { message = "Generated props active"; EnsureWorldSpawns(); pool.PopulateBombs(frame, activeCatalog, templates[Names[PropKind.Bomb]]); }
             }
             var local = Character.localCharacter; float now = Time.time;
             for (int i = 0; i < plants.Count; i++) { var p = plants[i]; Vector3 at = p.node.position + Vector3.up * .65f;
@@ -156,7 +156,7 @@ namespace MilaLioNativeProps {
             // Kind 0 (grass) is never cached from the game because it comes from the mod's own
             // bundle.
             if (kind==0) return;
-            if (kind==1 && (!go.GetComponent<TriggerEvent>() || !go.GetComponent<SpawnGameObject>())) return;
+            if (kind==PropKind.Bomb && (!go.GetComponent<TriggerEvent>() || !go.GetComponent<SpawnGameObject>())) return;
             if (kind>=2 && (!go.GetComponent<Luggage>() || !go.GetComponent<PhotonView>())) return;
             var template = Instantiate(go, storage.transform); template.name = go.name;
             template.SetActive(false);
@@ -182,7 +182,7 @@ namespace MilaLioNativeProps {
                 // Offline the bomb id has no postfix, which the pool accepts only when not online.
                 string postfix=SharedWorld.Online ? "/" + SharedWorld.Epoch : "";
                 spawned.Add(PhotonNetwork.InstantiateRoomObject("PFNativeProps/Bombs"+postfix,Vector3.zero,Quaternion.identity));
-                pool.PopulateBombs(frame,activeCatalog,templates[Names[1]]);
+                pool.PopulateBombs(frame,activeCatalog,templates[Names[PropKind.Bomb]]);
             }
             for (int i=0;i<activeCatalog.sites.Length;i++) { var s=activeCatalog.sites[i]; if (s.kind<2 || existing.Contains("world:"+i) || !SharedWorld.ClaimSite("world:"+i)) continue;
                 spawned.Add(PhotonNetwork.InstantiateRoomObject("PFNativeProps/World/"+i+"/"+Names[s.kind],frame.TransformPoint(Position(s)),frame.rotation*Quaternion.FromToRotation(Vector3.up,new Vector3(s.nx,s.ny,s.nz))*Quaternion.Euler(0,s.yaw,0)));
@@ -212,7 +212,7 @@ namespace MilaLioNativeProps {
                 node.SetActive(true);
             }
             message="Generated props active";
-            Logger.LogInfo("Catalog seed="+seed+": arc-sedge plants="+plants.Count+", variants="+string.Join(",",variantCounts)+", poison mushrooms="+catalog.sites.Count(s=>s.kind==1)+", luggage="+catalog.sites.Count(s=>s.kind>=2)+". Original bomb/loot components retained.");
+            Logger.LogInfo("Catalog seed="+seed+": arc-sedge plants="+plants.Count+", variants="+string.Join(",",variantCounts)+", poison mushrooms="+catalog.sites.Count(s=>s.kind==PropKind.Bomb)+", luggage="+catalog.sites.Count(s=>s.kind>=2)+". Original bomb/loot components retained.");
             ReportNow();
         }
         private static Vector3 Position(PropSite s)=>new Vector3(s.x,s.y,s.z);
@@ -240,7 +240,7 @@ namespace MilaLioNativeProps {
             if (pool!=null) { pool.makeCamp=null; pool.campReady=null; pool.worldParent=null; }
         }
         CampfireSiteRuntime CampState() { var root=frame?CampfireSiteRuntime.CampRoot(frame):null; return root?root.GetComponent<CampfireSiteRuntime>():null; }
-        [Serializable] private sealed class Report { public string version="1.0.1",utc,message,error,prefabPool,amuletStatue; public int seed,revision,plants,bombs,chests,transfers,routedCreates,routedDeletes; public string[] cached,campLootConfiguration;public int[] modelVariants; public bool pending,campReady,routingReady; public int campBuiltSites; public string campWaiting; public string grassModel="mivanix-arc-sedge-v1"; }
+        [Serializable] private sealed class Report { public string version=Version,utc,message,error,prefabPool,amuletStatue; public int seed,revision,plants,bombs,chests,transfers,routedCreates,routedDeletes; public string[] cached,campLootConfiguration;public int[] modelVariants; public bool pending,campReady,routingReady; public int campBuiltSites; public string campWaiting; public string grassModel=ChargedGrassStyle.Id; }
         private void ReportNow() {
             if (!RuntimeDiagnostics.PeriodicSnapshots) return;
             // Snapshots are written at most every 2 unscaled seconds. Fail sets nextReport to zero
