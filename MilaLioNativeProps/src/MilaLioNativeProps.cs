@@ -6,7 +6,6 @@ using MilaLioSolo;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 
 namespace MilaLioNativeProps
@@ -345,7 +344,6 @@ namespace MilaLioNativeProps
 
         private static void Configure(GameObject o, CampSite s, int segment, UnityEngine.Transform camp, Dictionary<string, GameObject> templates, bool keepWorldPose)
         {
-            BindingFlags f = Fields;
             // Kind 4 needs the backpack template in the dictionary. A missing entry throws here.
             if (s.kind == 4) NativeCampSetup.Backpack(o, templates[Prefab(s)].GetComponent<SingleItemSpawner>());
             if (s.kind == 1) NativeCampSetup.Food(o, s.requirement);
@@ -359,7 +357,7 @@ namespace MilaLioNativeProps
               if (!c) throw new Exception("Native statue behavior missing");
               // SegmentNumber is set through reflection and converted to whatever enum type the
               // property declares.
-              var p = typeof(RespawnChest).GetProperty("SegmentNumber", f);
+              var p = typeof(RespawnChest).GetProperty("SegmentNumber", Fields);
               p.SetValue(c, Enum.ToObject(p.PropertyType, segment), null);
               o.AddComponent<CampStatuePalette>().Apply(camp); }
         }
