@@ -33,6 +33,6 @@ namespace MilaLioNativeProps {
    Vector3 forkEnd=plant.TransformPoint(tip);for(int i=0;i<branch.Length;i++){float p=i/(float)(branch.Length-1);branch[i]=Vector3.Lerp(main[split],forkEnd,p)+plant.TransformVector(offsets[i+1])*(Mathf.Sin(p*Mathf.PI)*.65f);}branch[0]=main[split];branch[branch.Length-1]=forkEnd;
    Style(halo,.105f,new Color(.35f,.39f,1,.29f),new Color(.69f,.27f,1,.09f),fade,main);Style(core,.038f,new Color(.89f,.94f,1,.94f),new Color(.61f,.51f,1,.52f),fade,main);Style(fork,.023f,new Color(.77f,.83f,1,.78f),new Color(.75f,.42f,1,.12f),fade,branch);
   }
-  static void Style(ElectricRibbon r,float width,Color a,Color b,float fade,Vector3[]points){r.widthMultiplier=width*(.6f+.4f*fade);a.a*=fade;b.a*=fade;r.startColor=a;r.endColor=b;r.SetPositions(points);}
+  static void Style(ElectricRibbon r,float width,Color startColor,Color endColor,float fade,Vector3[]points){r.widthMultiplier=width*(.6f+.4f*fade);startColor.a*=fade;endColor.a*=fade;r.startColor=startColor;r.endColor=endColor;r.SetPositions(points);}
  }
 }

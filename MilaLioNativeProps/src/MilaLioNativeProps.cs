@@ -432,10 +432,10 @@ namespace MilaLioNativeProps
                     Quaternion rotation = frame.rotation
                         * Quaternion.FromToRotation(Vector3.up, new Vector3(site.nx, site.ny, site.nz))
                         * Quaternion.Euler(0f, site.yaw, 0f);
-                    int camp = (int)typeof(MapHandler).GetField("currentSegment", Fields).GetValue(Zorro.Core.Singleton<MapHandler>.Instance);
+                    int segment = (int)typeof(MapHandler).GetField("currentSegment", Fields).GetValue(Zorro.Core.Singleton<MapHandler>.Instance);
                     // The instantiation path carries the site index, the current segment and the
                     // prefab name, so receiving peers can rebuild or defer the site.
-                    GameObject o = PhotonNetwork.InstantiateRoomObject("PFNativeProps/Camp/" + index + "/" + camp + "/" + Prefab(site), position, rotation);
+                    GameObject o = PhotonNetwork.InstantiateRoomObject("PFNativeProps/Camp/" + index + "/" + segment + "/" + Prefab(site), position, rotation);
                     owned.Add(o); plan.Commit(index); spawned = true;
                 }
             }
@@ -591,8 +591,8 @@ namespace MilaLioNativeProps
             visuals.SetActive(true);
             { System.Type type = target.GetType();
               bool lit = (bool)type.GetProperty("Lit", Flags).GetValue(target, null);
-              GameObject a = Get<GameObject>(target, "enableWhenLit"), b = Get<GameObject>(target, "disableWhenLit");
-              if (a) a.SetActive(lit); if (b) b.SetActive(!lit); }
+              GameObject enableWhenLit = Get<GameObject>(target, "enableWhenLit"), disableWhenLit = Get<GameObject>(target, "disableWhenLit");
+              if (enableWhenLit) enableWhenLit.SetActive(lit); if (disableWhenLit) disableWhenLit.SetActive(!lit); }
             return visuals;
         }
     }

@@ -204,11 +204,11 @@ namespace MilaLioNativeProps {
                 int variant=ChargedGrassStyle.Variant(catalog.seed,plants.Count); variantCounts[variant]++;
                 var node=Instantiate(grassVariants[variant],localRoot.transform); node.transform.localPosition=Position(site); node.transform.localRotation=Quaternion.Euler(0,site.yaw,0); node.transform.localScale*=site.scale;
                 grassMaterials.Apply(node.GetComponent<MeshRenderer>(),site.zone);
-                node.name="PF_ChargedGrass_"+site.group; int anchor=catalog.seed*173+plants.Count*104729;
+                node.name="PF_ChargedGrass_"+site.group; int arcSeed=catalog.seed*173+plants.Count*104729;
                 // The pulse and the clock use the same seed, so every client with this catalog
                 // derives the same timing per plant. The ambient start is staggered by (index mod
                 // 11) times 0.11 s; for plant 13 that gives 2 × 0.11 = 0.22 s.
-                plants.Add(new Plant { node=node.transform, shared=new SharedPulse(catalog.seed*397+plants.Count*7919,catalog.interval,catalog.intervalMax,SharedWorld.Elapsed), clock=new PlantClock(catalog.interval,catalog.intervalMax,new System.Random(catalog.seed*397+plants.Count*7919)), ambient=new GrassAmbientArcs(localRoot.transform,node.transform,spark,anchor,Time.time + plants.Count%11*0.11f), discharge=new GrassDischargeVisual(localRoot.transform,node.transform,spark)});
+                plants.Add(new Plant { node=node.transform, shared=new SharedPulse(catalog.seed*397+plants.Count*7919,catalog.interval,catalog.intervalMax,SharedWorld.Elapsed), clock=new PlantClock(catalog.interval,catalog.intervalMax,new System.Random(catalog.seed*397+plants.Count*7919)), ambient=new GrassAmbientArcs(localRoot.transform,node.transform,spark,arcSeed,Time.time + plants.Count%11*0.11f), discharge=new GrassDischargeVisual(localRoot.transform,node.transform,spark)});
                 node.SetActive(true);
             }
             message="Generated props active";
@@ -279,11 +279,11 @@ namespace MilaLioNativeProps {
             /// </summary>
             public GameObject Instantiate(string id,Vector3 p,Quaternion r){ if(!id.StartsWith(Prefix,StringComparison.Ordinal))return Previous.Instantiate(id,p,r);
                 string key=id.Substring(Prefix.Length);string site=key;bool camp=false;GameObject go;
-                // Camp ids must have exactly four parts, "Camp/cluster/index/prefab". The camp is
+                // Camp ids must have exactly four parts, "Camp/index/segment/prefab". The camp is
                 // built for real only once campReady reports a frame, a catalog and a camp root.
                 // Before that, a DeferredCampSite holds the place so remote creates that arrive
                 // early are not lost.
-                if(key.StartsWith("Camp/",StringComparison.Ordinal)){var q=key.Split('/');if(q.Length!=4)throw new Exception("Invalid camp site identity");int cluster=int.Parse(q[1]),index=int.Parse(q[2]);if(makeCamp!=null&&campReady!=null&&campReady())go=makeCamp(cluster,index);else {if(!prefabs.ContainsKey(q[3]))ensureTemplates?.Invoke();go=DeferredCampSite.Create(q[3],cluster,index,prefabs);}site="camp:"+cluster;camp=true;}
+                if(key.StartsWith("Camp/",StringComparison.Ordinal)){var q=key.Split('/');if(q.Length!=4)throw new Exception("Invalid camp site identity");int index=int.Parse(q[1]),segment=int.Parse(q[2]);if(makeCamp!=null&&campReady!=null&&campReady())go=makeCamp(index,segment);else {if(!prefabs.ContainsKey(q[3]))ensureTemplates?.Invoke();go=DeferredCampSite.Create(q[3],index,segment,prefabs);}site="camp:"+index;camp=true;}
                 else if(key=="Bombs"||key.StartsWith("Bombs/",StringComparison.Ordinal)){
                     string postfix=key=="Bombs"?"":key.Substring(6);
                     // Online, the bomb postfix must be 34 characters: a two-character "N:" or "C:"

@@ -60,34 +60,34 @@ public sealed class PropCatalog
             {
                 if(r.ReadInt32()!=0x50434650)throw new InvalidDataException("Camp catalog signature");
                 int n=r.ReadInt32();
-                // Version 3 has 5 struts, 4 food, 1 placeable and 1 fuel site, which makes 11.
-                // Later versions add one environment site, which makes 12.
+                // Version 3 has 5 tree, 4 food, 1 statue and 1 chest site, which makes 11.
+                // Later versions add one backpack site, which makes 12.
                 if(n!=(version==3?11:12))throw new InvalidDataException("Camp site count");
                 c.camp=new CampSite[n];
-                int struts=0,food=0,placeable=0,fuel=0,environment=0,players=0;
+                int trees=0,food=0,statues=0,chests=0,backpacks=0,players=0;
                 for(int i=0;i<n;i++)
                 {
                     CampSite k=new CampSite{kind=r.ReadInt32(),model=r.ReadInt32(),requirement=r.ReadInt32(),
                         x=r.ReadSingle(),y=r.ReadSingle(),z=r.ReadSingle(),nx=r.ReadSingle(),ny=r.ReadSingle(),nz=r.ReadSingle(),
                         yaw=r.ReadSingle(),scale=r.ReadSingle()};
-                    // From version 4, kind 4 is allowed, struts may use models up to 11, and scale
+                    // From version 4, kind 4 is allowed, trees may use models up to 11, and scale
                     // may go up to 2.5.
                     if(k.kind<0||k.kind>(version==3?3:4)||k.model<0||k.model>((k.kind==0&&version>=4)?11:3)||k.requirement<0||k.requirement>4||
                         !Finite(k.x)||!Finite(k.y)||!Finite(k.z)||!Finite(k.nx)||!Finite(k.ny)||!Finite(k.nz)||!Finite(k.yaw)||!Finite(k.scale)||k.scale<0.5f||k.scale>(version==3?2:2.5f)||k.ny<0.8f||
                         Math.Abs(k.nx*k.nx+k.ny*k.ny+k.nz*k.nz-1)>0.01f)throw new InvalidDataException("Invalid camp site");
-                    if(k.kind==0)struts++;
+                    if(k.kind==0)trees++;
                     else if(k.kind==1){if(k.requirement<1||(players&(1<<k.requirement))!=0)throw new InvalidDataException("Duplicate food slot");players|=1<<k.requirement;food++;}
-                    else if(k.kind==2)placeable++;
-                    else if(k.kind==3)fuel++;
-                    else environment++;
+                    else if(k.kind==2)statues++;
+                    else if(k.kind==3)chests++;
+                    else backpacks++;
                     // Only food slots may carry a nonzero requirement.
                     if(k.kind!=1&&k.requirement!=0)throw new InvalidDataException("Invalid player requirement");
                     c.camp[i]=k;
                 }
                 // players must equal 30 (bits 1 to 4: 2+4+8+16), so each requirement 1 to 4 has
-                // exactly one food slot. Version 3 has no environment site; later versions have
+                // exactly one food slot. Version 3 has no backpack site; later versions have
                 // exactly one.
-                if(struts!=5||food!=4||placeable!=1||fuel!=1||environment!=(version==3?0:1)||players!=30)
+                if(trees!=5||food!=4||statues!=1||chests!=1||backpacks!=(version==3?0:1)||players!=30)
                     throw new InvalidDataException("Incomplete camp clearing");
             }
             // Every byte must be consumed. Extra data means a layout mismatch, not padding.

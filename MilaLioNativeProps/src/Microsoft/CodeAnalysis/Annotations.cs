@@ -4,5 +4,5 @@ namespace System.Runtime.CompilerServices {
  /// Marks a module with the ref safety rules version it was built under.
  /// </summary>
  [System.AttributeUsage(System.AttributeTargets.Module,Inherited=false,AllowMultiple=false)]
- internal sealed class RefSafetyRulesAttribute:System.Attribute{ public readonly int Version; public RefSafetyRulesAttribute(int a){Version=a;} }
+ internal sealed class RefSafetyRulesAttribute:System.Attribute{ public readonly int Version; public RefSafetyRulesAttribute(int version){Version=version;} }
 }
