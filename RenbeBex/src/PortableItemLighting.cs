@@ -73,9 +73,9 @@ public sealed class PortableItemLighting : System.IDisposable
         if (item.data.TryGetDataEntry(DataEntryKey.Color, out ColorItemData colorData)) color = colorData.Value;
         // Each channel must lie within 0..1. NaN, infinity or out-of-range values reject the
         // flare.
-        return Finite(color.r) && Finite(color.g) && Finite(color.b);
+        return InUnitRange(color.r) && InUnitRange(color.g) && InUnitRange(color.b);
     }
-    private static bool Finite(float n) => !float.IsNaN(n) && !float.IsInfinity(n) && n >= 0f && n <= 1f;
+    private static bool InUnitRange(float n) => !float.IsNaN(n) && !float.IsInfinity(n) && n >= 0f && n <= 1f;
     public static bool Emitting(Flare flare)
     {
         if (!flare) return false;

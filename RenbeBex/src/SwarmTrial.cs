@@ -34,7 +34,7 @@ namespace RenbeBex {
                 lanterns.Glows=owned.SelectMany(l=>CaveLighting.FindLanternGlows(l.lightParticle,l.fireParticle,l.GetComponentsInChildren<ParticleSystemRenderer>(true))).Distinct().ToArray();}portable.Tick();
             // Any state change that leaves the run, room or fresh terrain drops the built cave so
             // nothing keeps pointing at unloaded objects.
-            bool chamber=SceneManager.GetSceneByName("WilIsland").isLoaded; if(!chamber||!PhotonNetwork.InRoom||RunData.Pending){if(frame||catalog!=null)Clear();message=!chamber?"Waiting for a run":!PhotonNetwork.OfflineMode?"Cave swarms: solo trial only":"Waiting for fresh terrain";ReportNow();return;}
+            bool island=SceneManager.GetSceneByName("WilIsland").isLoaded; if(!island||!PhotonNetwork.InRoom||RunData.Pending){if(frame||catalog!=null)Clear();message=!island?"Waiting for a run":!PhotonNetwork.OfflineMode?"Cave swarms: solo trial only":"Waiting for fresh terrain";ReportNow();return;}
             // A new run revision always rebuilds, even when the same frame transform is found
             // again.
             if(revision!=RunData.Revision){Clear();revision=RunData.Revision;}
@@ -44,8 +44,8 @@ namespace RenbeBex {
             if(!frame||!frame.gameObject.activeInHierarchy||visuals==null){message="Waiting for MilaLio";ReportNow();return;}
             // Lighting refreshes once a second; the personal light is handed over only when
             // settings allow it and the character light child exists.
-            if(Time.unscaledTime>=nextLighting){nextLighting=Time.unscaledTime+1;lighting.Refresh();lighting.LanternLights=portable.LanternLights;lighting.LanternGlows=lanterns.Glows;var bp=Character.localCharacter?Character.localCharacter.transform.Find("Scout/Misc/CharacterLight"):null;
-                lighting.PersonalLight=settings.managePersonalLight&&bp?bp.GetComponent<Light>():null;}
+            if(Time.unscaledTime>=nextLighting){nextLighting=Time.unscaledTime+1;lighting.Refresh();lighting.LanternLights=portable.LanternLights;lighting.LanternGlows=lanterns.Glows;var characterLight=Character.localCharacter?Character.localCharacter.transform.Find("Scout/Misc/CharacterLight"):null;
+                lighting.PersonalLight=settings.managePersonalLight&&characterLight?characterLight.GetComponent<Light>():null;}
             // The camera decides cave weight and lantern visibility, while the character position
             // drives the swarm visuals; each one falls back to the other and then to the frame
             // origin.
@@ -58,11 +58,11 @@ namespace RenbeBex {
             // In shared sessions every peer advances the same seeded pulse, but only the authority
             // sends charges; all others draw strikes from the resulting messages in OnShared. Solo
             // play uses the per-swarm local clock instead.
-            for(int i=0;i<clocks.Length;i++){if(SharedWorld.Online){bool fired=sharedPulses[i].Tick(SharedWorld.Elapsed);if(SharedWorld.Authority&&fired){var swarmSource=visuals.Swarms[i];foreach(var c in Character.AllCharacters)if(ElectricalTrial.CanReceive(c)&&ElectricalTrial.ChargeFor(c)<.99999f&&(c.Center-swarmSource.node.transform.position).sqrMagnitude<=settings.chargeRadius*settings.chargeRadius&&LineClear(swarmSource.node.transform.position,c.Center))SharedWorld.Charge("swarm:"+i,((MonoBehaviourPun)c).photonView.ViewID,settings.transferAmount,0,sharedPulses[i].Serial);}continue;}if(!clocks[i].TickDose(Mathf.Min(1,Time.deltaTime),settings.transferInterval))continue;var S=visuals.Swarms[i];
+            for(int i=0;i<clocks.Length;i++){if(SharedWorld.Online){bool fired=sharedPulses[i].Tick(SharedWorld.Elapsed);if(SharedWorld.Authority&&fired){var swarmSource=visuals.Swarms[i];foreach(var c in Character.AllCharacters)if(ElectricalTrial.CanReceive(c)&&ElectricalTrial.ChargeFor(c)<.99999f&&(c.Center-swarmSource.node.transform.position).sqrMagnitude<=settings.chargeRadius*settings.chargeRadius&&LineClear(swarmSource.node.transform.position,c.Center))SharedWorld.Charge("swarm:"+i,((MonoBehaviourPun)c).photonView.ViewID,settings.transferAmount,0,sharedPulses[i].Serial);}continue;}if(!clocks[i].TickDose(Mathf.Min(1,Time.deltaTime),settings.transferInterval))continue;var swarm=visuals.Swarms[i];
                 // The charge applied is measured after Set, since the model may clamp; with 0.98
                 // charge and a .05 transfer only .02 may land, and a zero gain skips the strike
                 // and the count.
-                bool nearby=active&&(character.Center-S.node.transform.position).sqrMagnitude<=settings.chargeRadius*settings.chargeRadius&&LineClear(S.node.transform.position,character.Center);if(!nearby)continue;var model=ElectricalTrial.Instance.Model;float before=model.Charge;model.Set(before+settings.transferAmount);float applied=model.Charge-before;if(applied>0){character.ClampStamina();ElectricalTrial.RefreshBar();var struck=character;var lastCenter=struck.Center;visuals.Strike(i,()=>struck?struck.Center:lastCenter);transfers++;Logger.LogInfo("Swarm "+i+" discharged "+(applied*100).ToString("F1")+" electrical points; area dose to every eligible player; independent one-second clock.");}}
+                bool nearby=active&&(character.Center-swarm.node.transform.position).sqrMagnitude<=settings.chargeRadius*settings.chargeRadius&&LineClear(swarm.node.transform.position,character.Center);if(!nearby)continue;var model=ElectricalTrial.Instance.Model;float before=model.Charge;model.Set(before+settings.transferAmount);float applied=model.Charge-before;if(applied>0){character.ClampStamina();ElectricalTrial.RefreshBar();var struck=character;var lastCenter=struck.Center;visuals.Strike(i,()=>struck?struck.Center:lastCenter);transfers++;Logger.LogInfo("Swarm "+i+" discharged "+(applied*100).ToString("F1")+" electrical points; area dose to every eligible player; independent one-second clock.");}}
                 message=inside?"Cave swarms: steady glow between illumination bursts":"Electrical swarms active inside the mountain";
                 ReportNow();
             } catch(Exception e){Fail(e);} }

@@ -64,11 +64,11 @@ for(int j=0;j<ch.front.Length;j++)ch.front[j]=Number(r);for(int j=0;j<4;j++)ch.p
 c.sites=new SwarmSite[Count(r,8,12)];var counts=new int[2];
 // Site ids must equal their index because SwarmVisuals stores each swarm at swarms[id] and Tick
 // reads clocks by the same id.
-for(int i=0;i<c.sites.Length;i++){var s2=new SwarmSite{id=Count(r,i,i),room=Count(r,0,1),position=Point(r),normal=Point(r),interval=Number(r),phase=Number(r),duration=Number(r)};
+for(int i=0;i<c.sites.Length;i++){var site=new SwarmSite{id=Count(r,i,i),room=Count(r,0,1),position=Point(r),normal=Point(r),interval=Number(r),phase=Number(r),duration=Number(r)};
 // The interval, phase and duration limits mirror the rules SwarmClock enforces, so every accepted
 // site can build a clock.
-if(s2.normal.sqrMagnitude<.98f||s2.normal.sqrMagnitude>1.02f||s2.interval<8||s2.interval>40||s2.phase<0||s2.phase>=s2.interval||s2.duration<1||s2.duration>8||s2.interval<=s2.duration||!c.rooms[s2.room].Bounds.Contains(s2.position))throw new InvalidDataException("Invalid swarm site");
-c.sites[i]=s2;counts[s2.room]++;}
+if(site.normal.sqrMagnitude<.98f||site.normal.sqrMagnitude>1.02f||site.interval<8||site.interval>40||site.phase<0||site.phase>=site.interval||site.duration<1||site.duration>8||site.interval<=site.duration||!c.rooms[site.room].Bounds.Contains(site.position))throw new InvalidDataException("Invalid swarm site");
+c.sites[i]=site;counts[site.room]++;}
 // Reaching the end of the stream exactly rejects trailing bytes; a short stream throws
 // EndOfStreamException from the reader instead, so both lengths fail.
 if(counts[0]<4||counts[1]<4||s.Position!=s.Length)throw new InvalidDataException("Incomplete swarm catalog");
