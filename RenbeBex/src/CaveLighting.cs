@@ -60,7 +60,7 @@ namespace RenbeBex {
    var rooms=new[]{new Vector4[2],new Vector4[2],new Vector4[34],new Vector4[8]};
    // Only the first two rooms are packed: each owns 17 front samples and 4 portals, filling 34 and
    // 8 slots.
-   for(int i=0;i<2;i++){var room=catalog.rooms[i];rooms[0][i]=new Vector4(room.x,room.y,room.height,room.width);rooms[1][i]=new Vector4(room.depth,room.mouth,room.throat);for(int j=0;j<17;j++)rooms[2][i*17+j]=new Vector4(room.front[j],0,0,0);for(int j=0;j<4;j++)rooms[3][i*4+j]=(Vector4)room.portals[j];}
+   for(int i=0;i<2;i++){var room=catalog.rooms[i];rooms[0][i]=new Vector4(room.x,room.y,room.height,room.width);rooms[1][i]=new Vector4(room.depth,room.mouth,room.throat);for(int j=0;j<17;j++)rooms[2][i*17+j]=new Vector4(room.front[j],0,0,0);for(int j=0;j<4;j++)rooms[3][i*4+j]=room.portals[j];}
    compute.SetVectorArray("_RoomsA",rooms[0]);compute.SetVectorArray("_RoomsB",rooms[1]);compute.SetVectorArray("_Fronts",rooms[2]);compute.SetVectorArray("_Portals",rooms[3]);
    VoxelsChanged=0;
    foreach(Chamber room in catalog.rooms){

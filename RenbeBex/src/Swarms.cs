@@ -58,7 +58,7 @@ if(bytes==null||bytes.Length>10000)throw new InvalidDataException("Invalid swarm
 using(var s=new MemoryStream(bytes))using(var r=new BinaryReader(s)){if(r.ReadUInt32()!=0x4742_4650u||r.ReadInt32()!=2)throw new InvalidDataException("Unknown swarm catalog");
 var c=new SwarmCatalog{seed=r.ReadInt32()};c.rooms=new Chamber[Count(r,2,2)];
 // Chamber ids must equal their index, so rooms[i] can be looked up by id.
-for(int i=0;i<c.rooms.Length;i++){int expected=i;var ch=new Chamber{id=Count(r,expected,expected),x=Number(r),y=Number(r),height=Number(r),width=Number(r),depth=Number(r),
+for(int i=0;i<c.rooms.Length;i++){var ch=new Chamber{id=Count(r,i,i),x=Number(r),y=Number(r),height=Number(r),width=Number(r),depth=Number(r),
 mouth=Number(r),throat=Number(r),front=new float[Count(r,17,17)],portals=new Vector3[4]};if(ch.height<80||ch.height>110||ch.width<25||ch.width>45||ch.depth<45||ch.depth>80||ch.mouth<10||ch.mouth>25||ch.throat<5||ch.throat>20)throw new InvalidDataException("Invalid swarm chamber");
 for(int j=0;j<ch.front.Length;j++)ch.front[j]=Number(r);for(int j=0;j<4;j++)ch.portals[j]=Point(r);for(int j=0;j<4;j+=2)if(new Vector2(ch.portals[j+1].x-ch.portals[j].x,ch.portals[j+1].z-ch.portals[j].z).sqrMagnitude<4)throw new InvalidDataException("Degenerate swarm portal");c.rooms[i]=ch;}
 c.sites=new SwarmSite[Count(r,8,12)];var counts=new int[2];
