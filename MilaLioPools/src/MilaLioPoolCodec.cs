@@ -42,12 +42,12 @@ namespace MilaLioPools{
         if(bytes==null||bytes.Length>16000000)throw new InvalidDataException("Pool catalog length");
         using var r=new BinaryReader(new MemoryStream(bytes));
         if(r.ReadUInt32()!=0x32504650u)throw new InvalidDataException("Pool catalog signature");
-        int schema=r.ReadInt32(),count=r.ReadInt32(),seed=r.ReadInt32();
-        // The header's schema field holds the number of patches stored (1 to 5), while count is
-        // the expected total of regions across them.
-        if(schema<1||schema>5||count<1||count>64||seed<0)throw new InvalidDataException("Pool catalog header");
-        var all=new PoolPatch[schema];long total=0;
-        for(int p=0;p<schema;p++)
+        int patchCount=r.ReadInt32(),count=r.ReadInt32(),seed=r.ReadInt32();
+        // The header holds the number of patches stored (1 to 5), while count is the expected
+        // total of regions across them.
+        if(patchCount<1||patchCount>5||count<1||count>64||seed<0)throw new InvalidDataException("Pool catalog header");
+        var all=new PoolPatch[patchCount];long total=0;
+        for(int p=0;p<patchCount;p++)
         {
             var q=new PoolPatch{schema=1,nx=r.ReadInt32(),nz=r.ReadInt32(),x0=r.ReadSingle(),z0=r.ReadSingle(),dx=r.ReadSingle(),dz=r.ReadSingle(),regions=r.ReadInt32(),seed=r.ReadInt32()};
             if(q.nx<2||q.nx>512||q.nz<2||q.nz>512||!Finite(q.x0)||!Finite(q.z0)||!Finite(q.dx)||!Finite(q.dz)||q.dx<=0||q.dz<=0||q.regions<1||q.regions>64||q.seed<0)throw new InvalidDataException("Pool field dimensions");
@@ -75,8 +75,8 @@ namespace MilaLioPools{
         var p0=all[0];
         // The first patch becomes the field's own grid; any remaining patches go into patches, and
         // schema becomes 2 when there are extras.
-        var f=new PoolField{schema=schema==1?1:2,regions=count,seed=seed,nx=p0.nx,nz=p0.nz,x0=p0.x0,z0=p0.z0,dx=p0.dx,dz=p0.dz,bed=p0.bed,water=p0.water,patches=new PoolPatch[schema-1]};
-        for(int p=1;p<schema;p++)f.patches[p-1]=all[p];
+        var f=new PoolField{schema=patchCount==1?1:2,regions=count,seed=seed,nx=p0.nx,nz=p0.nz,x0=p0.x0,z0=p0.z0,dx=p0.dx,dz=p0.dz,bed=p0.bed,water=p0.water,patches=new PoolPatch[patchCount-1]};
+        for(int p=1;p<patchCount;p++)f.patches[p-1]=all[p];
         return f;
     }
     static bool Finite(float f)=>!float.IsNaN(f)&&!float.IsInfinity(f);
