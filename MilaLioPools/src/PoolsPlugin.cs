@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 
 namespace MilaLioPools
 {
-    [BepInPlugin("local.peak.milalio.pools", "Mivanix Shallow Pools", "1.0.0")]
+    [BepInPlugin("local.peak.milalio.pools", "Mivanix Shallow Pools", Version)]
     [BepInDependency("local.peak.milalio.solo","0.1.0")]
     public sealed class PoolsPlugin : BaseUnityPlugin
     {
@@ -185,7 +185,7 @@ namespace MilaLioPools
             public Color waterFinalTint,waterPreFoamTint;
             public bool nativeWaterReady;
             public int nativeWaterRenderers;
-            public string version="1.0.0";public bool ready,floorActive,poolPoisonImplemented=false;
+            public string version=Version;public bool ready,floorActive,poolPoisonImplemented=false;
             public int immersion,waterRenderers;
             public float waterLevel,bedLevel,poolDepth,headToFootHeight;
             public float movementMultiplier,jumpVelocityMultiplier,jumpHeightTargetMultiplier;
