@@ -33,7 +33,7 @@ namespace MilaLioCrocodile {
    body=Node("AnimatedBody",root.transform,Vector3.zero);jaw=Node("JawPivot",body,new Vector3(0,.43f,.55f));
    var output=new Material(shader){name="PF_Crocodile_OliveSkin"};material=output;material.SetColor("_BaseColor",Color.white);material.SetColor("_BackColor",Color.white);
    material.SetFloat("_NoiseStrength",.28f);material.SetFloat("_NoiseScale",1.2f);material.SetFloat("_NoiseAspect",.65f);if(texture)material.SetTexture("_NoiseTex",texture);
-   var joints=new Dictionary<string,Transform>();foreach(var citem in new[]{"LFront","LRear","RFront","RRear"}){float sign=citem[0]=='L'?-1:1;float z=citem.Contains("Front")?.26f:-.56f;joints[citem]=Node(citem+"Shoulder",body,new Vector3(sign*.32f,.40f,z));legs.Add(joints[citem]);}
+   var joints=new Dictionary<string,Transform>();foreach(var leg in new[]{"LFront","LRear","RFront","RRear"}){float sign=leg[0]=='L'?-1:1;float z=leg.Contains("Front")?.26f:-.56f;joints[leg]=Node(leg+"Shoulder",body,new Vector3(sign*.32f,.40f,z));legs.Add(joints[leg]);}
    foreach(var part in model.parts){Transform p=body;Vector3 center=Vector3.zero;if(part.name=="LowerJaw"){p=jaw;center=jaw.localPosition;}else foreach(var c in joints)if(part.name.StartsWith(c.Key,StringComparison.Ordinal)){p=c.Value;center=c.Value.localPosition;break;}
     Transform piece=Node(part.name,p,Vector3.zero);
     // The tail is never taken from the shared cache because its vertices are rewritten per
@@ -61,7 +61,7 @@ namespace MilaLioCrocodile {
    body.localRotation=Quaternion.Euler(a.mode==Mode.Lunge?-12*Mathf.Clamp01(a.hop/.6f):0,Mathf.Sin(phase)*Mathf.Min(a.speed,3)*.7f,water?Mathf.Sin(phase)*1.5f:0);
    float open=a.mode==Mode.Lunge?32:a.mode==Mode.Windup?24:a.mode==Mode.Drag?8:a.mode==Mode.Cooldown?4:1;
    jaw.localRotation=Quaternion.Slerp(jaw.localRotation,Quaternion.Euler(open,0,0),1-Mathf.Exp(-dt*18));
-   for(int l=0;l<legs.Count;l++){float sign=l==0||l==3?0:Mathf.PI;float sweep=Mathf.Sin(phase+sign)*(a.speed>.1f?(water?14:22):2);legs[l].localRotation=Quaternion.Euler(a.mode==Mode.Lunge?40:(water?15:0),sweep,water?(l<2?10:-10):0);}
+   for(int l=0;l<legs.Count;l++){float offset=l==0||l==3?0:Mathf.PI;float sweep=Mathf.Sin(phase+offset)*(a.speed>.1f?(water?14:22):2);legs[l].localRotation=Quaternion.Euler(a.mode==Mode.Lunge?40:(water?15:0),sweep,water?(l<2?10:-10):0);}
    // Tail bending runs at most about every 0.07 s to limit vertex uploads. The weight d rises from
    // 0 at z = -0.63 to 1 at z = -1.99, so a vertex at z = -1.31 gets d = 0.5 and a quarter of the
    // full sideways swing.
@@ -71,7 +71,7 @@ namespace MilaLioCrocodile {
    if(a.serial!=lastSerial){if(lastSerial>=0&&a.mode==Mode.Drag)sound.PlayOneShot(snap);lastSerial=a.serial;}lastMode=a.mode;
    // Ripple height is divided by 1.25 to undo the root scale, since the rings are in local space
    // under the scaled root.
-   for(int i2=0;i2<ripples.Count;i2++){var lr=ripples[i2];lr.enabled=water&&a.speed>.1f&&a.hop<.1f;if(!lr.enabled)continue;float t=(float)((now*.6+i2*.5)%1);float radius=.4f+t*.8f;for(int j=0;j<25;j++){float angle=j*Mathf.PI*2/25;lr.SetPosition(j,new Vector3(Mathf.Sin(angle)*radius,(nav.water[nav.Index(a.pos)]-a.pos.y)/1.25f+.015f,Mathf.Cos(angle)*radius*1.4f-.5f));}lr.startWidth=lr.endWidth=.03f*(1-t);}
+   for(int ring=0;ring<ripples.Count;ring++){var lr=ripples[ring];lr.enabled=water&&a.speed>.1f&&a.hop<.1f;if(!lr.enabled)continue;float t=(float)((now*.6+ring*.5)%1);float radius=.4f+t*.8f;for(int j=0;j<25;j++){float angle=j*Mathf.PI*2/25;lr.SetPosition(j,new Vector3(Mathf.Sin(angle)*radius,(nav.water[nav.Index(a.pos)]-a.pos.y)/1.25f+.015f,Mathf.Cos(angle)*radius*1.4f-.5f));}lr.startWidth=lr.endWidth=.03f*(1-t);}
   }
   /// <summary>
   /// Dispose may be called more than once; only the first call releases the shared lease.
