@@ -31,7 +31,7 @@ namespace MilaLioCrocodile {
    shared=model.sharedMeshes;shared.Retain();
    root=new GameObject("PF_Crocodile_"+id.ToString("D2"));root.layer=2;root.transform.SetParent(parent,false);root.transform.localScale=Vector3.one*1.25f;
    body=Node("AnimatedBody",root.transform,Vector3.zero);jaw=Node("JawPivot",body,new Vector3(0,.43f,.55f));
-   var output=new Material(shader){name="PF_Crocodile_OliveSkin"};material=output;material.SetColor("_BaseColor",Color.white);material.SetColor("_BackColor",Color.white);
+   material=new Material(shader){name="PF_Crocodile_OliveSkin"};material.SetColor("_BaseColor",Color.white);material.SetColor("_BackColor",Color.white);
    material.SetFloat("_NoiseStrength",.28f);material.SetFloat("_NoiseScale",1.2f);material.SetFloat("_NoiseAspect",.65f);if(texture)material.SetTexture("_NoiseTex",texture);
    var joints=new Dictionary<string,Transform>();foreach(var leg in new[]{"LFront","LRear","RFront","RRear"}){float sign=leg[0]=='L'?-1:1;float z=leg.Contains("Front")?.26f:-.56f;joints[leg]=Node(leg+"Shoulder",body,new Vector3(sign*.32f,.40f,z));legs.Add(joints[leg]);}
    foreach(var part in model.parts){Transform p=body;Vector3 center=Vector3.zero;if(part.name=="LowerJaw"){p=jaw;center=jaw.localPosition;}else foreach(var c in joints)if(part.name.StartsWith(c.Key,StringComparison.Ordinal)){p=c.Value;center=c.Value.localPosition;break;}
@@ -48,7 +48,7 @@ namespace MilaLioCrocodile {
    const int rate=22050,frames=rate*2/5;snap=AudioClip.Create("PF_CrocJawSnap",frames,1,rate,false);var samples=new float[frames];var random=new System.Random(420+id);for(int i=0;i<samples.Length;i++){float t=i/(float)rate;samples[i]=((float)random.NextDouble()*2-1)*(float)Math.Exp(-t*20)*.5f+(float)Math.Sin(t*500)*(float)Math.Exp(-t*13)*.15f;}snap.SetData(samples,0);
    for(int i=0;i<2;i++){var g=Node("Wake"+i,root.transform,Vector3.zero);var l=g.gameObject.AddComponent<LineRenderer>();l.useWorldSpace=false;l.loop=true;l.positionCount=25;l.startWidth=l.endWidth=.035f;l.sharedMaterial=material;l.startColor=l.endColor=new Color(.6f,.72f,.64f);l.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;l.enabled=false;ripples.Add(l);}
   }
-  public bool Live=>!disposed&&(bool)root;public bool SetVisible(bool visible){if(!Live)return false;root.SetActive(visible);return true;}
+  public bool Live=>!disposed&&root;public bool SetVisible(bool visible){if(!Live)return false;root.SetActive(visible);return true;}
   public void Tick(Agent a,NavGrid nav,float dt,double now){if(!Live)return;
    // A gap of more than 6 units (36 squared) snaps straight to the target instead of easing, so a
    // teleport or first placement does not slide across the map.

@@ -57,7 +57,7 @@ namespace MilaLioCrocodile
                 // they reload too.
                 if (dataRevision != RunData.Revision) { Reset(); byte[] navigationBytes=GeneratedData.Read("crocodile-navigation.bin"),modelBytes=GeneratedData.Read("crocodile-model.bin"); nav=NavGrid.Read(navigationBytes); obstacles=new ObstacleMemory(nav); model=CreatureModel.FromBinary(modelBytes); protocol="0.4.4:" + Sha(navigationBytes).Substring(0,12)+":"+Sha(modelBytes).Substring(0,12)+":"+Sha(System.Text.Encoding.UTF8.GetBytes(JsonUtility.ToJson(rules))).Substring(0,12); dataRevision=RunData.Revision; nextScan=0; }
                 if (!PhotonNetwork.InRoom) { Reset(); ReportNow(); return; }
-                string remote = PhotonNetwork.LocalPlayer.CustomProperties[Proto] as string; if (remote != protocol) PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { Proto, protocol } });
+                if ((PhotonNetwork.LocalPlayer.CustomProperties[Proto] as string) != protocol) PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { Proto, protocol } });
                 // Inactive players are ignored; every active player must have published exactly
                 // this protocol string, including the local player whose property may not have
                 // round-tripped yet.
