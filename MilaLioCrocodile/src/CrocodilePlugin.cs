@@ -198,7 +198,7 @@ namespace MilaLioCrocodile
             byte[] payload;
             // Payloads must be a single byte array of at most 32768 bytes; anything else is
             // rejected without touching streamed state.
-            if(data==null||data.Length!=1||(payload=data[0] as byte[])==null||payload.Length>32768){RejectSnapshot("event: invalid payload");return;}
+            if(data==null||data.Length!=1||(payload=data[0] as byte[])==null||payload.Length>CrocodileSnapshot.MaximumBytes){RejectSnapshot("event: invalid payload");return;}
             receivedSnapshots++;streamedRaw=CrocodileSnapshot.Room(payload);
         }
 
